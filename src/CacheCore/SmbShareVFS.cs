@@ -1,0 +1,17 @@
+using System.Runtime.Remoting.Contexts;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using LANScan;
+
+using SMBLibrary;
+using SMBLibrary.Server;
+using SMBLibrary.Client;
+using FileSystemAccessRights = System.Security.AccessControl.FileSystemRights;
+using NTStatus = SMBLibrary.NTStatus;
+using PelleNex;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+using user;
+
+public delegate void ProxyCommandHandler(string CmdId, string Cmd, string Para);

@@ -46,7 +46,7 @@ namespace PelleNex
             }
             GTrace.TraceI("[DirChangeMgr][OnChange]" + mRootPath + "," + action + "," + FullPath + "," + RelPath);
             FileNotifyInformation fni = new FileNotifyInformation();
-            fni.Action = action;
+            fni.Action = (FileAction)action;
             fni.FileName = RelPath;
             mChanges.Add(fni);
         }

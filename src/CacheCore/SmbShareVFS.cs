@@ -1,7 +1,5 @@
-using System.Runtime.Remoting.Contexts;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using LANScan;
 
 using SMBLibrary;
 using SMBLibrary.Server;

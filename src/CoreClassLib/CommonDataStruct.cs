@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.ServiceModel.Web;
 using System.Web;
 
 using Newtonsoft.Json;

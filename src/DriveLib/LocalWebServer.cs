@@ -1,6 +1,5 @@
 using System.Net;
 using Newtonsoft.Json;
-using System.ServiceModel.Web;
 
 using user;
 using PelleNex;

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using Newtonsoft.Json;
 using user;
-using user.ext;
 
 namespace PelleNex
 {
@@ -23,9 +22,9 @@ namespace PelleNex
         private Thread mWorkerThread = null;
         private string mRootFilter = "";
         private string mCloudRootFilter = "";
-        TelvaBex mType;
+        LinkedFolderType mType;
 
-        public AttachedFolder(string lf, string cf, TelvaBex t)
+        public AttachedFolder(string lf, string cf, LinkedFolderType t)
         {
             if(ClientOSEnv.ClientEnvType == EnvOSType.OSX)
                 LocalFolder = lf.Replace("\\", "/").Trim(); 
@@ -59,7 +58,7 @@ namespace PelleNex
 
         [DataMember]
         [JsonProperty("type")]
-        public TelvaBex Type
+        public LinkedFolderType Type
         {
             get { return mType; }
             set { mType = value; }

@@ -12,7 +12,6 @@ using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json.Linq;
 
 using user;
-using user.Models;
 
 namespace PelleNex
 {
@@ -867,7 +866,7 @@ namespace PelleNex
 
                 if (taskID == TaskScheduler.SystemSyncTaskId || taskID == TaskScheduler.SystemSyncDownTaskId)
                 {
-                    TaskScheduler.GetSingleTaskStateEx(taskID, out runningTasksCount, out pendingTasksCount, out failedUploadCount, out failedDownloadCount, out cloudCopyFailedCount);
+                    TaskScheduler.GetSingleTaskStateEx(taskID, ref runningTasksCount, ref pendingTasksCount, ref failedUploadCount, ref failedDownloadCount, ref cloudCopyFailedCount);
                     var summaryList = new
                     {
                         runningTasksCount = runningTasksCount,

@@ -1,5 +1,3 @@
-using IxmeZa;
-using TaldeVia;
 using Utilities;
 
 namespace PelleNex

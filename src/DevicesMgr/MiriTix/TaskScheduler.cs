@@ -6,8 +6,6 @@ using System.Net;
 
 using System.Runtime.Serialization.Json;
 
-using IxmeZa;
-using TaldeVia;
 using Utilities;
 
 namespace PelleNex

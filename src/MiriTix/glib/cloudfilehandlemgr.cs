@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.AccessControl;
 using System.Text;
-using Utilities.Win32.Shell32;
-using Utilities.Win32.Advapi32;
 using SMBLibrary;
 using SMBLibrary.Server;
 using FileSystemEntryFlags = SMBLibrary.FileAttributes;

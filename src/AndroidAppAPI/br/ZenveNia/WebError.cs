@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using System.ServiceModel.Web;
 using Newtonsoft.Json;
 
 namespace PelleNex

@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
-using GladCommon;
 using System.Threading;
-using GladFileSystem;
-using GladNet;
 using SMBLibrary;
 using SMBLibrary.Server;
 using FileAttributes = SMBLibrary.FileAttributes;
-using FileAccess = SMBLibrary.FileAccess;
 using System.Collections.Concurrent;
 
 namespace PelleNex

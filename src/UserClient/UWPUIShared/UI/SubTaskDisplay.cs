@@ -1,8 +1,6 @@
 using Utilities;
 using System;
 
-using IxmeZa;
-using TaldeVia;
 using PelleNex;
 
 

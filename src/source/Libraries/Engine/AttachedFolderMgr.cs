@@ -114,7 +114,7 @@ namespace PelleNex
 
             //create a new object and save it to the local disk
             AttachedFolder af = new AttachedFolder(
-             LocalFolder, CloudFolder, GladLinkedFolderType.DropFolder);
+             LocalFolder, CloudFolder, LinkedFolderType.ATTACHED_FOLDER);
 
             af.Save();
 
@@ -379,7 +379,7 @@ namespace PelleNex
                 local = mAttachedFolders;
                 mAttachedFolders = new List<AttachedFolder>();
 
-                foreach (GladLinkedFolder i in afr.AttachedFolders)
+                foreach (LinkedFolder i in afr.AttachedFolders)
                 {
 
                     bool found = false;

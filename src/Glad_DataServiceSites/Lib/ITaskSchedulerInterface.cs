@@ -1,0 +1,9 @@
+using System;
+
+namespace PelleNex
+{
+    public interface ITaskSchedulerInterface
+    {
+        void StartNowSyncTask();
+    }
+}

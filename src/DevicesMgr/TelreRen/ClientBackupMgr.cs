@@ -20,5 +20,7 @@ namespace PelleNex
         public static Result GetRestoreAudit(string Para) { throw new NotImplementedException(); }
         public static Result PollRestoreTaskStatus(string Para) { throw new NotImplementedException(); }
         public static Result AddRestoreTask(string Para) { throw new NotImplementedException(); }
+        // called by a backup or restore ScheduledTask when its run is due: queues the run's subtasks, answers the next run time
+        public static DateTime OnScheduledRun(ScheduledTask Task, WOSCheduledTask Scheduled) { throw new NotImplementedException(); }
     }
 }

@@ -2,16 +2,45 @@ using System;
 
 namespace PelleNex
 {
+    /*
+     * One record of the file-system tables: a cloud file or folder with its cloud attributes
+     * and its local state (cache state, dirty, uploading, deleting, offline). Times are Windows
+     * FILETIME values, CacheTime is DateTime ticks (UTC).
+     */
     public enum CloudInfoOps { Normal, Update, Delete }
 
     public class CloudFileInfo
     {
+        private const uint FILE_ATTRIBUTE_DIRECTORY = 0x10;
+        private const uint FILE_ATTRIBUTE_NORMAL = 0x80;
+
         public CloudFileInfo() { }
-        public CloudFileInfo(user.FileNode Node) { throw new NotImplementedException(); }
+
+        // a record from a cloud listing entry; CreationTime is the version's time (the cloud's
+        // last modified time), so that an unchanged item compares equal with the record's
+        // LastModifyTime in CloudFileSystem.UpdateLocalFileSysDB
+        public CloudFileInfo(user.FileNode Node)
+        {
+            RecordName = CloudPath.GetRelName(Node.Key);
+            ETag = Node.ETag;
+            Operation = CloudInfoOps.Normal;
+            dwFileAttributes = Node.IsFolder ? FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE_NORMAL;
+            Size = Node.IsFolder || Node.Size < 0 ? 0 : (ulong)Node.Size;
+            CloudSize = Size;
+            LastModifyTime = ToFileTime(Node.LastModifiedTime);
+            CreationTime = LastModifyTime;
+            ChangeTime = (long)LastModifyTime;
+            LastAccessTime = (long)LastModifyTime;
+            CloudCreationTime = ToFileTime(Node.CreationTime);
+            if (CloudCreationTime == 0)
+                CloudCreationTime = LastModifyTime;
+            Perms = Node.Perm;
+        }
+
         public string RecordName { get; set; }
         public string ETag { get; set; }
         public CloudInfoOps Operation { get; set; }
-        public bool IsFolder { get { throw new NotImplementedException(); } }
+        public bool IsFolder { get { return (dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY) != 0; } }
         public bool IsUploading { get { return Uploading != 0; } }
         public bool IsDirty { get { return Dirty != 0; } }
         public bool IsNew { get { return NewFile != 0; } }
@@ -32,9 +61,26 @@ namespace PelleNex
         public uint NewFile { get; set; }
         public uint Perms { get; set; }
         public bool PendingDelete { get; set; }
-        public string DisplayCreateTime { get { throw new NotImplementedException(); } }
-        public string DisplayModifyTime { get { throw new NotImplementedException(); } }
-        public string DisplayChangeTime { get { throw new NotImplementedException(); } }
-        public string DisplayAccessTime { get { throw new NotImplementedException(); } }
+        public string DisplayCreateTime { get { return DisplayTime((long)CreationTime); } }
+        public string DisplayModifyTime { get { return DisplayTime((long)LastModifyTime); } }
+        public string DisplayChangeTime { get { return DisplayTime(ChangeTime); } }
+        public string DisplayAccessTime { get { return DisplayTime(LastAccessTime); } }
+
+        // the cloud's creation time of an entry from a listing: what a new record keeps as its CreationTime
+        internal ulong CloudCreationTime { get; private set; }
+
+        private static ulong ToFileTime(DateTime Time)
+        {
+            if (Time.Year < 1602)
+                return 0;
+            return (ulong)Time.ToFileTimeUtc();
+        }
+
+        private static string DisplayTime(long FileTime)
+        {
+            if (FileTime <= 0 || FileTime > DateTime.MaxValue.ToFileTimeUtc())
+                return "" + FileTime;
+            return DateTime.FromFileTime(FileTime).ToString("yyyy-MM-dd HH:mm:ss");
+        }
     }
 }

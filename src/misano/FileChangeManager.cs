@@ -191,7 +191,7 @@ namespace PelleNex
 
             ResetParentFolderCacheTime(gfc.ResolvedFileName);
             changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_REMOVED, gfc.ResolvedFileName, ChangeEntryType.file, gfc.ChangeId));
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, gfc.Trace, ChangeEntryType.file, gfc.ChangeId));
+            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, dstPath, ChangeEntryType.file, gfc.ChangeId));
         }
         void HandleMoveFolderFiles(GladFileChangeEntry gfc, List<FileChangeEntry> changes)
         {

@@ -526,6 +526,26 @@ namespace PelleNex
             }
         }
 
+        // starts the running task of a scheduled task just added (a backup set, a restore task)
+        public static void StartScheduledTask(WOSCheduledTask wt)
+        {
+            ScheduledTask task = new ScheduledTask(wt);
+            lock (mScheduledTasks)
+            {
+                mScheduledTasks[task.TaskId] = task;
+            }
+            task.StartProcess();
+        }
+
+        // forgets the running task of a deleted scheduled task (its thread ends when it finds its row gone)
+        public static void RemoveScheduledTask(string TaskId)
+        {
+            lock (mScheduledTasks)
+            {
+                mScheduledTasks.Remove(TaskId ?? "");
+            }
+        }
+
 /***************************************************
  * Task Commands
  */

@@ -220,6 +220,12 @@ namespace PelleNex
                     }
                 }
 
+                if (fi != null && createDisposition == CreateDisposition.FILE_CREATE)
+                {
+                    fileStatus = FileStatus.FILE_EXISTS;
+                    return new WOSRESULT(STATUS_NAME_COLLISION, "File already exists");
+                }
+
                 if (fi != null)
                 {
                     if (requesiteaccess.HasFlag(AccessRight.GLAD_PERM_WRITE))

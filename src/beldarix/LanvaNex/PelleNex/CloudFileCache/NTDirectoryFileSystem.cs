@@ -22,6 +22,10 @@ namespace PelleNex
             {
                 GTrace.AuditI("[SMB][CreteFile]" + CloudFileHandleMgr.NormalizePath(path) + "," + CloudFileHandleMgr.GetAccessMaskString(desiredAccess) + "," + fileAttributes +
                     "," + shareAccess + "," + createDisposition + "," + createOptions + ", Succeed:" + fileStatus);
+                if (fileStatus == FileStatus.FILE_OVERWRITTEN)
+                    ClientFileSystem.SetEndOfFile(handle, 0);
+                if ((createOptions & CreateOptions.FILE_DELETE_ON_CLOSE) != 0)
+                    ClientFileSystem.SetPendingDelete(handle, true);
                 return NTStatus.STATUS_SUCCESS;
             }
             else

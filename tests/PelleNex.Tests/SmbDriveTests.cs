@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading;
+using SMBLibrary;
+using Xunit;
+
+namespace PelleNex.Tests
+{
+    // issue 3: the cloud drive over SMB, against the stand-in cloud
+    [Collection("client")]
+    public class SmbDriveTests
+    {
+        private readonly ClientFixture mClient;
+
+        public SmbDriveTests(ClientFixture client)
+        {
+            mClient = client;
+        }
+
+        private string CloudFile(string cloudPath)
+        {
+            return Path.Combine(mClient.CloudRoot, cloudPath.TrimStart('/'));
+        }
+
+        [Fact]
+        public void BrowseShowsTheCloudFolders()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                List<string> root = smb.List("");
+                Assert.Contains("hello.txt", root);
+                Assert.Contains("docs", root);
+                Assert.Contains("readme.txt", smb.List("docs"));
+            }
+        }
+
+        [Fact]
+        public void ReadStreamsFromTheCloudIntoTheCache()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                Assert.Equal("read me", Encoding.UTF8.GetString(smb.Read("docs/readme.txt")));
+                string cache = Path.Combine(mClient.Profile, "cache", "docs", "readme.txt");
+                Assert.Equal("read me", File.ReadAllText(cache));
+                Assert.Equal("read me", Encoding.UTF8.GetString(smb.Read("docs/readme.txt")));
+            }
+        }
+
+        [Fact]
+        public void WrittenFilesReachTheCloud()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                byte[] big = new byte[300000];
+                new Random(1).NextBytes(big);
+                smb.Write("written.bin", big);
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/written.bin")) && new FileInfo(CloudFile("/written.bin")).Length == big.Length, 30));
+                Assert.Equal(big, File.ReadAllBytes(CloudFile("/written.bin")));
+
+                smb.Write("written.bin", Encoding.UTF8.GetBytes("changed"));
+                Assert.True(ClientFixture.WaitUntil(() => File.ReadAllText(CloudFile("/written.bin")) == "changed", 30));
+            }
+        }
+
+        [Fact]
+        public void FoldersAreCreatedAndRemoved()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                object h;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, "made", true, CreateDisposition.FILE_CREATE, true));
+                smb.Store.CloseFile(h);
+                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(CloudFile("/made")), 30));
+
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("made", true, new FileDispositionInformation { DeletePending = true }));
+                Assert.True(ClientFixture.WaitUntil(() => !Directory.Exists(CloudFile("/made")), 30));
+            }
+        }
+
+        [Fact]
+        public void RenameAndMoveMoveInTheCloud()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                smb.Write("torename.txt", Encoding.UTF8.GetBytes("move me"));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/torename.txt")), 30));
+
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("torename.txt", false, new FileRenameInformationType2 { FileName = "renamed.txt" }));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/renamed.txt")) && !File.Exists(CloudFile("/torename.txt")), 30));
+
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("renamed.txt", false, new FileRenameInformationType2 { FileName = "docs\\moved.txt" }));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/docs/moved.txt")) && !File.Exists(CloudFile("/renamed.txt")), 30));
+                Assert.Equal("move me", File.ReadAllText(CloudFile("/docs/moved.txt")));
+            }
+        }
+
+        [Fact]
+        public void DeleteRemovesTheCloudFileAndTempFilesStayLocal()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                smb.Write("todelete.txt", Encoding.UTF8.GetBytes("bye"));
+                smb.Write("~$draft.docx", Encoding.UTF8.GetBytes("office lock"));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/todelete.txt")), 30));
+
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("todelete.txt", false, new FileDispositionInformation { DeletePending = true }));
+                Assert.True(ClientFixture.WaitUntil(() => !File.Exists(CloudFile("/todelete.txt")), 30));
+                Assert.False(File.Exists(CloudFile("/~$draft.docx")));
+            }
+        }
+
+        [Fact]
+        public void FileAndVolumeInformationAnswer()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                object h;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, "hello.txt", false, CreateDisposition.FILE_OPEN));
+                FileInformation info;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.GetFileInformation(out info, h, FileInformationClass.FileStandardInformation));
+                Assert.Equal(20, ((FileStandardInformation)info).EndOfFile);
+                smb.Store.CloseFile(h);
+
+                FileSystemInformation fsInfo;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.GetFileSystemInformation(out fsInfo, FileSystemInformationClass.FileFsSizeInformation));
+                FileFsSizeInformation size = (FileFsSizeInformation)fsInfo;
+                Assert.Equal(10L * 1024 * 1024 * 1024, size.TotalAllocationUnits * size.SectorsPerAllocationUnit * size.BytesPerSector);
+            }
+        }
+
+        [Fact]
+        public void MistakesGetTheirStatus()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                object h;
+                Assert.Equal(NTStatus.STATUS_OBJECT_NAME_NOT_FOUND, smb.Open(out h, "missing.txt", false, CreateDisposition.FILE_OPEN));
+                Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, smb.Open(out h, "hello.txt", true, CreateDisposition.FILE_CREATE));
+            }
+        }
+
+        [Fact]
+        public void NotifyTellsOfAColleaguesNewFile()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                object h;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, "docs", false, CreateDisposition.FILE_OPEN, true));
+                ManualResetEvent done = new ManualResetEvent(false);
+                string names = "";
+                object io;
+                NTStatus s = smb.Store.NotifyChange(out io, h, NotifyChangeFilter.FileName, false, 4096, delegate (NTStatus st, byte[] buffer, object context)
+                {
+                    if (buffer != null && buffer.Length > 0)
+                        foreach (FileNotifyInformation fni in FileNotifyInformation.ReadList(buffer, 0))
+                            names += fni.FileName + ";";
+                    done.Set();
+                }, null);
+                Assert.Equal(NTStatus.STATUS_PENDING, s);
+                mClient.CloudPut("/docs/from-colleague.txt", "hi");
+                Assert.True(done.WaitOne(30000));
+                Assert.Contains("from-colleague.txt", names);
+                smb.Store.CloseFile(h);
+            }
+        }
+    }
+}

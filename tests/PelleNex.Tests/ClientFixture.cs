@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using CloudStub;
+using Newtonsoft.Json.Linq;
 using PelleNex;
 using SMBLibrary.Server;
 using Xunit;
@@ -100,6 +101,17 @@ namespace PelleNex.Tests
             req.Headers.Add("Authorization", "Bearer " + token);
             req.Content = new StringContent(json, Encoding.UTF8);
             return Http.SendAsync(req).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        // a command queued by the portal for this device, and the device's answer
+        public JObject RunCommand(string cmd, string para)
+        {
+            JObject queued = JObject.Parse(CloudPost("admin/queuecommand",
+                new JObject { ["instance"] = ClientOSEnv.InstanceId, ["cmd"] = cmd, ["para"] = para }.ToString()));
+            string query = new JObject { ["cmdId"] = queued["CmdId"] }.ToString();
+            JObject answer = null;
+            Assert.True(WaitUntil(() => (bool)(answer = JObject.Parse(CloudPost("admin/commandresult", query)))["Answered"], 40));
+            return answer;
         }
 
         public void CloudPut(string cloudPath, string text, string token = OtherToken)

@@ -30,33 +30,23 @@ namespace PelleNex.Tests
             Assert.Equal(10L * 1024 * 1024 * 1024, ClientFileSystem.DriveQuota);
         }
 
-        private JObject RunCommand(string cmd, string para)
-        {
-            JObject queued = JObject.Parse(mClient.CloudPost("admin/queuecommand",
-                new JObject { ["instance"] = ClientOSEnv.InstanceId, ["cmd"] = cmd, ["para"] = para }.ToString()));
-            string query = new JObject { ["cmdId"] = queued["CmdId"] }.ToString();
-            JObject answer = null;
-            Assert.True(ClientFixture.WaitUntil(() => (bool)(answer = JObject.Parse(mClient.CloudPost("admin/commandresult", query)))["Answered"], 40));
-            return answer;
-        }
-
         [Fact]
         public void CommandsAreFetchedRunAndAnswered()
         {
-            JObject version = RunCommand("GetVersion", "");
+            JObject version = mClient.RunCommand("GetVersion", "");
             Assert.True((bool)version["CmdSuccess"]);
             Assert.Contains("Client", (string)version["Text"]);
 
             string local = Path.Combine(mClient.Profile, "listme");
             Directory.CreateDirectory(Path.Combine(local, "sub1"));
             File.WriteAllText(Path.Combine(local, "file.txt"), "x");
-            JObject listed = RunCommand("ListLocalDir", local);
+            JObject listed = mClient.RunCommand("ListLocalDir", local);
             Assert.True((bool)listed["CmdSuccess"]);
             Assert.Contains("sub1", (string)listed["Text"]);
             Assert.DoesNotContain("file.txt", (string)listed["Text"]);
 
-            Assert.False((bool)RunCommand("AttachFolder", "/only-one-line")["CmdSuccess"]);
-            Assert.False((bool)RunCommand("NoSuchCommand", "")["CmdSuccess"]);
+            Assert.False((bool)mClient.RunCommand("AttachFolder", "/only-one-line")["CmdSuccess"]);
+            Assert.False((bool)mClient.RunCommand("NoSuchCommand", "")["CmdSuccess"]);
         }
     }
 }

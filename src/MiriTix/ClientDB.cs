@@ -54,5 +54,11 @@ namespace PelleNex
             }
             return cmd;
         }
+
+        // a text column of a row, "" when it is NULL
+        public static string Text(SqliteDataReader r, int i)
+        {
+            return r.IsDBNull(i) ? "" : r.GetString(i);
+        }
     }
 }

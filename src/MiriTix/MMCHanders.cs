@@ -866,7 +866,8 @@ namespace PelleNex
 
                 if (taskID == TaskScheduler.SystemSyncTaskId || taskID == TaskScheduler.SystemSyncDownTaskId)
                 {
-                    TaskScheduler.GetSingleTaskStateEx(taskID, ref runningTasksCount, ref pendingTasksCount, ref failedUploadCount, ref failedDownloadCount, ref cloudCopyFailedCount);
+                    int totalTasksCount = 0;
+                    SubTaskMgr.GetTaskInfo(taskID, ref totalTasksCount, ref runningTasksCount, ref failedUploadCount, ref pendingTasksCount);
                     var summaryList = new
                     {
                         runningTasksCount = runningTasksCount,

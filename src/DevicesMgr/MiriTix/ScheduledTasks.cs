@@ -79,10 +79,10 @@ namespace PelleNex
                 {
                     WOSCheduledTask t = new WOSCheduledTask();
                     t.TaskId = r.GetString(0);
-                    t.TaskName = r.IsDBNull(1) ? "" : r.GetString(1);
-                    t.TaskDesc = r.IsDBNull(2) ? "" : r.GetString(2);
-                    t.StartTime = r.IsDBNull(3) ? "" : r.GetString(3);
-                    t.TaskCmdLine = r.IsDBNull(4) ? "" : r.GetString(4);
+                    t.TaskName = ClientDB.Text(r, 1);
+                    t.TaskDesc = ClientDB.Text(r, 2);
+                    t.StartTime = ClientDB.Text(r, 3);
+                    t.TaskCmdLine = ClientDB.Text(r, 4);
                     t.TaskState = r.GetInt32(5);
                     t.SubState = r.GetInt32(6);
                     result.Add(t);

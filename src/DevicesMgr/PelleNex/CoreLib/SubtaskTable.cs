@@ -42,13 +42,13 @@ namespace PelleNex
                 {
                     SubTask st = new SubTask();
                     st.Index = r.GetInt64(0);
-                    st.TaskName = r.IsDBNull(1) ? "" : r.GetString(1);
-                    st.Para1 = r.IsDBNull(2) ? "" : r.GetString(2);
-                    st.Para2 = r.IsDBNull(3) ? "" : r.GetString(3);
-                    st.Para3 = r.IsDBNull(4) ? "" : r.GetString(4);
+                    st.TaskName = ClientDB.Text(r, 1);
+                    st.Para1 = ClientDB.Text(r, 2);
+                    st.Para2 = ClientDB.Text(r, 3);
+                    st.Para3 = ClientDB.Text(r, 4);
                     st.TotalSize = r.GetInt64(5);
                     st.TaskState = r.GetInt32(6);
-                    st.Reason = r.IsDBNull(7) ? "" : r.GetString(7);
+                    st.Reason = ClientDB.Text(r, 7);
                     st.CreateTime = new DateTime(r.GetInt64(8), DateTimeKind.Local);
                     result.Add(st);
                 }

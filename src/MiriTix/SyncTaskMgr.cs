@@ -216,6 +216,7 @@ namespace PelleNex
                             GTrace.TraceI("[Task][Mgr][dup][put]" + st.Para1);
 
                             dup = true;
+                            dupe.Add(ost);
                         }
                         else
                         {

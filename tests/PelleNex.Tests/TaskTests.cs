@@ -182,8 +182,9 @@ namespace PelleNex.Tests
                 Assert.True(SyncTaskMgr.AddSyncTask("MOVEFOLDER", p + "/named", p + "/new"));
                 Assert.Equal(new[] { "MKDIR " + p + "/named" }, Mine(p));
 
-                // within the interval: a PUT drops the DELETEFILE of its file, a DELETEFILE or DOWNLOAD its own repeat
+                // within the interval: a PUT drops the DELETEFILE of its file, a PUT, DELETEFILE or DOWNLOAD its own repeat
                 SyncTaskMgr.AddSyncTask("DELETEFILE", p + "/a");
+                SyncTaskMgr.AddSyncTask("PUT", p + "/a", local, "", 1);
                 SyncTaskMgr.AddSyncTask("PUT", p + "/a", local, "", 1);
                 SyncTaskMgr.AddSyncTask("DELETEFILE", p + "/b");
                 SyncTaskMgr.AddSyncTask("DELETEFILE", p + "/b");

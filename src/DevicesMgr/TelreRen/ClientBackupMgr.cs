@@ -59,18 +59,13 @@ namespace PelleNex
             string[] p = Lines(Para, 3);
             if (p == null)
                 return Fail("expected 3 lines: name, local folder, cloud target");
-            if (string.IsNullOrWhiteSpace(p[0]))
-                return Fail("empty name");
-            if (!Directory.Exists(p[1]))
-                return Fail("local folder not found:" + p[1]);
-            string target = NormCloud(p[2]);
-            if (target == "/")
-                return Fail("bad cloud target:" + p[2]);
+            if (string.IsNullOrWhiteSpace(p[1]))
+                return Fail("empty local folder");
 
             BackupJob job = new BackupJob();
             job.Type = BackupType;
             job.Local = NormLocal(p[1]);
-            job.Targets = new List<string> { target };
+            job.Targets = new List<string> { NormCloud(p[2]) };
             job.IntervalMinutes = DefaultIntervalMinutes;
             // a new set runs at once
             job.NextRun = DateTime.UtcNow;
@@ -83,10 +78,8 @@ namespace PelleNex
             string[] p = Lines(Para, 3);
             if (p == null)
                 return Fail("expected 3 lines: id, name, local folder");
-            if (string.IsNullOrWhiteSpace(p[1]))
-                return Fail("empty name");
-            if (!Directory.Exists(p[2]))
-                return Fail("local folder not found:" + p[2]);
+            if (string.IsNullOrWhiteSpace(p[2]))
+                return Fail("empty local folder");
             return ChangeJob(p[0], BackupType, p[1], job =>
             {
                 job.Local = NormLocal(p[2]);
@@ -101,12 +94,9 @@ namespace PelleNex
 
         public static Result PauseBackupSet(string Para)
         {
-            string[] p = Lines(Para, 1);
-            if (p == null)
-                return Fail("expected 1 line: id");
             WOSCheduledTask wt;
             BackupJob job;
-            Result r = GetJob(p[0], BackupType, out wt, out job);
+            Result r = FindJob(Para, BackupType, out wt, out job);
             if (r != null)
                 return r;
             return FromWos(TaskScheduler.PauseScheduledTask(wt.TaskId), wt.TaskId);
@@ -114,12 +104,9 @@ namespace PelleNex
 
         public static Result ResumeBackupSet(string Para)
         {
-            string[] p = Lines(Para, 1);
-            if (p == null)
-                return Fail("expected 1 line: id");
             WOSCheduledTask wt;
             BackupJob job;
-            Result r = GetJob(p[0], BackupType, out wt, out job);
+            Result r = FindJob(Para, BackupType, out wt, out job);
             if (r != null)
                 return r;
             return FromWos(TaskScheduler.ResumeScheduledTask(wt.TaskId), wt.TaskId);
@@ -133,8 +120,6 @@ namespace PelleNex
                 return Fail("expected 1 line: id");
             Result r = ChangeJob(p[0], BackupType, null, job =>
             {
-                if (ScheduledTasks.GetTaskByTaskId(p[0]).TaskState == (int)SyncTaskStatus.SYNC_TASK_STATUS_DISABLED)
-                    return "backup set is paused:" + p[0];
                 job.NextRun = DateTime.UtcNow;
                 return null;
             });
@@ -149,14 +134,9 @@ namespace PelleNex
             string[] p = Lines(Para, 2);
             if (p == null)
                 return Fail("expected 2 lines: id, cloud folder");
-            string target = NormCloud(p[1]);
-            if (target == "/")
-                return Fail("bad cloud target:" + p[1]);
             return ChangeJob(p[0], BackupType, null, job =>
             {
-                if (job.Targets.Contains(target))
-                    return "target folder already in the set:" + target;
-                job.Targets.Add(target);
+                job.Targets.Add(NormCloud(p[1]));
                 return null;
             });
         }
@@ -169,15 +149,11 @@ namespace PelleNex
                 return Fail("expected 3 lines: id, old cloud folder, new cloud folder");
             string from = NormCloud(p[1]);
             string to = NormCloud(p[2]);
-            if (to == "/")
-                return Fail("bad cloud target:" + p[2]);
             return ChangeJob(p[0], BackupType, null, job =>
             {
                 int i = job.Targets.IndexOf(from);
                 if (i < 0)
                     return "target folder not in the set:" + from;
-                if (from != to && job.Targets.Contains(to))
-                    return "target folder already in the set:" + to;
                 job.Targets[i] = to;
                 return null;
             });
@@ -192,11 +168,8 @@ namespace PelleNex
             string target = NormCloud(p[1]);
             return ChangeJob(p[0], BackupType, null, job =>
             {
-                if (!job.Targets.Contains(target))
+                if (!job.Targets.Remove(target))
                     return "target folder not in the set:" + target;
-                if (job.Targets.Count == 1)
-                    return "a backup set keeps at least one target folder";
-                job.Targets.Remove(target);
                 return null;
             });
         }
@@ -204,12 +177,9 @@ namespace PelleNex
         // Context: Name, State (idle, running, paused, failed), LastRun, NextRun, Files, Queued, Done, Failed, Pending, Targets, Error
         public static Result PollBackupSetRun(string Para)
         {
-            string[] p = Lines(Para, 1);
-            if (p == null)
-                return Fail("expected 1 line: id");
             WOSCheduledTask wt;
             BackupJob job;
-            Result r = GetJob(p[0], BackupType, out wt, out job);
+            Result r = FindJob(Para, BackupType, out wt, out job);
             if (r != null)
                 return r;
             StringBuilder sb = new StringBuilder();
@@ -224,12 +194,9 @@ namespace PelleNex
         // copies each target folder to a time-stamped folder beside it; Context: the copies
         public static Result AddSnapshot(string Para)
         {
-            string[] p = Lines(Para, 1);
-            if (p == null)
-                return Fail("expected 1 line: id");
             WOSCheduledTask wt;
             BackupJob job;
-            Result r = GetJob(p[0], BackupType, out wt, out job);
+            Result r = FindJob(Para, BackupType, out wt, out job);
             if (r != null)
                 return r;
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
@@ -259,19 +226,8 @@ namespace PelleNex
             if (p == null)
                 return Fail("expected 2 lines: cloud folder, local folder");
             string cloud = NormCloud(p[0]);
-            DirResult dr = NamespaceAPI.XADir(cloud, false, null, 0, false);
-            if (dr == null || !dr.Success)
-                return Fail("cloud folder " + cloud + ":" + (dr == null ? "no answer" : dr.Reason));
             if (string.IsNullOrWhiteSpace(p[1]))
                 return Fail("empty local folder");
-            try
-            {
-                Directory.CreateDirectory(p[1]);
-            }
-            catch (Exception ex)
-            {
-                return Fail("local folder " + p[1] + ":" + ex.Message);
-            }
 
             BackupJob job = new BackupJob();
             job.Type = RestoreType;
@@ -283,12 +239,9 @@ namespace PelleNex
         // Context: Cloud, Local, State (queued, running, done, failed), LastRun, NextRun, Files, Queued, Done, Failed, Pending, Error
         public static Result PollRestoreTaskStatus(string Para)
         {
-            string[] p = Lines(Para, 1);
-            if (p == null)
-                return Fail("expected 1 line: id");
             WOSCheduledTask wt;
             BackupJob job;
-            Result r = GetJob(p[0], RestoreType, out wt, out job);
+            Result r = FindJob(Para, RestoreType, out wt, out job);
             if (r != null)
                 return r;
             StringBuilder sb = new StringBuilder();
@@ -311,12 +264,9 @@ namespace PelleNex
         // Context: a line per file done or failed
         public static Result GetRestoreAudit(string Para)
         {
-            string[] p = Lines(Para, 1);
-            if (p == null)
-                return Fail("expected 1 line: id");
             WOSCheduledTask wt;
             BackupJob job;
-            Result r = GetJob(p[0], RestoreType, out wt, out job);
+            Result r = FindJob(Para, RestoreType, out wt, out job);
             if (r != null)
                 return r;
             return Done(DraviFen.RestoreManager.GetAudit(wt.TaskId));
@@ -596,12 +546,9 @@ namespace PelleNex
         // one line: the id; Context: the id
         private static Result DeleteTask(string Para, string Type)
         {
-            string[] p = Lines(Para, 1);
-            if (p == null)
-                return Fail("expected 1 line: id");
             WOSCheduledTask wt;
             BackupJob job;
-            Result r = GetJob(p[0], Type, out wt, out job);
+            Result r = FindJob(Para, Type, out wt, out job);
             if (r != null)
                 return r;
             WOSRESULT wr = TaskScheduler.DeleteScheduledTask(wt.TaskId);
@@ -629,6 +576,17 @@ namespace PelleNex
                 GTrace.TraceI("[Backup][change]" + wt.TaskId + "," + (Name ?? wt.TaskName));
                 return Done(wt.TaskId);
             }
+        }
+
+        // the task and its job named by the one line of Para, or the failed result
+        private static Result FindJob(string Para, string Type, out WOSCheduledTask wt, out BackupJob job)
+        {
+            wt = null;
+            job = null;
+            string[] p = Lines(Para, 1);
+            if (p == null)
+                return Fail("expected 1 line: id");
+            return GetJob(p[0], Type, out wt, out job);
         }
 
         // the task and its job, or the failed result (wrong id or type)

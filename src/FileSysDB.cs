@@ -103,7 +103,7 @@ namespace PelleNex
 
             foreach (user.NamedValue nameVal in offlineFolders)
             {
-                if (FullPath.Trim(new char[]{'/'}).StartsWith(nameVal.Name.Trim(new char[]{'/'})))
+                if ((FullPath.Trim(new char[]{'/'}) + "/").StartsWith((nameVal.Name.Trim(new char[]{'/'}) + "/").TrimStart('/')))
                     return true;
             }
 

@@ -88,7 +88,7 @@ namespace PelleNex
 
             string localcachefn = LocalCachedFile.GetFileCacheForUpload(Uri);
 
-            FileInfo fi = new FileInfo(localcachefn);
+            FileInfo fi = String.IsNullOrEmpty(localcachefn) ? null : new FileInfo(localcachefn);
             if (!String.IsNullOrEmpty(localcachefn) && fi.Exists && fi.Length > 0)
             {
                 SyncTaskMgr.AddSyncTask("PUT", Uri, localcachefn, fi.LastWriteTime.ToUniversalTime().ToString("u"), fi.Length);

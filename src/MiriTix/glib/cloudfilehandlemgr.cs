@@ -178,6 +178,9 @@ namespace PelleNex
                     if ((fcb.Uploading == 0) && (fcb.NewFile == 0) && (!fileAttributes.HasFlag(FileSystemEntryFlags.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
                     {
                         GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess + "],[" + permission + "],[],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "],[" + securityContext.ProcessId + "],[" + ProcName + "], lock failed");
+                        lock (mFCBDict)
+                            if (fcb.Release() == 0)
+                                mFCBDict.Remove(path);
                         return WOSRESULT.WR_ACCESS_DENINED;
                     }
                 }

@@ -315,6 +315,7 @@ namespace PelleNex
                     else
                     {
                         // local new folder, scan it and add to scan task
+                        AddSyncTask("MKDIR", CloudPath, "", "");
                         Result ret2 = ScanLocalStorage(LocalPath, CloudPath);
                         if (ret2 == null || !ret2.Success)
                             return ret2;

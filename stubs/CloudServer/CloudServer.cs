@@ -482,8 +482,9 @@ namespace CloudStub
                 return Fail("ACCESS_DENIED");
             EnsureFolder(folder, user);
             List<Attached> list = AttachedOf(instance);
-            list.RemoveAll(x => string.Equals(x.CloudFolder, folder, StringComparison.OrdinalIgnoreCase));
-            list.Add(new Attached { CloudFolder = folder, LocalFolder = localFolder, OwnerId = user, HostId = instance, Type = 0, HostName = "" });
+            // listed as the client names an attached folder: "f", not "/f"
+            list.RemoveAll(x => string.Equals(x.CloudFolder, folder.Substring(1), StringComparison.OrdinalIgnoreCase));
+            list.Add(new Attached { CloudFolder = folder.Substring(1), LocalFolder = localFolder, OwnerId = user, HostId = instance, Type = 0, HostName = "" });
             if (portal)
                 Log("linked_folder_added", folder, folder, user);
             return Ok();
@@ -492,7 +493,7 @@ namespace CloudStub
         private JObject Unlink(string instance, string cloudFolder, string user, bool portal)
         {
             string folder = Norm(cloudFolder);
-            if (AttachedOf(instance).RemoveAll(x => string.Equals(x.CloudFolder, folder, StringComparison.OrdinalIgnoreCase)) == 0)
+            if (AttachedOf(instance).RemoveAll(x => string.Equals(x.CloudFolder, folder.Substring(1), StringComparison.OrdinalIgnoreCase)) == 0)
                 return Fail("DROP_FOLDER_NOT_FOUND");
             if (portal)
                 Log("linked_folder_removed", folder, folder, user);

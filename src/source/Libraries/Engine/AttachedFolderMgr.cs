@@ -434,6 +434,7 @@ namespace PelleNex
                             left.CloudFolder + "," + left.LocalFolder + "," +
                             left.Status + "," + left.Type + ", new");
 
+                    left.Stop();
                     left.Delete();
 
                 }

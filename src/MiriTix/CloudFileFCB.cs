@@ -510,7 +510,7 @@ namespace PelleNex
             LastModifyTime = ModifyTime;
             ChangeTime = ChTime;
             AccessTime = ATime;
-            if (FileSysDB.SetFileBasicInfo(CloudFilePath, (ulong)CTime.ToFileTime(), (ulong)ModifyTime.ToFileTime(), (uint)FileAttr))
+            if (FileSysDB.SetFileBasicInfo(CloudFilePath, (ulong)CreationTime.ToFileTime(), (ulong)ModifyTime.ToFileTime(), (uint)FileAttr))
                 return WOSRESULT.WR_SUCCESS;
             return new WOSRESULT(0xDEAD0001u, "failed to commit");
         }
@@ -661,7 +661,7 @@ namespace PelleNex
             }
 
             int count = maxCount;
-            if (count > (int)((long)Size - offset))
+            if (count > (long)Size - offset)
                 count = (int)((long)Size - offset);
 
             if (count <= 0)
@@ -791,7 +791,7 @@ namespace PelleNex
                     GTrace.TraceI("[FCB][cache]" + CloudFilePath + "[dirty]synced:" + SyncedOffset + ", Size:" + Size
                         + ",cachetime:" + CacheTime.ToLocalTime().ToString());
                 }
-                if (!FileFilters.IsTempFile(CloudFilePath, IsFolder) && Size != 0)
+                if (!FileFilters.IsTempFile(CloudFilePath, IsFolder))
                 {
                     if (!PendingCheckInMgr.isCheckedOut(CloudFilePath))
                     {
@@ -865,7 +865,7 @@ namespace PelleNex
                             string cacheFile = LocalCachedFile.GetFileCacheForUpload(CloudFilePath);
                             GTrace.TraceE("[FCB][Close][Renamed][upload]" + CloudFilePath + ", State=" + State + ", SyncedOffset=" + SyncedOffset
                                 + ", Uploading:" + Uploading + ", Dirty=" + Dirty + ", Size=" + Size);
-                            if (!string.IsNullOrEmpty(cacheFile) && Size != 0)
+                            if (!string.IsNullOrEmpty(cacheFile))
                                 SyncTaskMgr.AddSyncTask("PUT", CloudFilePath, cacheFile, LastModifyTime.ToUniversalTime().ToString("u"), (long)Size);
                         }
                     }

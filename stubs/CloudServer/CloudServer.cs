@@ -327,13 +327,27 @@ namespace CloudStub
                     LastModifiedTime = fsi.LastWriteTimeUtc,
                     CreationTime = fsi.CreationTimeUtc,
                     ETag = size + "-" + fsi.LastWriteTimeUtc.Ticks,
-                    Perm = PermAll
+                    Perm = PermOf(fsi)
                 }));
             }
             JObject r = Ok();
             r["Marker"] = null;
             r["Contents"] = contents;
             return r;
+        }
+
+        // the owner's mode bits of an entry on disk stand for the cloud's permission on it (root reads and writes it
+        // anyway): without read (chmod u-r) a folder may not be listed, without write (chmod u-w) not written or deleted
+        private static uint PermOf(FileSystemInfo fsi)
+        {
+            uint perm = PermAll;
+            if (OperatingSystem.IsWindows())
+                return perm;
+            if ((fsi.UnixFileMode & UnixFileMode.UserRead) == 0)
+                perm &= ~0x40u;
+            if ((fsi.UnixFileMode & UnixFileMode.UserWrite) == 0)
+                perm &= ~0x30u;
+            return perm;
         }
 
         private JObject DeleteFile(string path, string user)

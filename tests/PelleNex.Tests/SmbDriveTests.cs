@@ -61,6 +61,10 @@ namespace PelleNex.Tests
 
                 smb.Write("written.bin", Encoding.UTF8.GetBytes("changed"));
                 Assert.True(ClientFixture.WaitUntil(() => File.ReadAllText(CloudFile("/written.bin")) == "changed", 30));
+
+                smb.Write("written-empty.bin", new byte[0]);
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/written-empty.bin")), 30));
+                Assert.Equal(0, new FileInfo(CloudFile("/written-empty.bin")).Length);
             }
         }
 
@@ -93,6 +97,14 @@ namespace PelleNex.Tests
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("renamed.txt", false, new FileRenameInformationType2 { FileName = "docs\\moved.txt" }));
                 Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/docs/moved.txt")) && !File.Exists(CloudFile("/renamed.txt")), 30));
                 Assert.Equal("move me", File.ReadAllText(CloudFile("/docs/moved.txt")));
+
+
+                object h;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, "box", true, CreateDisposition.FILE_CREATE, true));
+                smb.Store.CloseFile(h);
+                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(CloudFile("/box")), 30));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("box", true, new FileRenameInformationType2 { FileName = "docs\\crate" }));
+                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(CloudFile("/docs/crate")) && !Directory.Exists(CloudFile("/box")), 30));
             }
         }
 
@@ -138,6 +150,17 @@ namespace PelleNex.Tests
                 object h;
                 Assert.Equal(NTStatus.STATUS_OBJECT_NAME_NOT_FOUND, smb.Open(out h, "missing.txt", false, CreateDisposition.FILE_OPEN));
                 Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, smb.Open(out h, "hello.txt", true, CreateDisposition.FILE_CREATE));
+
+                // a folder the cloud does not let this user list (the stand-in: its folder without the owner's read bit)
+                string top = "perm-" + Guid.NewGuid().ToString("N");
+                mClient.CloudPost("api/CreateFolder", "{\"Path\":\"/" + top + "/nolist\"}", ClientFixture.OtherToken);
+                File.SetUnixFileMode(CloudFile("/" + top + "/nolist"), UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 30));
+                Assert.Contains("nolist", smb.List(top));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, top + "/nolist", false, CreateDisposition.FILE_OPEN, true));
+                List<QueryDirectoryFileInformation> entries;
+                Assert.Equal(NTStatus.STATUS_ACCESS_DENIED, smb.Store.QueryDirectory(out entries, h, "*", FileInformationClass.FileDirectoryInformation));
+                smb.Store.CloseFile(h);
             }
         }
 

@@ -22,7 +22,7 @@ namespace PelleNex
             {
                 GTrace.AuditI("[SMB][CreteFile]" + CloudFileHandleMgr.NormalizePath(path) + "," + CloudFileHandleMgr.GetAccessMaskString(desiredAccess) + "," + fileAttributes +
                     "," + shareAccess + "," + createDisposition + "," + createOptions + ", Succeed:" + fileStatus);
-                if (fileStatus == FileStatus.FILE_OVERWRITTEN)
+                if (fileStatus == FileStatus.FILE_OVERWRITTEN || ((fileStatus == FileStatus.FILE_CREATED || createDisposition == CreateDisposition.FILE_SUPERSEDE) && (createOptions & CreateOptions.FILE_DIRECTORY_FILE) == 0))
                     ClientFileSystem.SetEndOfFile(handle, 0);
                 if ((createOptions & CreateOptions.FILE_DELETE_ON_CLOSE) != 0)
                     ClientFileSystem.SetPendingDelete(handle, true);

@@ -1,0 +1,205 @@
+using System;
+using System.IO;
+using System.Text;
+using SMBLibrary;
+using Xunit;
+using FileAttributes = SMBLibrary.FileAttributes;
+
+namespace PelleNex.Tests
+{
+    // issue 3: the rules the drive rests on (CloudFileHandleMgr's dispositions and permissions, CloudFileFCB's
+    // cache states and its deletion and rename paths on close), through the share against the stand-in cloud
+    [Collection("client")]
+    public class DriveRuleTests
+    {
+        private readonly ClientFixture mClient;
+
+        public DriveRuleTests(ClientFixture client)
+        {
+            mClient = client;
+        }
+
+        private string CloudFile(string cloudPath)
+        {
+            return Path.Combine(mClient.CloudRoot, cloudPath.TrimStart('/'));
+        }
+
+        private static string Unique(string name)
+        {
+            return Guid.NewGuid().ToString("N").Substring(0, 8) + "-" + name;
+        }
+
+        // a file opened for writing with a disposition, written with text when given, and closed
+        private static NTStatus Create(SmbSession smb, string path, CreateDisposition disposition, out FileStatus status, string text = null)
+        {
+            object h;
+            NTStatus s = smb.Store.CreateFile(out h, out status, path, AccessMask.GENERIC_READ | AccessMask.GENERIC_WRITE | AccessMask.SYNCHRONIZE,
+                FileAttributes.Normal, ShareAccess.Read | ShareAccess.Write | ShareAccess.Delete, disposition, CreateOptions.FILE_NON_DIRECTORY_FILE, null);
+            if (s != NTStatus.STATUS_SUCCESS)
+                return s;
+            int written;
+            if (text != null)
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.WriteFile(out written, h, 0, Encoding.UTF8.GetBytes(text)));
+            smb.Store.CloseFile(h);
+            return s;
+        }
+
+        [Fact]
+        public void CreateDispositionsOnExistingAndMissingFiles()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                string name = Unique("disposition.txt");
+                FileStatus status;
+                Assert.Equal(NTStatus.STATUS_OBJECT_NAME_NOT_FOUND, Create(smb, name, CreateDisposition.FILE_OVERWRITE, out status));
+
+                Assert.Equal(NTStatus.STATUS_SUCCESS, Create(smb, name, CreateDisposition.FILE_OPEN_IF, out status, "first text"));
+                Assert.Equal(FileStatus.FILE_CREATED, status);
+                Assert.Equal(NTStatus.STATUS_SUCCESS, Create(smb, name, CreateDisposition.FILE_OPEN_IF, out status));
+                Assert.Equal(FileStatus.FILE_OPENED, status);
+                Assert.Equal("first text", Encoding.UTF8.GetString(smb.Read(name)));
+
+                Assert.Equal(NTStatus.STATUS_SUCCESS, Create(smb, name, CreateDisposition.FILE_OVERWRITE, out status, "second"));
+                Assert.Equal(FileStatus.FILE_OVERWRITTEN, status);
+                Assert.Equal("second", Encoding.UTF8.GetString(smb.Read(name)));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, Create(smb, name, CreateDisposition.FILE_SUPERSEDE, out status, "3rd"));
+                Assert.Equal("3rd", Encoding.UTF8.GetString(smb.Read(name)));
+
+                string other = Unique("superseded.txt");
+                Assert.Equal(NTStatus.STATUS_SUCCESS, Create(smb, other, CreateDisposition.FILE_SUPERSEDE, out status, "new"));
+                Assert.Equal(FileStatus.FILE_CREATED, status);
+
+                // FILE_CREATE while the file is open (its FCB is held) collides too
+                object h;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, name, false, CreateDisposition.FILE_OPEN));
+                Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, Create(smb, name, CreateDisposition.FILE_CREATE, out status));
+                smb.Store.CloseFile(h);
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/" + name)) && File.ReadAllText(CloudFile("/" + name)) == "3rd", 30));
+            }
+        }
+
+        [Fact]
+        public void PermissionsOfTheCloudFolderAreChecked()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                // a folder the cloud lets this user read but not write (the stand-in: no owner write bit)
+                string top = Unique("perm");
+                mClient.CloudPut("/" + top + "/readonly/kept.txt", "kept");
+                File.SetUnixFileMode(CloudFile("/" + top + "/readonly"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 30));
+                Assert.Contains("readonly", smb.List(top));
+                Assert.Contains("kept.txt", smb.List(top + "/readonly"));
+
+                FileStatus status;
+                Assert.Equal(NTStatus.STATUS_ACCESS_DENIED, Create(smb, top + "/readonly/kept.txt", CreateDisposition.FILE_OPEN, out status));
+                Assert.Equal(NTStatus.STATUS_ACCESS_DENIED, Create(smb, top + "/readonly/new.txt", CreateDisposition.FILE_CREATE, out status));
+                Assert.Equal("kept", Encoding.UTF8.GetString(smb.Read(top + "/readonly/kept.txt")));
+            }
+        }
+
+        [Fact]
+        public void CloudChangesExpireTheCachedCopies()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                string name = Unique("cached.txt");
+                smb.List("docs");
+                mClient.CloudPut("/docs/" + name, "first");
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("docs").Contains(name), 30));
+                Assert.Equal("first", Encoding.UTF8.GetString(smb.Read("docs/" + name)));
+                Assert.Equal("first", File.ReadAllText(Path.Combine(mClient.Profile, "cache", "docs", name)));
+
+                // the same length, so that only the change's expiry (not a size mismatch) has the copy fetched again
+                mClient.CloudPut("/docs/" + name, "again");
+                Assert.True(ClientFixture.WaitUntil(() => Encoding.UTF8.GetString(smb.Read("docs/" + name)) == "again", 30));
+            }
+        }
+
+        [Fact]
+        public void BigCloudFilesReadFromTheirStart()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                string top = Unique("big");
+                mClient.CloudPut("/" + top + "/small.txt", "small");
+                using (FileStream fs = new FileStream(CloudFile("/" + top + "/big.bin"), FileMode.CreateNew))
+                    fs.SetLength(3L * 1024 * 1024 * 1024);
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 30));
+                Assert.Contains("big.bin", smb.List(top));
+
+                object h;
+                byte[] data;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, top + "/big.bin", false, CreateDisposition.FILE_OPEN));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.ReadFile(out data, h, 0, 65536));
+                smb.Store.CloseFile(h);
+                Assert.Equal(65536, data.Length);
+                File.Delete(CloudFile("/" + top + "/big.bin"));
+            }
+        }
+
+        [Fact]
+        public void DeleteAndRenameOnClose()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                // deleted before it reached the cloud: it never does
+                string gone = Unique("gone.txt");
+                object h;
+                int written;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, gone, true, CreateDisposition.FILE_CREATE));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.WriteFile(out written, h, 0, Encoding.UTF8.GetBytes("short lived")));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.SetFileInformation(h, new FileDispositionInformation { DeletePending = true }));
+                smb.Store.CloseFile(h);
+                Assert.DoesNotContain(gone, smb.List(""));
+
+                // a temporary file renamed to a real name is uploaded, an empty one too
+                string saved = Unique("saved.txt"), empty = Unique("empty.txt");
+                smb.Write(saved + ".tmp", Encoding.UTF8.GetBytes("saved"));
+                smb.Write(empty + ".tmp", new byte[0]);
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo(saved + ".tmp", false, new FileRenameInformationType2 { FileName = saved }));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo(empty + ".tmp", false, new FileRenameInformationType2 { FileName = empty }));
+
+                // written and renamed in one open: the new name is uploaded, the old one deleted
+                string before = Unique("before.txt"), after = Unique("after.txt");
+                mClient.CloudPut("/docs/" + before, "old");
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("docs").Contains(before), 30));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, "docs/" + before, true, CreateDisposition.FILE_OPEN));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.WriteFile(out written, h, 0, Encoding.UTF8.GetBytes("new")));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.SetFileInformation(h, new FileRenameInformationType2 { FileName = "docs\\" + after }));
+                smb.Store.CloseFile(h);
+
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/docs/" + after)) && !File.Exists(CloudFile("/docs/" + before)), 30));
+                Assert.Equal("new", File.ReadAllText(CloudFile("/docs/" + after)));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/" + saved)) && File.Exists(CloudFile("/" + empty)), 30));
+                Assert.Equal("saved", File.ReadAllText(CloudFile("/" + saved)));
+                Assert.Equal(0, new FileInfo(CloudFile("/" + empty)).Length);
+                Assert.False(File.Exists(CloudFile("/" + gone)));
+                Assert.False(File.Exists(CloudFile("/" + saved + ".tmp")));
+            }
+        }
+
+        [Fact]
+        public void CreationTimesBefore1990AreIgnored()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                string name = Unique("times.txt");
+                smb.Write(name, Encoding.UTF8.GetBytes("t"));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo(name, false, new FileBasicInformation
+                {
+                    CreationTime = new DateTime(1980, 1, 1, 0, 0, 0, DateTimeKind.Utc),
+                    LastWriteTime = new DateTime(2020, 5, 1, 12, 0, 0, DateTimeKind.Utc), FileAttributes = FileAttributes.Normal
+                }));
+
+                object h;
+                FileInformation info;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, name, false, CreateDisposition.FILE_OPEN));
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.GetFileInformation(out info, h, FileInformationClass.FileBasicInformation));
+                smb.Store.CloseFile(h);
+                FileBasicInformation basic = (FileBasicInformation)info;
+                Assert.True(basic.CreationTime.Time.Value.Year > 1990);
+            }
+        }
+    }
+}

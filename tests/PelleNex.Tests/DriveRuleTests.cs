@@ -69,11 +69,12 @@ namespace PelleNex.Tests
                 Assert.Equal(NTStatus.STATUS_SUCCESS, Create(smb, other, CreateDisposition.FILE_SUPERSEDE, out status, "new"));
                 Assert.Equal(FileStatus.FILE_CREATED, status);
 
-                // FILE_CREATE while the file is open (its FCB is held) collides too
+                // FILE_CREATE while the file is open (its FCB is held) collides too, and leaves the file closed with its handle
                 object h;
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, name, false, CreateDisposition.FILE_OPEN));
                 Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, Create(smb, name, CreateDisposition.FILE_CREATE, out status));
                 smb.Store.CloseFile(h);
+                Assert.True(ClientFixture.WaitUntil(() => !ClientFixture.Get("/clientfs/handles").Contains(name), 10));
                 Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/" + name)) && File.ReadAllText(CloudFile("/" + name)) == "3rd", 30));
             }
         }

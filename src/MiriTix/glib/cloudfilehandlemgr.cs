@@ -168,6 +168,9 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[h][create][fcbexits]" + path + ",[" + desiredAccess + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "]");
                     fileStatus = FileStatus.FILE_EXISTS;
+                    lock (mFCBDict)
+                        if (fcb.Release() == 0)
+                            mFCBDict.Remove(path);
                     return new WOSRESULT(STATUS_NAME_COLLISION, "FCB already exists");
                 }
 

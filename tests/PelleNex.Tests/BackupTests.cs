@@ -24,8 +24,7 @@ namespace PelleNex.Tests
         {
             string local = LocalFolder("tobackup", "a.txt", "b.txt");
             string cloud = Path.Combine(mClient.CloudRoot, "Backups", "set1");
-            Ok("AddBackupSet", "set1\n" + local + "\n/Backups/set1");
-            string id = SetId("set1");
+            string id = Ok("AddBackupSet", "set1\n" + local + "\n/Backups/set1");
             Dictionary<string, string> poll = null;
             // the target folder and the two files
             Assert.True(ClientFixture.WaitUntil(() => (poll = Poll("PollBackupSetRun", id))["Done"] == "3" && poll["State"] == "idle", 60));
@@ -46,9 +45,8 @@ namespace PelleNex.Tests
         {
             string local = LocalFolder("set2", "a.txt");
             string backups = Path.Combine(mClient.CloudRoot, "Backups");
-            Ok("AddBackupSet", "set2\n" + local + "\n/Backups/set2");
+            string id = Ok("AddBackupSet", "set2\n" + local + "\n/Backups/set2");
             Assert.True(ClientFixture.WaitUntil(() => File.Exists(Path.Combine(backups, "set2", "a.txt")), 60));
-            string id = SetId("set2");
             try
             {
                 Ok("PauseBackupSet", id);
@@ -80,9 +78,9 @@ namespace PelleNex.Tests
         {
             string local = LocalFolder("set3", "a.txt");
             string backups = Path.Combine(mClient.CloudRoot, "Backups");
-            Ok("AddBackupSet", "set3\n" + local + "\n/Backups/set3");
+            string id = Ok("AddBackupSet", "set3\n" + local + "\n/Backups/set3");
             Assert.True(ClientFixture.WaitUntil(() => File.Exists(Path.Combine(backups, "set3", "a.txt")), 60));
-            Ok("AddSnapShot", SetId("set3"));
+            Ok("AddSnapShot", id);
             string copy = Assert.Single(Directory.GetDirectories(backups, "set3-snapshot-*"));
             Assert.Matches(@"set3-snapshot-\d{8}-\d{6}$", copy);
             Assert.Equal("a.txt", File.ReadAllText(Path.Combine(copy, "a.txt")));
@@ -147,13 +145,6 @@ namespace PelleNex.Tests
             foreach (string f in files)
                 File.WriteAllText(Path.Combine(dir, f), f);
             return dir;
-        }
-
-        // the id of a backup set, as the desktop UI lists the scheduled tasks
-        private static string SetId(string name)
-        {
-            JArray tasks = JArray.Parse((string)JObject.Parse(ClientFixture.Get("/mmc/refresh_scheduled_tasks.js"))["Reason"]);
-            return (string)tasks.Single(t => (string)t["TaskName"] == name)["TaskId"];
         }
 
         private string Ok(string cmd, string para)

@@ -139,7 +139,7 @@ namespace PelleNex {
                 NamespaceAPIBase.XANodeResponse(CmdId, "failed to add backup set:" + wResult.Reason, false);
                 return;
             }
-            NamespaceAPIBase.XANodeResponse(CmdId, "done", true);
+            NamespaceAPIBase.XANodeResponse(CmdId, wResult.Context, true);
         }
 
         private static void HandleAddTargetFolder(string CmdId, string Cmd, string Para) {

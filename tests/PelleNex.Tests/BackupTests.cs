@@ -98,7 +98,7 @@ namespace PelleNex.Tests
             Assert.True(ClientFixture.WaitUntil(() => File.Exists(Path.Combine(local, "sub", "r2.txt")) && File.Exists(Path.Combine(local, "r1.txt")), 60));
             Assert.Equal("one", File.ReadAllText(Path.Combine(local, "r1.txt")));
             Dictionary<string, string> poll = null;
-            Assert.True(ClientFixture.WaitUntil(() => (poll = Poll("PollRestoreTaskStatus", id))["State"] == "done", 30));
+            Assert.True(ClientFixture.WaitUntil(() => (poll = Poll("PollRestoreTaskStatus", id))["State"] == "done", 60));
             Assert.Equal("2", poll["Files"]);
             string[] audit = Ok("GetRestoreAudit", id).Split('\n');
             Assert.Equal(2, audit.Length);

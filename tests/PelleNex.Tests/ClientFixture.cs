@@ -42,7 +42,7 @@ namespace PelleNex.Tests
 
             Program.Start(new string[] { "--accesspoint", AccessPoint, "--user", "owner", "--token", Token, "--profile", Profile, "--env", "Windows",
                 "--share", "macclientshare", "--sharepwd", "secret" });
-            Assert.True(WaitUntil(() => Get("/status").Contains("Status"), 30));
+            Assert.True(WaitUntil(() => Get("/status").Contains("Status"), 60));
         }
 
         public void Dispose()

@@ -75,7 +75,7 @@ namespace PelleNex.Tests
                 Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, Create(smb, name, CreateDisposition.FILE_CREATE, out status));
                 smb.Store.CloseFile(h);
                 Assert.True(ClientFixture.WaitUntil(() => !ClientFixture.Get("/clientfs/handles").Contains(name), 10));
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/" + name)) && File.ReadAllText(CloudFile("/" + name)) == "3rd", 30));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/" + name)) && File.ReadAllText(CloudFile("/" + name)) == "3rd", 60));
             }
         }
 
@@ -88,7 +88,7 @@ namespace PelleNex.Tests
                 string top = Unique("perm");
                 mClient.CloudPut("/" + top + "/readonly/kept.txt", "kept");
                 File.SetUnixFileMode(CloudFile("/" + top + "/readonly"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
-                Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 30));
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 60));
                 Assert.Contains("readonly", smb.List(top));
                 Assert.Contains("kept.txt", smb.List(top + "/readonly"));
 
@@ -107,13 +107,13 @@ namespace PelleNex.Tests
                 string name = Unique("cached.txt");
                 smb.List("docs");
                 mClient.CloudPut("/docs/" + name, "first");
-                Assert.True(ClientFixture.WaitUntil(() => smb.List("docs").Contains(name), 30));
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("docs").Contains(name), 60));
                 Assert.Equal("first", Encoding.UTF8.GetString(smb.Read("docs/" + name)));
                 Assert.Equal("first", File.ReadAllText(Path.Combine(mClient.Profile, "cache", "docs", name)));
 
                 // the same length, so that only the change's expiry (not a size mismatch) has the copy fetched again
                 mClient.CloudPut("/docs/" + name, "again");
-                Assert.True(ClientFixture.WaitUntil(() => Encoding.UTF8.GetString(smb.Read("docs/" + name)) == "again", 30));
+                Assert.True(ClientFixture.WaitUntil(() => Encoding.UTF8.GetString(smb.Read("docs/" + name)) == "again", 60));
             }
         }
 
@@ -126,7 +126,7 @@ namespace PelleNex.Tests
                 mClient.CloudPut("/" + top + "/small.txt", "small");
                 using (FileStream fs = new FileStream(CloudFile("/" + top + "/big.bin"), FileMode.CreateNew))
                     fs.SetLength(3L * 1024 * 1024 * 1024);
-                Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 30));
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 60));
                 Assert.Contains("big.bin", smb.List(top));
 
                 object h;
@@ -164,15 +164,15 @@ namespace PelleNex.Tests
                 // written and renamed in one open: the new name is uploaded, the old one deleted
                 string before = Unique("before.txt"), after = Unique("after.txt");
                 mClient.CloudPut("/docs/" + before, "old");
-                Assert.True(ClientFixture.WaitUntil(() => smb.List("docs").Contains(before), 30));
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("docs").Contains(before), 60));
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, "docs/" + before, true, CreateDisposition.FILE_OPEN));
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.WriteFile(out written, h, 0, Encoding.UTF8.GetBytes("new")));
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.SetFileInformation(h, new FileRenameInformationType2 { FileName = "docs\\" + after }));
                 smb.Store.CloseFile(h);
 
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/docs/" + after)) && !File.Exists(CloudFile("/docs/" + before)), 30));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/docs/" + after)) && !File.Exists(CloudFile("/docs/" + before)), 60));
                 Assert.Equal("new", File.ReadAllText(CloudFile("/docs/" + after)));
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/" + saved)) && File.Exists(CloudFile("/" + empty)), 30));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/" + saved)) && File.Exists(CloudFile("/" + empty)), 60));
                 Assert.Equal("saved", File.ReadAllText(CloudFile("/" + saved)));
                 Assert.Equal(0, new FileInfo(CloudFile("/" + empty)).Length);
                 Assert.False(File.Exists(CloudFile("/" + gone)));

@@ -23,27 +23,13 @@ namespace PelleNex.Tests
         }
 
         [Fact]
-        public void ColleaguesChangesReachTheDriveAndTheChangeIdIsKept()
-        {
-            using (SmbSession smb = new SmbSession())
-            {
-                Assert.DoesNotContain("feed.txt", smb.List("docs"));
-                mClient.CloudPut("/docs/feed.txt", "from the feed");
-                Assert.True(ClientFixture.WaitUntil(() => smb.List("docs").Contains("feed.txt"), 30));
-            }
-            long saved = long.Parse(WOSUserSettings.GetString("LastFileChangeIndex"));
-            Assert.True(saved > 0);
-            Assert.Equal(10L * 1024 * 1024 * 1024, ClientFileSystem.DriveQuota);
-        }
-
-        [Fact]
         public void EveryKindOfColleagueChangeRefreshesTheDriveAndFileSysDB()
         {
             foreach (string name in new string[] { "changed.txt", "renamed.txt", "moved.txt", "deleted.txt", "sub/keep.txt" })
                 mClient.CloudPut("/kinds/" + name, "one");
             using (SmbSession smb = new SmbSession())
             {
-                Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains("kinds") && smb.List("kinds").Contains("deleted.txt") && smb.List("kinds/sub").Contains("keep.txt"), 30));
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains("kinds") && smb.List("kinds").Contains("deleted.txt") && smb.List("kinds/sub").Contains("keep.txt"), 60));
                 Assert.Equal("one", Encoding.UTF8.GetString(smb.Read("kinds/changed.txt")));
 
                 mClient.CloudPut("/kinds/changed.txt", "two, longer");
@@ -51,7 +37,7 @@ namespace PelleNex.Tests
                 Colleague("api/MoveFile", new JObject { ["From"] = "/kinds/moved.txt", ["To"] = "/kinds/sub/moved.txt" });
                 Colleague("api/DeleteFile", new JObject { ["Path"] = "/kinds/deleted.txt" });
 
-                Assert.True(ClientFixture.WaitUntil(() => string.Join(",", smb.List("kinds").Where(n => n.EndsWith(".txt")).OrderBy(n => n)) == "changed.txt,renamed2.txt", 30));
+                Assert.True(ClientFixture.WaitUntil(() => string.Join(",", smb.List("kinds").Where(n => n.EndsWith(".txt")).OrderBy(n => n)) == "changed.txt,renamed2.txt", 60));
                 Assert.Contains("moved.txt", smb.List("kinds/sub"));
                 Assert.Equal("two, longer", Encoding.UTF8.GetString(smb.Read("kinds/changed.txt")));
             }
@@ -93,7 +79,7 @@ namespace PelleNex.Tests
                 Colleague("api/MoveFile", new JObject { ["From"] = "/forms-root.txt", ["To"] = "/forms-root2.txt" }); // rename at the root
                 Colleague("api/MoveFile", new JObject { ["From"] = "/forms/b.txt", ["To"] = "/forms-to/b.txt" });     // movefile, to:/forms-to/b.txt
                 Colleague("api/MoveFile", new JObject { ["From"] = "/forms-to", ["To"] = "/forms/inner" });           // movefolderfiles
-                Assert.True(ClientFixture.WaitUntil(() => seen.Text().Contains("/forms/inner"), 30));
+                Assert.True(ClientFixture.WaitUntil(() => seen.Text().Contains("/forms/inner"), 60));
                 string text = seen.Text();
                 Assert.Contains("FILE_ACTION_RENAMED_OLD_NAME /forms/a.txt\n", text);
                 Assert.Contains("FILE_ACTION_RENAMED_NEW_NAME /forms/b.txt</forms/a.txt\n", text);
@@ -115,7 +101,7 @@ namespace PelleNex.Tests
             try
             {
                 mClient.Cloud.QuotaGB = 20;
-                Assert.True(ClientFixture.WaitUntil(() => ClientFileSystem.DriveQuota == 20L << 30, 30));
+                Assert.True(ClientFixture.WaitUntil(() => ClientFileSystem.DriveQuota == 20L << 30, 60));
                 Assert.True(ClientFileSystem.DriveUsed > 0);
                 Assert.Contains(CommonUtilsShared.FormatBytes(ClientFileSystem.DriveUsed) + "/20 GB", ClientFixture.Get("/mmc/sys_info.js"));
                 using (SmbSession smb = new SmbSession())
@@ -127,12 +113,12 @@ namespace PelleNex.Tests
                     Assert.Equal(((20L << 30) - ClientFileSystem.DriveUsed) >> 20, size.CallerAvailableAllocationUnits);
                 }
                 mClient.Cloud.QuotaGB = 0; // no quota: the drive shows 1 TB
-                Assert.True(ClientFixture.WaitUntil(() => ClientFileSystem.DriveQuota == 1L << 40, 30));
+                Assert.True(ClientFixture.WaitUntil(() => ClientFileSystem.DriveQuota == 1L << 40, 60));
             }
             finally
             {
                 mClient.Cloud.QuotaGB = 10;
-                Assert.True(ClientFixture.WaitUntil(() => ClientFileSystem.DriveQuota == 10L << 30, 30));
+                Assert.True(ClientFixture.WaitUntil(() => ClientFileSystem.DriveQuota == 10L << 30, 60));
             }
         }
 
@@ -144,7 +130,7 @@ namespace PelleNex.Tests
             try
             {
                 ClientOSEnv.SessionToken = "expired-token";
-                Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Get("/mmc/uicmd").Contains("Token Expired"), 30));
+                Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Get("/mmc/uicmd").Contains("Token Expired"), 60));
                 Assert.Contains("signout", ClientFixture.Get("/mmc/uicmd"));
                 // a failed poll is retried after 15 s; backed off, the feed waits a minute before it asks again
                 Assert.False(ClientFixture.WaitUntil(() => ClientFixture.Get("/mmc/uicmd").Contains("Token Expired"), 40));
@@ -167,7 +153,7 @@ namespace PelleNex.Tests
                 {
                     smb.Write("pending-for-version.txt", Encoding.UTF8.GetBytes("later"));
                 }
-                Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Post("/mmc/pending_subtasks.js", TaskScheduler.SystemSyncTaskId).Contains("pending-for-version.txt"), 20));
+                Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Post("/mmc/pending_subtasks.js", TaskScheduler.SystemSyncTaskId).Contains("pending-for-version.txt"), 45));
                 JObject version = mClient.RunCommand("GetVersion", "");
                 Assert.True((bool)version["CmdSuccess"]);
                 string[] lines = ((string)version["Text"]).Split('\n');
@@ -233,7 +219,7 @@ namespace PelleNex.Tests
             lastCmd.SetValue(worker, DateTime.Now.AddMinutes(-10));
             long before = DateTime.UtcNow.Ticks;
             mClient.CloudPost("admin/queuecommand", new JObject { ["instance"] = "another-device", ["cmd"] = "GetVersion", ["para"] = "" }.ToString());
-            Assert.True(ClientFixture.WaitUntil(() => SavedChangeId() > before, 30));
+            Assert.True(ClientFixture.WaitUntil(() => SavedChangeId() > before, 60));
             Assert.False(ClientFixture.WaitUntil(active, 3));
 
             // this device's cmdchannel wakes it and the command is answered

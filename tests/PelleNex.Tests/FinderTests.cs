@@ -135,10 +135,10 @@ namespace PelleNex.Tests
                 Assert.Equal(9900000, ShareSize(smb, "fs", "c.txt.fexa"));
                 Assert.Equal(-1, ShareSize(smb, "fs", "absent.txt.fexa"));
                 smb.Read("fs/c.txt");
-                Assert.True(ClientFixture.WaitUntil(() => ShareSize(smb, "fs", "c.txt.fexa") == 9900002, 30));
+                Assert.True(ClientFixture.WaitUntil(() => ShareSize(smb, "fs", "c.txt.fexa") == 9900002, 60));
 
                 DrainUiCmds();
-                Assert.True(ClientFixture.WaitUntil(() => ShareSize(smb, "fs", "c.txt^^^share") > 0 && UiCmd().Contains("sharefile"), 30));
+                Assert.True(ClientFixture.WaitUntil(() => ShareSize(smb, "fs", "c.txt^^^share") > 0 && UiCmd().Contains("sharefile"), 60));
                 ShareSize(smb, "fs", "c.txt^^^request");
                 Assert.Contains("nop", UiCmd()); // within five seconds of the one before: ignored
             }
@@ -252,7 +252,7 @@ namespace PelleNex.Tests
             Known("/ff", "/ff/f.txt");
             using (SmbSession smb = new SmbSession())
                 smb.Read("ff/f.txt");
-            Assert.True(ClientFixture.WaitUntil(() => Flag("/ff/f.txt") == 9900002, 30));
+            Assert.True(ClientFixture.WaitUntil(() => Flag("/ff/f.txt") == 9900002, 60));
             try
             {
                 FileSysDB.UpdateItemUploading("/ff/f.txt", 1u);

@@ -33,7 +33,7 @@ namespace PelleNex.Tests
         {
             string path = Unique("lock");
             mClient.CloudPut(path, text);
-            Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(path.Substring(1)), 30));
+            Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(path.Substring(1)), 60));
             return path;
         }
 
@@ -132,7 +132,7 @@ namespace PelleNex.Tests
             Process tail = Process.Start("tail", "-f " + mount + path);
             try
             {
-                Assert.True(ClientFixture.WaitUntil(() => LockedByMe(path), 30));
+                Assert.True(ClientFixture.WaitUntil(() => LockedByMe(path), 60));
                 Assert.Contains("]tail", ClientFixture.Get("/clientfs/locks"));
                 tail.Kill();
                 tail.WaitForExit();

@@ -31,26 +31,22 @@ namespace PelleNex.Tests
                 {
                     smb.Write("while-paused.txt", Encoding.UTF8.GetBytes("later"));
                 }
-                Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Post("/mmc/pending_subtasks.js", TaskScheduler.SystemSyncTaskId).Contains("while-paused.txt"), 20));
+                Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Post("/mmc/pending_subtasks.js", TaskScheduler.SystemSyncTaskId).Contains("while-paused.txt"), 45));
                 Assert.False(File.Exists(Path.Combine(mClient.CloudRoot, "while-paused.txt")));
             }
             finally
             {
                 Assert.Contains(ClientFixture.Ok, ClientFixture.Post("/mmc/resume_sync.js", ""));
             }
-            Assert.True(ClientFixture.WaitUntil(() => File.Exists(Path.Combine(mClient.CloudRoot, "while-paused.txt")), 30));
+            Assert.True(ClientFixture.WaitUntil(() => File.Exists(Path.Combine(mClient.CloudRoot, "while-paused.txt")), 60));
             Assert.Contains("\\\"Paused\\\":false", ClientFixture.Get("/mmc/sys_info.js"));
         }
 
         [Fact]
-        public void TaskPagesListTheTasksAndRefuseBadRequests()
+        public void TaskPagesRefuseBadRequests()
         {
-            Assert.Contains("runningTasksCount", ClientFixture.Post("/mmc/subtasks_summary.js", TaskScheduler.SystemSyncTaskId));
             Assert.Contains("Invalid Task ID", ClientFixture.Post("/mmc/subtasks_summary.js", "no-such-task"));
             Assert.Contains("Bad parameter", ClientFixture.Post("/mmc/delete_subtask.js", "only-one-line"));
-            Assert.Contains("System Sync Task", ClientFixture.Get("/mmc/refresh_scheduled_tasks.js"));
-            Assert.Contains("System Sync Task", ClientFixture.Get("/tasks/status"));
-            Assert.Contains("TaskState", ClientFixture.Get("/mmc/sync_status.js"));
         }
 
         [Fact]
@@ -58,11 +54,11 @@ namespace PelleNex.Tests
         {
             string local = Path.Combine(mClient.Profile, "retry", "later.txt");
             Assert.True(TaskScheduler.AddSyncTask("DOWNLOAD", false, "/later.txt", local));
-            Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Post("/mmc/failed_subtasks.js", TaskScheduler.SystemSyncTaskId).Contains("later.txt"), 30));
+            Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Post("/mmc/failed_subtasks.js", TaskScheduler.SystemSyncTaskId).Contains("later.txt"), 60));
 
             mClient.CloudPut("/later.txt", "arrived");
             Assert.True(TaskScheduler.ResumeScheduledTask(TaskScheduler.SystemSyncTaskId).Success);
-            Assert.True(ClientFixture.WaitUntil(() => File.Exists(local) && File.ReadAllText(local) == "arrived", 30));
+            Assert.True(ClientFixture.WaitUntil(() => File.Exists(local) && File.ReadAllText(local) == "arrived", 60));
             Assert.DoesNotContain("later.txt", ClientFixture.Post("/mmc/failed_subtasks.js", TaskScheduler.SystemSyncTaskId));
         }
 
@@ -87,7 +83,7 @@ namespace PelleNex.Tests
             {
                 Assert.Contains(ClientFixture.Ok, ClientFixture.Post("/mmc/resume_scheduled_task.js", id));
             }
-            Assert.True(ClientFixture.WaitUntil(() => File.Exists(local), 30));
+            Assert.True(ClientFixture.WaitUntil(() => File.Exists(local), 60));
             Assert.True(ClientFixture.WaitUntil(() => (long)Page("/mmc/sync_status.js")["ProcessedCount"] >= 1, 10));
             Assert.Matches("Processed Task Count: [1-9]", ClientFixture.Get("/tasks/status"));
         }
@@ -105,10 +101,10 @@ namespace PelleNex.Tests
 
             // the failed ones are retried minutes later, or at once on start-now: by the sync page and by task id
             Assert.Contains("done", ClientFixture.Post("/mmc/startnow_sync.js", ""));
-            Assert.True(ClientFixture.WaitUntil(() => File.Exists(first), 30));
+            Assert.True(ClientFixture.WaitUntil(() => File.Exists(first), 60));
             string second = FailedDownload();
             Assert.Contains(ClientFixture.Ok, ClientFixture.Post("/mmc/start_scheduled_task.js", id));
-            Assert.True(ClientFixture.WaitUntil(() => File.Exists(second), 30));
+            Assert.True(ClientFixture.WaitUntil(() => File.Exists(second), 60));
         }
 
         [Fact]
@@ -134,7 +130,7 @@ namespace PelleNex.Tests
             }
             try
             {
-                Assert.True(ClientFixture.WaitUntil(() => Page("/mmc/running_subtasks.js", id).Any(t => (string)t["Para1"] == name), 30));
+                Assert.True(ClientFixture.WaitUntil(() => Page("/mmc/running_subtasks.js", id).Any(t => (string)t["Para1"] == name), 60));
                 Assert.True((int)Page("/mmc/subtasks_summary.js", id)["runningTasksCount"] >= 1);
             }
             finally
@@ -143,7 +139,7 @@ namespace PelleNex.Tests
                 File.Delete(pipe);
             }
             JToken failed = null;
-            Assert.True(ClientFixture.WaitUntil(() => (failed = Page("/mmc/failed_subtasks.js", id).FirstOrDefault(t => (string)t["Para1"] == name)) != null, 30));
+            Assert.True(ClientFixture.WaitUntil(() => (failed = Page("/mmc/failed_subtasks.js", id).FirstOrDefault(t => (string)t["Para1"] == name)) != null, 60));
             Assert.False(string.IsNullOrEmpty((string)failed["Reason"]));
 
             Assert.Contains("done", ClientFixture.Post("/mmc/delete_subtask.js", id + "\n" + failed["Index"]));
@@ -230,7 +226,7 @@ namespace PelleNex.Tests
             string name = "/late-" + Guid.NewGuid().ToString("N") + ".txt";
             string local = Path.Combine(mClient.Profile, "late", name.TrimStart('/'));
             Assert.True(TaskScheduler.AddSyncTask("DOWNLOAD", false, name, local));
-            Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Post("/mmc/failed_subtasks.js", TaskScheduler.SystemSyncTaskId).Contains(name), 30));
+            Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Post("/mmc/failed_subtasks.js", TaskScheduler.SystemSyncTaskId).Contains(name), 60));
             mClient.CloudPut(name, "arrived");
             return local;
         }

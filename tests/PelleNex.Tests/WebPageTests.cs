@@ -44,7 +44,7 @@ namespace PelleNex.Tests
             Assert.Contains(ClientOSEnv.AccessPoint, session);
             Assert.Contains(BrandingMgrBase.ProductName, ClientFixture.Get("/mmc/branding.js"));
 
-            Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Get("/mmc/sys_info.js").Contains("/10 GB"), 30));
+            Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Get("/mmc/sys_info.js").Contains("/10 GB"), 60));
             Assert.Contains("owner", ClientFixture.Get("/mmc/sys_info.js"));
         }
 

@@ -31,8 +31,7 @@ namespace PelleNex
 
         public FileLocksTable()
         {
-            mConn = ClientDB.Connect();
-            ClientDB.Execute(mConn, CreateSql);
+            mConn = ClientDB.Connect(CreateSql);
         }
 
         public List<FileLock> GetAllRecords()
@@ -51,7 +50,7 @@ namespace PelleNex
                         fl.FileNameOnly = Path.GetFileName(path);
                         fl.FileExt = Path.GetExtension(path);
                         fl.LockMode = FileLockMode.FileLockedByMe;
-                        fl.LockProcess = rd.IsDBNull(1) ? "" : rd.GetString(1);
+                        fl.LockProcess = ClientDB.Text(rd, 1);
                         fl.LockUserName = ClientOSEnv.SessionUserName;
                         fl.LockedMinutesAgo = (int)Math.Round((DateTime.UtcNow - new DateTime(rd.GetInt64(2), DateTimeKind.Utc)).TotalMinutes);
                         list.Add(fl);
@@ -78,9 +77,8 @@ namespace PelleNex
         {
             try
             {
-                using (SqliteConnection conn = ClientDB.Connect())
+                using (SqliteConnection conn = ClientDB.Connect(CreateSql))
                 {
-                    ClientDB.Execute(conn, CreateSql);
                     ClientDB.Execute(conn, "INSERT INTO FileLocks (Path, Mode, LockTime) VALUES ($0, $1, $2) "
                         + "ON CONFLICT(Path) DO UPDATE SET Mode = CASE WHEN Mode = 'checkout' THEN Mode ELSE excluded.Mode END",
                         CloudPath, Mode, DateTime.UtcNow.Ticks);
@@ -96,9 +94,8 @@ namespace PelleNex
         {
             try
             {
-                using (SqliteConnection conn = ClientDB.Connect())
+                using (SqliteConnection conn = ClientDB.Connect(CreateSql))
                 {
-                    ClientDB.Execute(conn, CreateSql);
                     ClientDB.Execute(conn, "DELETE FROM FileLocks WHERE Path = $0", CloudPath);
                 }
             }

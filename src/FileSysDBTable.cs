@@ -297,7 +297,7 @@ namespace PelleNex
                     {
                         CloudFileInfo info = new CloudFileInfo();
                         info.RecordName = r.GetString(2);
-                        info.ETag = r.IsDBNull(3) ? "" : r.GetString(3);
+                        info.ETag = ClientDB.Text(r, 3);
                         info.dwFileAttributes = (uint)r.GetInt64(6);
                         info.Size = (ulong)r.GetInt64(7);
                         info.CloudSize = (ulong)r.GetInt64(8);

@@ -11,9 +11,7 @@ namespace PelleNex
     {
         private static SqliteConnection Open()
         {
-            SqliteConnection conn = ClientDB.Connect();
-            ClientDB.Execute(conn, "CREATE TABLE IF NOT EXISTS cs_settings(name TEXT, value TEXT, tag TEXT, PRIMARY KEY(name, tag))");
-            return conn;
+            return ClientDB.Connect("CREATE TABLE IF NOT EXISTS cs_settings(name TEXT, value TEXT, tag TEXT, PRIMARY KEY(name, tag))");
         }
 
         public static List<user.NamedValue> GetUserSettings(string Tag)
@@ -24,7 +22,7 @@ namespace PelleNex
             using (SqliteDataReader r = cmd.ExecuteReader())
             {
                 while (r.Read())
-                    result.Add(new user.NamedValue(r.GetString(0), r.IsDBNull(1) ? "" : r.GetString(1)));
+                    result.Add(new user.NamedValue(r.GetString(0), ClientDB.Text(r, 1)));
             }
             return result;
         }

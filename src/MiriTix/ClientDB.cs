@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Microsoft.Data.Sqlite;
 
@@ -11,6 +12,7 @@ namespace PelleNex
     public static class ClientDB
     {
         private static string mConnectionString = null;
+        private static readonly HashSet<string> mSchemasMade = new HashSet<string>();
 
         public static void Open(string ProfileFolder)
         {
@@ -20,6 +22,8 @@ namespace PelleNex
                 DataSource = Path.Combine(ProfileFolder, "pellenex.db"),
                 DefaultTimeout = 30
             }.ToString();
+            lock (mSchemasMade)
+                mSchemasMade.Clear();
             using (SqliteConnection conn = Connect())
             {
                 Execute(conn, "PRAGMA journal_mode=WAL;");
@@ -32,6 +36,21 @@ namespace PelleNex
                 throw new InvalidOperationException("settings store not opened");
             SqliteConnection conn = new SqliteConnection(mConnectionString);
             conn.Open();
+            return conn;
+        }
+
+        // a connection, its caller's tables made the first time (Schema: the CREATE ... IF NOT EXISTS statements)
+        public static SqliteConnection Connect(string Schema)
+        {
+            SqliteConnection conn = Connect();
+            lock (mSchemasMade)
+            {
+                if (!mSchemasMade.Contains(Schema))
+                {
+                    Execute(conn, Schema);
+                    mSchemasMade.Add(Schema);
+                }
+            }
             return conn;
         }
 

@@ -17,9 +17,7 @@ namespace PelleNex
     {
         private static SqliteConnection Open()
         {
-            SqliteConnection conn = ClientDB.Connect();
-            ClientDB.Execute(conn, "CREATE TABLE IF NOT EXISTS recent_items(path TEXT PRIMARY KEY COLLATE NOCASE, change_id INTEGER)");
-            return conn;
+            return ClientDB.Connect("CREATE TABLE IF NOT EXISTS recent_items(path TEXT PRIMARY KEY COLLATE NOCASE, change_id INTEGER)");
         }
 
         // remembers that the client has just changed FullPath in the cloud

@@ -87,7 +87,7 @@ namespace PelleNex
                 using (SqliteDataReader r = cmd.ExecuteReader())
                 {
                     while (r.Read())
-                        result.Add(new user.NamedValue(r.GetString(0), r.IsDBNull(1) ? "" : r.GetString(1)));
+                        result.Add(new user.NamedValue(r.GetString(0), ClientDB.Text(r, 1)));
                 }
             }
             return result;
@@ -95,9 +95,7 @@ namespace PelleNex
 
         private static SqliteConnection Open(string Table)
         {
-            SqliteConnection conn = ClientDB.Connect();
-            ClientDB.Execute(conn, "CREATE TABLE IF NOT EXISTS " + Table + "(name TEXT PRIMARY KEY, value TEXT)");
-            return conn;
+            return ClientDB.Connect("CREATE TABLE IF NOT EXISTS " + Table + "(name TEXT PRIMARY KEY, value TEXT)");
         }
     }
 }

@@ -32,10 +32,8 @@ namespace PelleNex
 
         private static SqliteConnection Open()
         {
-            SqliteConnection conn = ClientDB.Connect();
-            ClientDB.Execute(conn, "CREATE TABLE IF NOT EXISTS scheduled_tasks(task_id TEXT PRIMARY KEY, name TEXT, task_desc TEXT, start_time TEXT, "
+            return ClientDB.Connect("CREATE TABLE IF NOT EXISTS scheduled_tasks(task_id TEXT PRIMARY KEY, name TEXT, task_desc TEXT, start_time TEXT, "
                 + "cmd_line TEXT, state INTEGER, sub_state INTEGER)");
-            return conn;
         }
 
         public static bool Initialize()

@@ -50,10 +50,8 @@ namespace DraviFen
 
         private static SqliteConnection Open()
         {
-            SqliteConnection conn = ClientDB.Connect();
-            ClientDB.Execute(conn, "CREATE TABLE IF NOT EXISTS restore_audit(id INTEGER PRIMARY KEY AUTOINCREMENT, task_id TEXT, time INTEGER, "
+            return ClientDB.Connect("CREATE TABLE IF NOT EXISTS restore_audit(id INTEGER PRIMARY KEY AUTOINCREMENT, task_id TEXT, time INTEGER, "
                 + "result TEXT, cloud_path TEXT, local_path TEXT, reason TEXT)");
-            return conn;
         }
 
         // a downloaded file of a restore task

@@ -21,11 +21,9 @@ namespace PelleNex
 
         private static SqliteConnection Open()
         {
-            SqliteConnection conn = ClientDB.Connect();
-            ClientDB.Execute(conn, "CREATE TABLE IF NOT EXISTS subtasks(idx INTEGER PRIMARY KEY AUTOINCREMENT, task_id TEXT, name TEXT, "
-                + "para1 TEXT, para2 TEXT, para3 TEXT, size INTEGER, state INTEGER, reason TEXT, create_time INTEGER)");
-            ClientDB.Execute(conn, "CREATE INDEX IF NOT EXISTS subtasks_task_state ON subtasks(task_id, state)");
-            return conn;
+            return ClientDB.Connect("CREATE TABLE IF NOT EXISTS subtasks(idx INTEGER PRIMARY KEY AUTOINCREMENT, task_id TEXT, name TEXT, "
+                + "para1 TEXT, para2 TEXT, para3 TEXT, size INTEGER, state INTEGER, reason TEXT, create_time INTEGER);"
+                + "CREATE INDEX IF NOT EXISTS subtasks_task_state ON subtasks(task_id, state)");
         }
 
         private List<SubTask> Select(SqliteConnection conn, string Where, int Limit, params object[] args)

@@ -39,7 +39,6 @@ namespace PelleNex.Tests
         }
 
         private string Local(string path) { return Path.Combine(mLocal, path); }
-        private string Cloud(string path) { return Path.Combine(mClient.CloudRoot, path); }
 
         private static void Write(string path, string text)
         {
@@ -84,13 +83,13 @@ namespace PelleNex.Tests
             string name = "af1-" + mId;
             Write(Local("a/mine.txt"), "local");
             Write(Local("a/lsub/deep.txt"), "local deep");
-            Write(Cloud(name + "/theirs.txt"), "cloud");
-            Write(Cloud(name + "/csub/deep.txt"), "cloud deep");
+            Write(mClient.CloudFile(name + "/theirs.txt"), "cloud");
+            Write(mClient.CloudFile(name + "/csub/deep.txt"), "cloud deep");
             AsOSX(() =>
             {
                 Assert.Contains("Missing folder name and path", ClientFixture.Post("/mmc/add_attached_folder.js", null));
                 Attach(name, Local("a"));
-                Assert.True(ClientFixture.WaitUntil(() => Has(Cloud(name + "/mine.txt"), "local") && Has(Cloud(name + "/lsub/deep.txt"), "local deep")
+                Assert.True(ClientFixture.WaitUntil(() => Has(mClient.CloudFile(name + "/mine.txt"), "local") && Has(mClient.CloudFile(name + "/lsub/deep.txt"), "local deep")
                     && Has(Local("a/theirs.txt"), "cloud") && Has(Local("a/csub/deep.txt"), "cloud deep"), Wait));
             });
         }
@@ -132,16 +131,16 @@ namespace PelleNex.Tests
             AsOSX(() =>
             {
                 Attach(name, Local("c"));
-                Assert.True(ClientFixture.WaitUntil(() => Has(Cloud(name + "/delete.txt")) && Has(Cloud(name + "/dir")), Wait));
+                Assert.True(ClientFixture.WaitUntil(() => Has(mClient.CloudFile(name + "/delete.txt")) && Has(mClient.CloudFile(name + "/dir")), Wait));
                 Write(Local("c/new.txt"), "new");
                 File.WriteAllText(Local("c/change.txt"), "changed");
                 File.Move(Local("c/rename.txt"), Local("c/renamed.txt"));
                 File.Delete(Local("c/delete.txt"));
                 Directory.CreateDirectory(Local("c/newdir"));
                 Directory.Move(Local("c/dir"), Local("c/dir2"));
-                Assert.True(ClientFixture.WaitUntil(() => Has(Cloud(name + "/new.txt"), "new") && Has(Cloud(name + "/change.txt"), "changed")
-                    && Has(Cloud(name + "/renamed.txt"), "r") && !Has(Cloud(name + "/rename.txt")) && !Has(Cloud(name + "/delete.txt"))
-                    && Has(Cloud(name + "/newdir")) && Has(Cloud(name + "/dir2/in.txt")) && !Has(Cloud(name + "/dir")), Wait));
+                Assert.True(ClientFixture.WaitUntil(() => Has(mClient.CloudFile(name + "/new.txt"), "new") && Has(mClient.CloudFile(name + "/change.txt"), "changed")
+                    && Has(mClient.CloudFile(name + "/renamed.txt"), "r") && !Has(mClient.CloudFile(name + "/rename.txt")) && !Has(mClient.CloudFile(name + "/delete.txt"))
+                    && Has(mClient.CloudFile(name + "/newdir")) && Has(mClient.CloudFile(name + "/dir2/in.txt")) && !Has(mClient.CloudFile(name + "/dir")), Wait));
             });
         }
 
@@ -149,10 +148,10 @@ namespace PelleNex.Tests
         public void ColleaguesCloudChangesReachTheLocalFolder()
         {
             string name = "af4-" + mId;
-            Write(Cloud(name + "/change.txt"), "old");
-            Write(Cloud(name + "/rename.txt"), "r");
-            Write(Cloud(name + "/delete.txt"), "d");
-            Directory.CreateDirectory(Cloud(name + "/dir"));
+            Write(mClient.CloudFile(name + "/change.txt"), "old");
+            Write(mClient.CloudFile(name + "/rename.txt"), "r");
+            Write(mClient.CloudFile(name + "/delete.txt"), "d");
+            Directory.CreateDirectory(mClient.CloudFile(name + "/dir"));
             AsOSX(() =>
             {
                 Attach(name, Local("d"));
@@ -190,7 +189,7 @@ namespace PelleNex.Tests
                 Assert.Contains("DROP_FOLDER_NOT_FOUND", ClientFixture.Post("/mmc/stop_attached_folder.js", new JObject { ["folderName"] = stopped }.ToString()));
 
                 Write(Local("s/stays.txt"), "local only");
-                StaysAway(Cloud(stopped + "/stays.txt"));
+                StaysAway(mClient.CloudFile(stopped + "/stays.txt"));
             });
         }
 
@@ -198,7 +197,7 @@ namespace PelleNex.Tests
         public void PortalLinkStartsTheFolderAndUnlinkStopsIt()
         {
             string name = "af6-" + mId;
-            Write(Cloud(name + "/from-portal.txt"), "linked");
+            Write(mClient.CloudFile(name + "/from-portal.txt"), "linked");
             AsOSX(() =>
             {
                 Assert.Contains("true", Admin("link", "/" + name, Local("l")));
@@ -207,7 +206,7 @@ namespace PelleNex.Tests
                 Assert.Contains("true", Admin("unlink", "/" + name));
                 Assert.True(ClientFixture.WaitUntil(() => !ClientFixture.Get("/attached/folders").Contains(name), Wait));
                 Write(Local("l/after-unlink.txt"), "local only");
-                StaysAway(Cloud(name + "/after-unlink.txt"));
+                StaysAway(mClient.CloudFile(name + "/after-unlink.txt"));
             });
         }
 
@@ -216,29 +215,29 @@ namespace PelleNex.Tests
         {
             string name = "afm-" + mId, gone = "afg-" + mId;
             Write(Local("m/both/mine.txt"), "local");
-            Write(Cloud(name + "/both/theirs.txt"), "cloud");
+            Write(mClient.CloudFile(name + "/both/theirs.txt"), "cloud");
             Write(Local("m/same.txt"), "local side");
-            Write(Cloud(name + "/same.txt"), "cloud side");
+            Write(mClient.CloudFile(name + "/same.txt"), "cloud side");
             Directory.CreateDirectory(Local("m/lempty"));
             Write(Local("m/lnew/inner/deep.txt"), "local deep");
-            Directory.CreateDirectory(Cloud(name + "/cempty"));
-            Write(Cloud(name + "/cnew/inner/deep.txt"), "cloud deep");
+            Directory.CreateDirectory(mClient.CloudFile(name + "/cempty"));
+            Write(mClient.CloudFile(name + "/cnew/inner/deep.txt"), "cloud deep");
             Write(Local("m/.DS_Store"), "temp");
             Write(Local("m/lnew/~$doc.docx"), "temp");
-            Write(Cloud(gone + "/g/deep.txt"), "into a missing folder");
+            Write(mClient.CloudFile(gone + "/g/deep.txt"), "into a missing folder");
             AsOSX(() =>
             {
                 Attach(name, Local("m"));
                 Attach(gone, Local("missing"));
-                Assert.True(ClientFixture.WaitUntil(() => Has(Cloud(name + "/both/mine.txt"), "local") && Has(Local("m/both/theirs.txt"), "cloud")
-                    && Has(Cloud(name + "/lempty")) && Has(Cloud(name + "/lnew/inner/deep.txt"), "local deep")
+                Assert.True(ClientFixture.WaitUntil(() => Has(mClient.CloudFile(name + "/both/mine.txt"), "local") && Has(Local("m/both/theirs.txt"), "cloud")
+                    && Has(mClient.CloudFile(name + "/lempty")) && Has(mClient.CloudFile(name + "/lnew/inner/deep.txt"), "local deep")
                     && Has(Local("m/cempty")) && Has(Local("m/cnew/inner/deep.txt"), "cloud deep")
                     && Has(Local("missing/g/deep.txt"), "into a missing folder"), Wait));
                 // a file on both sides is left as each side has it; temporary files stay local
                 Assert.Equal("local side", File.ReadAllText(Local("m/same.txt")));
-                Assert.Equal("cloud side", File.ReadAllText(Cloud(name + "/same.txt")));
-                Assert.False(Has(Cloud(name + "/.DS_Store")));
-                Assert.False(Has(Cloud(name + "/lnew/~$doc.docx")));
+                Assert.Equal("cloud side", File.ReadAllText(mClient.CloudFile(name + "/same.txt")));
+                Assert.False(Has(mClient.CloudFile(name + "/.DS_Store")));
+                Assert.False(Has(mClient.CloudFile(name + "/lnew/~$doc.docx")));
             });
         }
 
@@ -247,7 +246,7 @@ namespace PelleNex.Tests
         {
             string team = "aft-" + mId, name = team + "/Proj";
             Directory.CreateDirectory(Local("p/sub"));
-            Directory.CreateDirectory(Cloud(name + "/sub"));
+            Directory.CreateDirectory(mClient.CloudFile(name + "/sub"));
             AsOSX(() =>
             {
                 // the local folder given with a trailing separator
@@ -255,7 +254,7 @@ namespace PelleNex.Tests
                 Write(Local("p/sub/mine.txt"), "up");
                 mClient.CloudPut("/" + team + "/Proj2/sibling.txt", "not ours");
                 mClient.CloudPut("/" + name + "/sub/theirs.txt", "down");
-                Assert.True(ClientFixture.WaitUntil(() => Has(Cloud(name + "/sub/mine.txt"), "up") && Has(Local("p/sub/theirs.txt"), "down"), Wait));
+                Assert.True(ClientFixture.WaitUntil(() => Has(mClient.CloudFile(name + "/sub/mine.txt"), "up") && Has(Local("p/sub/theirs.txt"), "down"), Wait));
                 Assert.Empty(Directory.GetFiles(mLocal, "sibling.txt", SearchOption.AllDirectories));
             });
         }

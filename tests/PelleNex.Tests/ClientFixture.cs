@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -92,6 +93,28 @@ namespace PelleNex.Tests
             if (header != null)
                 req.Headers.Add(header, value);
             return Http.SendAsync(req).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        // the UI commands queued for the tray helper, taken until it answers "nop"
+        public static List<string> UiCommands()
+        {
+            List<string> cmds = new List<string>();
+            string c;
+            while (!(c = Get("/mmc/uicmd")).Contains("nop"))
+                cmds.Add(c);
+            return cmds;
+        }
+
+        // a setting saved as the UI saves it
+        public static void SaveSetting(string name, string value)
+        {
+            Assert.Contains(Ok, Post("/mmc/save_setting.js", new JObject { ["name"] = name, ["value"] = value ?? "" }.ToString()));
+        }
+
+        // where the stand-in keeps a cloud path
+        public string CloudFile(string cloudPath)
+        {
+            return Path.Combine(CloudRoot, cloudPath.TrimStart('/'));
         }
 
         // the stand-in cloud, as the portal or another user calls it

@@ -19,11 +19,6 @@ namespace PelleNex.Tests
             mClient = client;
         }
 
-        private string CloudFile(string cloudPath)
-        {
-            return Path.Combine(mClient.CloudRoot, cloudPath.TrimStart('/'));
-        }
-
         private static string Unique(string name)
         {
             return Guid.NewGuid().ToString("N").Substring(0, 8) + "-" + name;
@@ -75,7 +70,7 @@ namespace PelleNex.Tests
                 Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, Create(smb, name, CreateDisposition.FILE_CREATE, out status));
                 smb.Store.CloseFile(h);
                 Assert.True(ClientFixture.WaitUntil(() => !ClientFixture.Get("/clientfs/handles").Contains(name), 10));
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/" + name)) && File.ReadAllText(CloudFile("/" + name)) == "3rd", 60));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/" + name)) && File.ReadAllText(mClient.CloudFile("/" + name)) == "3rd", 60));
             }
         }
 
@@ -87,7 +82,7 @@ namespace PelleNex.Tests
                 // a folder the cloud lets this user read but not write (the stand-in: no owner write bit)
                 string top = Unique("perm");
                 mClient.CloudPut("/" + top + "/readonly/kept.txt", "kept");
-                File.SetUnixFileMode(CloudFile("/" + top + "/readonly"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+                File.SetUnixFileMode(mClient.CloudFile("/" + top + "/readonly"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
                 Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 60));
                 Assert.Contains("readonly", smb.List(top));
                 Assert.Contains("kept.txt", smb.List(top + "/readonly"));
@@ -124,7 +119,7 @@ namespace PelleNex.Tests
             {
                 string top = Unique("big");
                 mClient.CloudPut("/" + top + "/small.txt", "small");
-                using (FileStream fs = new FileStream(CloudFile("/" + top + "/big.bin"), FileMode.CreateNew))
+                using (FileStream fs = new FileStream(mClient.CloudFile("/" + top + "/big.bin"), FileMode.CreateNew))
                     fs.SetLength(3L * 1024 * 1024 * 1024);
                 Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 60));
                 Assert.Contains("big.bin", smb.List(top));
@@ -135,7 +130,7 @@ namespace PelleNex.Tests
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.ReadFile(out data, h, 0, 65536));
                 smb.Store.CloseFile(h);
                 Assert.Equal(65536, data.Length);
-                File.Delete(CloudFile("/" + top + "/big.bin"));
+                File.Delete(mClient.CloudFile("/" + top + "/big.bin"));
             }
         }
 
@@ -170,13 +165,13 @@ namespace PelleNex.Tests
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Store.SetFileInformation(h, new FileRenameInformationType2 { FileName = "docs\\" + after }));
                 smb.Store.CloseFile(h);
 
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/docs/" + after)) && !File.Exists(CloudFile("/docs/" + before)), 60));
-                Assert.Equal("new", File.ReadAllText(CloudFile("/docs/" + after)));
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/" + saved)) && File.Exists(CloudFile("/" + empty)), 60));
-                Assert.Equal("saved", File.ReadAllText(CloudFile("/" + saved)));
-                Assert.Equal(0, new FileInfo(CloudFile("/" + empty)).Length);
-                Assert.False(File.Exists(CloudFile("/" + gone)));
-                Assert.False(File.Exists(CloudFile("/" + saved + ".tmp")));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/docs/" + after)) && !File.Exists(mClient.CloudFile("/docs/" + before)), 60));
+                Assert.Equal("new", File.ReadAllText(mClient.CloudFile("/docs/" + after)));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/" + saved)) && File.Exists(mClient.CloudFile("/" + empty)), 60));
+                Assert.Equal("saved", File.ReadAllText(mClient.CloudFile("/" + saved)));
+                Assert.Equal(0, new FileInfo(mClient.CloudFile("/" + empty)).Length);
+                Assert.False(File.Exists(mClient.CloudFile("/" + gone)));
+                Assert.False(File.Exists(mClient.CloudFile("/" + saved + ".tmp")));
             }
         }
 

@@ -126,7 +126,7 @@ namespace PelleNex.Tests
         public void AnExpiredTokenAsksTheTrayToSignOutAndTheFeedBacksOff()
         {
             string token = ClientOSEnv.SessionToken;
-            DrainUiCommands();
+            ClientFixture.UiCommands();
             try
             {
                 ClientOSEnv.SessionToken = "expired-token";
@@ -139,7 +139,7 @@ namespace PelleNex.Tests
             {
                 ClientOSEnv.SessionToken = token;
                 ColleaguePutHandled("/after-relogin.txt", 120); // the backed-off feed polls again after a minute
-                DrainUiCommands();
+                ClientFixture.UiCommands();
             }
         }
 
@@ -244,13 +244,6 @@ namespace PelleNex.Tests
         private void Colleague(string call, JObject args)
         {
             Assert.Contains("\"Success\":true", mClient.CloudPost(call, args.ToString(), ClientFixture.OtherToken));
-        }
-
-        private static void DrainUiCommands()
-        {
-            while (!ClientFixture.Get("/mmc/uicmd").Contains("nop"))
-            {
-            }
         }
 
         private class Recorder : FileSystemChangeSubscriberInterface

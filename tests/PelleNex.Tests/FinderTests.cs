@@ -42,16 +42,6 @@ namespace PelleNex.Tests
             return ClientFixture.Get("/mmc/uicmd");
         }
 
-        private static void DrainUiCmds()
-        {
-            Assert.True(ClientFixture.WaitUntil(() => UiCmd().Contains("nop"), 10));
-        }
-
-        private static void Save(string name, string value)
-        {
-            Assert.Contains(ClientFixture.Ok, ClientFixture.Post("/mmc/save_setting.js", new JObject { ["name"] = name, ["value"] = value ?? "" }.ToString()));
-        }
-
         private void Known(params string[] cloudPaths)
         {
             foreach (string p in cloudPaths)
@@ -99,7 +89,7 @@ namespace PelleNex.Tests
             mClient.CloudPut("/fx/a#1+2&3.txt", "mapped");
             mClient.CloudPut("/fx/b.bin", new string('b', 200000));
             Known("/fx", "/fx/a#1+2&3.txt", "/fx/b.bin");
-            DrainUiCmds();
+            ClientFixture.UiCommands();
 
             Command("/fx/a#1+2&3.txt", "request", () => UiCmd().Contains("requestfile"));
             Attr(Mount + "/fx/a#1+2&3.txt^^^version");
@@ -137,7 +127,7 @@ namespace PelleNex.Tests
                 smb.Read("fs/c.txt");
                 Assert.True(ClientFixture.WaitUntil(() => ShareSize(smb, "fs", "c.txt.fexa") == 9900002, 60));
 
-                DrainUiCmds();
+                ClientFixture.UiCommands();
                 Assert.True(ClientFixture.WaitUntil(() => ShareSize(smb, "fs", "c.txt^^^share") > 0 && UiCmd().Contains("sharefile"), 60));
                 ShareSize(smb, "fs", "c.txt^^^request");
                 Assert.Contains("nop", UiCmd()); // within five seconds of the one before: ignored
@@ -153,7 +143,7 @@ namespace PelleNex.Tests
             string before = WOSSettings.GetString("DriveMountPoint");
             try
             {
-                Save("DriveMountPoint", mount);
+                ClientFixture.SaveSetting("DriveMountPoint", mount);
                 File.WriteAllText(Path.Combine(mount, "open-here.txt"), "held open by a local process");
                 using (FileStream local = File.OpenRead(Path.Combine(mount, "open-here.txt")))
                 using (SmbSession smb = new SmbSession())
@@ -172,7 +162,7 @@ namespace PelleNex.Tests
             }
             finally
             {
-                Save("DriveMountPoint", before);
+                ClientFixture.SaveSetting("DriveMountPoint", before);
                 Directory.Delete(mount, true);
             }
         }
@@ -193,7 +183,7 @@ namespace PelleNex.Tests
             string before = WOSSettings.GetString("CacheSizeMB");
             try
             {
-                Save("CacheSizeMB", "1");
+                ClientFixture.SaveSetting("CacheSizeMB", "1");
                 using (SmbSession smb = new SmbSession())
                 {
                     for (int i = 0; i < 3; i++)
@@ -208,7 +198,7 @@ namespace PelleNex.Tests
             }
             finally
             {
-                Save("CacheSizeMB", before);
+                ClientFixture.SaveSetting("CacheSizeMB", before);
             }
         }
 
@@ -221,7 +211,7 @@ namespace PelleNex.Tests
             string before = WOSSettings.GetString("DomainOfflineFolderList");
             try
             {
-                Save("DomainOfflineFolderList", "/DomA\n\n/domb");
+                ClientFixture.SaveSetting("DomainOfflineFolderList", "/DomA\n\n/domb");
                 Assert.True(FileSysDB.UpdateItemOfflineflag("/offa", 1u));
                 List<string> names = FileSysDB.GetOfflineFolders().Select(n => n.Name).ToList();
                 Assert.Equal(new[] { "/DomA", "/domb", "/offa" }, names.OrderBy(n => n, StringComparer.Ordinal));
@@ -240,7 +230,7 @@ namespace PelleNex.Tests
             }
             finally
             {
-                Save("DomainOfflineFolderList", before);
+                ClientFixture.SaveSetting("DomainOfflineFolderList", before);
                 FileSysDB.UpdateItemOfflineflag("/offa", 0u);
             }
         }

@@ -54,15 +54,6 @@ namespace PelleNex.Tests
             return ClientFixture.Post("/mmc/" + page + ".js", new JObject { ["filePath"] = path }.ToString());
         }
 
-        private static List<string> UiCommands()
-        {
-            List<string> cmds = new List<string>();
-            string c;
-            while (!(c = ClientFixture.Get("/mmc/uicmd")).Contains("nop"))
-                cmds.Add(c);
-            return cmds;
-        }
-
         // sets policy settings as the UI does and restarts the lock manager, which reads them when it starts;
         // answers the values they had
         private static string[] SetPolicy(params string[] nameValues)
@@ -71,8 +62,7 @@ namespace PelleNex.Tests
             for (int i = 0; i < nameValues.Length; i += 2)
             {
                 old[i + 1] = WOSSettings.GetString(nameValues[i]) ?? "";
-                Assert.Contains(ClientFixture.Ok, ClientFixture.Post("/mmc/save_setting.js",
-                    new JObject { ["name"] = nameValues[i], ["value"] = nameValues[i + 1] }.ToString()));
+                ClientFixture.SaveSetting(nameValues[i], nameValues[i + 1]);
             }
             CloudFileLockMgr.Stop();
             CloudFileLockMgr.Start();
@@ -95,12 +85,12 @@ namespace PelleNex.Tests
 
                 string theirs = NewCloudFile(smb, "theirs");
                 CloudLock(theirs);
-                UiCommands();
+                ClientFixture.UiCommands();
                 object reader, writer;
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out reader, theirs.Substring(1), false, CreateDisposition.FILE_OPEN));
                 Assert.Equal(NTStatus.STATUS_ACCESS_DENIED, smb.Open(out writer, theirs.Substring(1), true, CreateDisposition.FILE_OPEN));
                 smb.Store.CloseFile(reader);
-                Assert.Contains(UiCommands(), c => c.Contains("Locked by:colleague"));
+                Assert.Contains(ClientFixture.UiCommands(), c => c.Contains("Locked by:colleague"));
                 Assert.Equal("theirs", Encoding.UTF8.GetString(smb.Read(theirs.Substring(1))));
                 // the denied open leaves nothing open behind it
                 Assert.DoesNotContain(theirs, ClientFixture.Get("/clientfs/handles"));

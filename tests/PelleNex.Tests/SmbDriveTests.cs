@@ -19,11 +19,6 @@ namespace PelleNex.Tests
             mClient = client;
         }
 
-        private string CloudFile(string cloudPath)
-        {
-            return Path.Combine(mClient.CloudRoot, cloudPath.TrimStart('/'));
-        }
-
         [Fact]
         public void BrowseShowsTheCloudFolders()
         {
@@ -56,15 +51,15 @@ namespace PelleNex.Tests
                 byte[] big = new byte[300000];
                 new Random(1).NextBytes(big);
                 smb.Write("written.bin", big);
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/written.bin")) && new FileInfo(CloudFile("/written.bin")).Length == big.Length, 60));
-                Assert.Equal(big, File.ReadAllBytes(CloudFile("/written.bin")));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/written.bin")) && new FileInfo(mClient.CloudFile("/written.bin")).Length == big.Length, 60));
+                Assert.Equal(big, File.ReadAllBytes(mClient.CloudFile("/written.bin")));
 
                 smb.Write("written.bin", Encoding.UTF8.GetBytes("changed"));
-                Assert.True(ClientFixture.WaitUntil(() => File.ReadAllText(CloudFile("/written.bin")) == "changed", 60));
+                Assert.True(ClientFixture.WaitUntil(() => File.ReadAllText(mClient.CloudFile("/written.bin")) == "changed", 60));
 
                 smb.Write("written-empty.bin", new byte[0]);
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/written-empty.bin")), 60));
-                Assert.Equal(0, new FileInfo(CloudFile("/written-empty.bin")).Length);
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/written-empty.bin")), 60));
+                Assert.Equal(0, new FileInfo(mClient.CloudFile("/written-empty.bin")).Length);
             }
         }
 
@@ -76,10 +71,10 @@ namespace PelleNex.Tests
                 object h;
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, "made", true, CreateDisposition.FILE_CREATE, true));
                 smb.Store.CloseFile(h);
-                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(CloudFile("/made")), 60));
+                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(mClient.CloudFile("/made")), 60));
 
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("made", true, new FileDispositionInformation { DeletePending = true }));
-                Assert.True(ClientFixture.WaitUntil(() => !Directory.Exists(CloudFile("/made")), 60));
+                Assert.True(ClientFixture.WaitUntil(() => !Directory.Exists(mClient.CloudFile("/made")), 60));
             }
         }
 
@@ -89,22 +84,22 @@ namespace PelleNex.Tests
             using (SmbSession smb = new SmbSession())
             {
                 smb.Write("torename.txt", Encoding.UTF8.GetBytes("move me"));
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/torename.txt")), 60));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/torename.txt")), 60));
 
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("torename.txt", false, new FileRenameInformationType2 { FileName = "renamed.txt" }));
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/renamed.txt")) && !File.Exists(CloudFile("/torename.txt")), 60));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/renamed.txt")) && !File.Exists(mClient.CloudFile("/torename.txt")), 60));
 
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("renamed.txt", false, new FileRenameInformationType2 { FileName = "docs\\moved.txt" }));
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/docs/moved.txt")) && !File.Exists(CloudFile("/renamed.txt")), 60));
-                Assert.Equal("move me", File.ReadAllText(CloudFile("/docs/moved.txt")));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/docs/moved.txt")) && !File.Exists(mClient.CloudFile("/renamed.txt")), 60));
+                Assert.Equal("move me", File.ReadAllText(mClient.CloudFile("/docs/moved.txt")));
 
 
                 object h;
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, "box", true, CreateDisposition.FILE_CREATE, true));
                 smb.Store.CloseFile(h);
-                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(CloudFile("/box")), 60));
+                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(mClient.CloudFile("/box")), 60));
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("box", true, new FileRenameInformationType2 { FileName = "docs\\crate" }));
-                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(CloudFile("/docs/crate")) && !Directory.Exists(CloudFile("/box")), 60));
+                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(mClient.CloudFile("/docs/crate")) && !Directory.Exists(mClient.CloudFile("/box")), 60));
             }
         }
 
@@ -115,11 +110,11 @@ namespace PelleNex.Tests
             {
                 smb.Write("todelete.txt", Encoding.UTF8.GetBytes("bye"));
                 smb.Write("~$draft.docx", Encoding.UTF8.GetBytes("office lock"));
-                Assert.True(ClientFixture.WaitUntil(() => File.Exists(CloudFile("/todelete.txt")), 60));
+                Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/todelete.txt")), 60));
 
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo("todelete.txt", false, new FileDispositionInformation { DeletePending = true }));
-                Assert.True(ClientFixture.WaitUntil(() => !File.Exists(CloudFile("/todelete.txt")), 60));
-                Assert.False(File.Exists(CloudFile("/~$draft.docx")));
+                Assert.True(ClientFixture.WaitUntil(() => !File.Exists(mClient.CloudFile("/todelete.txt")), 60));
+                Assert.False(File.Exists(mClient.CloudFile("/~$draft.docx")));
             }
         }
 
@@ -154,7 +149,7 @@ namespace PelleNex.Tests
                 // a folder the cloud does not let this user list (the stand-in: its folder without the owner's read bit)
                 string top = "perm-" + Guid.NewGuid().ToString("N");
                 mClient.CloudPost("api/CreateFolder", "{\"Path\":\"/" + top + "/nolist\"}", ClientFixture.OtherToken);
-                File.SetUnixFileMode(CloudFile("/" + top + "/nolist"), UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                File.SetUnixFileMode(mClient.CloudFile("/" + top + "/nolist"), UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 Assert.True(ClientFixture.WaitUntil(() => smb.List("").Contains(top), 60));
                 Assert.Contains("nolist", smb.List(top));
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, top + "/nolist", false, CreateDisposition.FILE_OPEN, true));

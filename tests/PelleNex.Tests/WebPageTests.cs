@@ -21,9 +21,7 @@ namespace PelleNex.Tests
         [Fact]
         public void UiCommandsAreHandedOutOldestFirstThenNop()
         {
-            while (!ClientFixture.Get("/mmc/uicmd").Contains("nop"))
-            {
-            }
+            ClientFixture.UiCommands();
             WebUICmdCenter.AddWebUICmd("first", "a", "", "");
             WebUICmdCenter.AddWebUICmd("second", "b", "", "");
             Assert.Contains("first", ClientFixture.Get("/mmc/uicmd"));

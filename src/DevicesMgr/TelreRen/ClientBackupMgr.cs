@@ -319,7 +319,7 @@ namespace PelleNex
             int queued = 0;
             string error = null;
             List<KeyValuePair<string, FileNode>> local = new List<KeyValuePair<string, FileNode>>();
-            string reason = ListLocal(job.Local, "", local);
+            string reason = ListLocal(job.Local, local);
             if (reason != null)
             {
                 error = "local folder " + job.Local + ":" + reason;
@@ -329,7 +329,7 @@ namespace PelleNex
                 foreach (string target in job.Targets)
                 {
                     List<KeyValuePair<string, FileNode>> cloudList = new List<KeyValuePair<string, FileNode>>();
-                    reason = ListCloud(target, "", cloudList);
+                    reason = ListCloud(target, cloudList);
                     bool targetMissing = reason == FAILED_REASON.DIR_NOT_FOUND.ToString();
                     if (reason != null && !targetMissing)
                     {
@@ -402,7 +402,7 @@ namespace PelleNex
             GTrace.TraceI("[Restore][run]" + job.Cloud + " to " + job.Local);
             DateTime now = DateTime.UtcNow;
             List<KeyValuePair<string, FileNode>> cloud = new List<KeyValuePair<string, FileNode>>();
-            string reason = ListCloud(job.Cloud, "", cloud);
+            string reason = ListCloud(job.Cloud, cloud);
             int files = 0;
             int queued = 0;
             if (reason == null)
@@ -451,29 +451,11 @@ namespace PelleNex
             return DateTime.MaxValue;
         }
 
-        // the files and folders under Dir, by path relative to it ('/'), each folder before its content; null or the reason
-        private static string ListLocal(string Dir, string Rel, List<KeyValuePair<string, FileNode>> Items)
+        // the files and folders under Dir (listed by List, sub-folders named by Join), by path relative to it ('/'),
+        // each folder before its content; null or the reason
+        private static string ListTree(Func<string, DirResult> List, Func<string, string, string> Join, string Dir, string Rel, List<KeyValuePair<string, FileNode>> Items)
         {
-            DirResult r = ClientOSEnv.LocalListDir(Dir);
-            if (!r.Success)
-                return r.Reason;
-            foreach (FileNode fn in r.Contents)
-            {
-                string rel = Rel + fn.Key;
-                Items.Add(new KeyValuePair<string, FileNode>(rel, fn));
-                if (fn.IsFolder)
-                {
-                    string reason = ListLocal(Path.Combine(Dir, fn.Key), rel + "/", Items);
-                    if (reason != null)
-                        return reason;
-                }
-            }
-            return null;
-        }
-
-        private static string ListCloud(string Dir, string Rel, List<KeyValuePair<string, FileNode>> Items)
-        {
-            DirResult r = NamespaceAPI.XADir(Dir, false, null, 0, false);
+            DirResult r = List(Dir);
             if (r == null)
                 return "no answer";
             if (!r.Success)
@@ -484,12 +466,22 @@ namespace PelleNex
                 Items.Add(new KeyValuePair<string, FileNode>(rel, fn));
                 if (fn.IsFolder)
                 {
-                    string reason = ListCloud(Dir + "/" + fn.Key, rel + "/", Items);
+                    string reason = ListTree(List, Join, Join(Dir, fn.Key), rel + "/", Items);
                     if (reason != null)
                         return reason;
                 }
             }
             return null;
+        }
+
+        private static string ListLocal(string Dir, List<KeyValuePair<string, FileNode>> Items)
+        {
+            return ListTree(d => ClientOSEnv.LocalListDir(d), (d, name) => Path.Combine(d, name), Dir, "", Items);
+        }
+
+        private static string ListCloud(string Dir, List<KeyValuePair<string, FileNode>> Items)
+        {
+            return ListTree(d => NamespaceAPI.XADir(d, false, null, 0, false), (d, name) => d + "/" + name, Dir, "", Items);
         }
 
         // State, LastRun, NextRun and the counts of the last run

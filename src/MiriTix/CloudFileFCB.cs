@@ -907,6 +907,8 @@ namespace PelleNex
                     + ", Uploading:" + Uploading + ", Dirty=" + Dirty + ", new=" + NewFile + ", Size=" + Size);
                 FileSysDB.DeleteFileItem(CloudFilePath);
                 LocalCachedFile.removeCacheRemains(CloudFilePath);
+                if (IsFolder)
+                    SubTaskHandlers.OnDriveFolderRemoved(CloudFilePath);
                 return;
             }
 

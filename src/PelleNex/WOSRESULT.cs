@@ -18,7 +18,6 @@ namespace PelleNex
         public const uint WR_CODE_NOT_FOUND = 0xDEAD0048u;
         public const uint WR_CODE_TIMED_OUT = 0xDEAD0069u;
         public const uint WR_CODE_INVALID_HANDLE = 0xDEAD0081u;
-        public const uint WR_CODE_NOT_OPEN = 0xDEAD0094u;
 
         public uint mErrorCode;
         private string mReason;

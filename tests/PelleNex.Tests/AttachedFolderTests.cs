@@ -88,6 +88,16 @@ namespace PelleNex.Tests
             AsOSX(() =>
             {
                 Assert.Contains("Missing folder name and path", ClientFixture.Post("/mmc/add_attached_folder.js", null));
+                // the lock manager runs only with the Windows env: the status page answers without it
+                CloudFileLockMgr.Stop();
+                try
+                {
+                    Assert.Contains("Locks", ClientFixture.Get("/clientfs/status"));
+                }
+                finally
+                {
+                    CloudFileLockMgr.Start();
+                }
                 Attach(name, Local("a"));
                 Assert.True(ClientFixture.WaitUntil(() => Has(mClient.CloudFile(name + "/mine.txt"), "local") && Has(mClient.CloudFile(name + "/lsub/deep.txt"), "local deep")
                     && Has(Local("a/theirs.txt"), "cloud") && Has(Local("a/csub/deep.txt"), "cloud deep"), Wait));

@@ -75,6 +75,24 @@ namespace PelleNex.Tests
         }
 
         [Fact]
+        public void FolderMadeAndRemovedBeforeTheSyncNeverReachesTheCloud()
+        {
+            using (SmbSession smb = new SmbSession())
+            {
+                string gone = Unique("gone"), kept = Unique("kept");
+                object h;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, gone, true, CreateDisposition.FILE_CREATE, true));
+                smb.Store.CloseFile(h);
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo(gone, true, new FileDispositionInformation { DeletePending = true }));
+                // the next folder's MKDIR hands the held one to the sync task, which runs them in order
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, kept, true, CreateDisposition.FILE_CREATE, true));
+                smb.Store.CloseFile(h);
+                Assert.True(ClientFixture.WaitUntil(() => Directory.Exists(mClient.CloudFile("/" + kept)), 60));
+                Assert.False(Directory.Exists(mClient.CloudFile("/" + gone)));
+            }
+        }
+
+        [Fact]
         public void PermissionsOfTheCloudFolderAreChecked()
         {
             using (SmbSession smb = new SmbSession())

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using SMBLibrary;
@@ -28,6 +29,19 @@ namespace PelleNex.Tests
                 Assert.Contains("hello.txt", root);
                 Assert.Contains("docs", root);
                 Assert.Contains("readme.txt", smb.List("docs"));
+
+                // the 8.3 short name holds 12 characters at most: a longer name has none, a short one is itself
+                smb.Write("a-name-longer-than-12.txt", Encoding.UTF8.GetBytes("long"));
+                object h;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, "", false, CreateDisposition.FILE_OPEN, true));
+                List<QueryDirectoryFileInformation> both, idBoth;
+                smb.Store.QueryDirectory(out both, h, "*", FileInformationClass.FileBothDirectoryInformation);
+                smb.Store.QueryDirectory(out idBoth, h, "*", FileInformationClass.FileIdBothDirectoryInformation);
+                smb.Store.CloseFile(h);
+                Dictionary<string, string> shortNames = both.Cast<FileBothDirectoryInformation>().ToDictionary(e => e.FileName, e => e.ShortName);
+                Assert.Equal("", shortNames["a-name-longer-than-12.txt"]);
+                Assert.Equal("hello.txt", shortNames["hello.txt"]);
+                Assert.Equal("", idBoth.Cast<FileIdBothDirectoryInformation>().Single(e => e.FileName == "a-name-longer-than-12.txt").ShortName);
             }
         }
 

@@ -100,11 +100,6 @@ namespace PelleNex
             get { return string.Compare(mTask.TaskCmdLine, SystemSyncCmdLine, true) == 0; }
         }
 
-        internal static int RunningTaskCount
-        {
-            get { lock (mRunningTasks) { return mRunningTasks.Count; } }
-        }
-
         public void StartProcess()
         {
             lock (this)

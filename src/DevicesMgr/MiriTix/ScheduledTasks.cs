@@ -63,7 +63,6 @@ namespace PelleNex
         // the rows stay in the store; the running tasks are stopped by TaskScheduler.StopTaskProcess
         public static void UnInitialize()
         {
-            GTrace.TraceI("[ScheduledTasks][uninit]running tasks:" + ScheduledTask.RunningTaskCount);
         }
 
         private static List<WOSCheduledTask> Select(string Where, params object[] args)

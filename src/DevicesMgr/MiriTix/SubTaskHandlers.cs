@@ -34,6 +34,15 @@ namespace PelleNex
             { "LOCALCOPYFOLDERFILES", HandleLocalCopyFolder },
         };
 
+        // the drive's folders removed before their MKDIR ran, and when: CloudFileFCB.CommitDelete sends nothing for them
+        private static Dictionary<string, DateTime> mRemovedDriveFolders = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+
+        public static void OnDriveFolderRemoved(string CloudPath)
+        {
+            lock (mRemovedDriveFolders)
+                mRemovedDriveFolders[CloudPath] = DateTime.Now;
+        }
+
         public static ScheduledSubTaskHandler GetHandler(string TaskName)
         {
             ScheduledSubTaskHandler h;
@@ -90,6 +99,15 @@ namespace PelleNex
         private static void HandleMkdir(SubTask st)
         {
             string cloudPath = CloudPathOf(st.Para1);
+            DateTime removed;
+            lock (mRemovedDriveFolders)
+            {
+                if (mRemovedDriveFolders.TryGetValue(cloudPath, out removed) && removed > st.CreateTime)
+                {
+                    Skip(st, "removed on the drive since it was queued:" + cloudPath);
+                    return;
+                }
+            }
             if (!CloudDone(st, NamespaceAPI.CreateFolder(cloudPath)))
                 return;
             RecentItemsTable.AddLocalChange(cloudPath);

@@ -11,7 +11,7 @@ namespace PelleNex
     /*
      * Backup sets and restore tasks, managed by the cloud's commands (NodeRequestWorker). Each is a scheduled task
      * (a ScheduledTasks row run by its ScheduledTask) whose command line is a BackupJob in JSON: a backup set of one
-     * local folder to one or more cloud target folders, run every IntervalMinutes, with its last and next run; or a
+     * local folder to one or more cloud target folders, run every DefaultIntervalMinutes, with its last and next run; or a
      * restore of a cloud folder into a local folder, run once. When a run is due, OnScheduledRun compares the two
      * sides and queues the subtasks (MKDIR/PUT, LOCALCREATEFOLDER/DOWNLOAD) that ScheduledTask then runs.
      * The command parameters are lines ("\n"); Context answers the new id, the poll's values or the audit.
@@ -30,7 +30,6 @@ namespace PelleNex
             public string Local { get; set; }
             public List<string> Targets { get; set; }
             public string Cloud { get; set; }
-            public int IntervalMinutes { get; set; }
             public DateTime? LastRun { get; set; }
             public DateTime? NextRun { get; set; }
             // the last run: files compared, subtasks queued, why it could not compare
@@ -66,7 +65,6 @@ namespace PelleNex
             job.Type = BackupType;
             job.Local = NormLocal(p[1]);
             job.Targets = new List<string> { NormCloud(p[2]) };
-            job.IntervalMinutes = DefaultIntervalMinutes;
             // a new set runs at once
             job.NextRun = DateTime.UtcNow;
             return AddTask(p[0], "Backup Set " + p[0], job);
@@ -191,7 +189,7 @@ namespace PelleNex
             return Done(sb.ToString());
         }
 
-        // copies each target folder to a time-stamped folder beside it; Context: the copies
+        // copies each target folder to a time-stamped folder beside it
         public static Result AddSnapshot(string Para)
         {
             WOSCheduledTask wt;
@@ -200,7 +198,6 @@ namespace PelleNex
             if (r != null)
                 return r;
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-            List<string> copies = new List<string>();
             foreach (string target in job.Targets)
             {
                 string copy = target + "-snapshot-" + stamp;
@@ -211,9 +208,8 @@ namespace PelleNex
                     return Fail("snapshot of " + target + " failed:" + (cr == null ? "no answer" : cr.Reason));
                 }
                 GTrace.TraceI("[Backup][snapshot]" + target + "," + copy);
-                copies.Add(copy);
             }
-            return Done(string.Join("\n", copies));
+            return Done("");
         }
 
 /********************************************************
@@ -376,7 +372,7 @@ namespace PelleNex
                 if (cur == null)
                     return DateTime.MaxValue;
                 cur.LastRun = now;
-                cur.NextRun = now.AddMinutes(cur.IntervalMinutes > 0 ? cur.IntervalMinutes : DefaultIntervalMinutes);
+                cur.NextRun = now.AddMinutes(DefaultIntervalMinutes);
                 cur.Files = files;
                 cur.Queued = queued;
                 cur.Error = error;
@@ -418,12 +414,7 @@ namespace PelleNex
                         continue;
                     }
                     files++;
-                    // a file already restored (a run interrupted while queueing) is not fetched again
-                    FileNode l = null;
-                    FileInfo fi = new FileInfo(localPath);
-                    if (fi.Exists)
-                        l = new FileNode { Key = fi.Name, Size = fi.Length, LastModifiedTime = fi.LastWriteTimeUtc };
-                    if (NeedsSending(kv.Value, l) && Task.AddSubTask("DOWNLOAD", true, job.Cloud + "/" + kv.Key, localPath, "", kv.Value.Size))
+                    if (Task.AddSubTask("DOWNLOAD", true, job.Cloud + "/" + kv.Key, localPath, "", kv.Value.Size))
                         queued++;
                 }
             }

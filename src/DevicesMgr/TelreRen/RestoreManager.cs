@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using PelleNex;
@@ -8,9 +7,7 @@ namespace DraviFen
 {
     /*
      * Keeps the audit of each restore task (ClientBackupMgr), a line per file downloaded or failed, in the client's
-     * SQLite file (table restore_audit), from the task handling that ScheduledTask reports; and at start lets the
-     * restore tasks that did not finish go on: their failed downloads are tried again (their pending ones and those
-     * cut off in the middle run again anyway when TaskScheduler loads them).
+     * SQLite file (table restore_audit), from the task handling that ScheduledTask reports.
      */
     public static class RestoreManager
     {
@@ -35,17 +32,6 @@ namespace DraviFen
                 return;
             mSubscriber = new AuditSubscriber();
             TaskScheduler.SubscribeToTaskHandling(mSubscriber);
-
-            List<WOSCheduledTask> tasks = ScheduledTasks.GetScheduleTasks();
-            if (tasks == null)
-                return;
-            foreach (WOSCheduledTask wt in tasks)
-            {
-                if (wt.TaskState == (int)SyncTaskStatus.SYNC_TASK_STATUS_COMPLETED || !ClientBackupMgr.IsRestoreTask(wt))
-                    continue;
-                GTrace.TraceI("[Restore][start]unfinished:" + wt.TaskDesc + "," + wt.TaskId);
-                SubTaskMgr.SetTaskState(wt.TaskId, SyncTaskStatus.SYNC_TASK_STATUS_ALLOW);
-            }
         }
 
         private static SqliteConnection Open()

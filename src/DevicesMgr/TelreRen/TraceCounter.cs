@@ -1,16 +1,13 @@
 using System;
-using System.Collections.Generic;
 
 namespace PelleNex
 {
     /*
-     * Client state flags and diagnostic counters: offline is set by the cloud client when the cloud
+     * Client state flags and diagnostic counters (traced): offline is set by the cloud client when the cloud
      * cannot be reached and cleared when it answers; synced once the root has been listed.
      */
     public static class TraceCounter
     {
-        private static Dictionary<int, int> mCounters = new Dictionary<int, int>();
-
         public static bool WOS_IS_OFFLINE { get; set; }
         public static bool WOS_IS_SYNCED { get; set; }
         public static bool WOS_KEEP_CMD_CHANNLE
@@ -20,10 +17,7 @@ namespace PelleNex
 
         public static void SetCounter(int Id, int Value)
         {
-            lock (mCounters)
-            {
-                mCounters[Id] = Value;
-            }
+            GTrace.TraceV("[counter]" + Id + "," + Value);
         }
     }
 }

@@ -51,6 +51,8 @@ namespace PelleNex
 		}
 		public static string GetCurrentLockString()
 		{
+			if (mCFLockMgr == null)
+				return "";
 			return mCFLockMgr.GetLockString();
 		}
 		// instance methods

@@ -915,7 +915,7 @@ namespace PelleNex
                         fdi.AllocationSize = (long)dInfo.Size;
                         fdi.FileAttributes = (SMBLibrary.FileAttributes)(int)dInfo.dwFileAttributes;
                         fdi.EaSize = 0;
-                        fdi.ShortName = dInfo.RecordName;
+                        fdi.ShortName = dInfo.RecordName.Length <= 12 ? dInfo.RecordName : String.Empty;
                         fdi.FileName = dInfo.RecordName;
                         return fdi;
                     }
@@ -940,7 +940,7 @@ namespace PelleNex
                         fdi.EaSize = 0;
                         fdi.Reserved1 = 0;
                         fdi.Reserved2 = 0;
-                        fdi.ShortName = dInfo.RecordName;
+                        fdi.ShortName = dInfo.RecordName.Length <= 12 ? dInfo.RecordName : String.Empty;
                         fdi.FileName = dInfo.RecordName;
                         fdi.FileId = 123;
                         return fdi;

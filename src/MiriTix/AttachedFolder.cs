@@ -560,6 +560,13 @@ namespace PelleNex
         private void OnCloudFolderCreated(FileChangeEntry fce)
         {
             string LocalPath = GetLocalPath(fce.FullPath);
+            RecentChangeItem r = RecentItemsTable.GetFileLastChange(fce.FullPath, fce.ChangeId);
+            if (r != null)
+            {
+                // not the newest chagne (the echo of this client's own MKDIR or move), skip
+                GTrace.AuditW("[AttachedFolder][handle][" + CloudFolder + "][CloudCreateFolder]" + fce.FullPath + "," + LocalPath + ", local newer:" + GetTicksTimeString(fce.ChangeId) + "," + GetTicksTimeString(r.ChangeId));
+                return;
+            }
             GTrace.AuditI("[AttachedFolder][handle][" + CloudFolder + "][CloudCreateFolder]" + fce.FullPath + "," + LocalPath);
             AddSyncTask("LOCALCREATEFOLDER", LocalPath);
         }
@@ -786,7 +793,7 @@ namespace PelleNex
                     else
                     {
                         GTrace.AuditI("[AttachedFolder][" + CloudFolder + "][change][renamefile]" + OldCloudPath + "===>" + CloudPath);
-                        AddSyncTask("MOVEFILE", CloudPath, OldCloudPath);
+                        AddSyncTask("MOVEFILE", CloudPath, OldCloudPath, Target);
                     }
                  }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -148,9 +149,20 @@ namespace PelleNex.Tests
                 File.Delete(Local("c/delete.txt"));
                 Directory.CreateDirectory(Local("c/newdir"));
                 Directory.Move(Local("c/dir"), Local("c/dir2"));
+                // a folder and a file renamed before the sync ran (issue 20)
+                Directory.CreateDirectory(Local("c/untitled"));
+                Write(Local("c/made.txt"), "m");
+                Thread.Sleep(1000);
+                Directory.Move(Local("c/untitled"), Local("c/Projects"));
+                File.Move(Local("c/made.txt"), Local("c/made2.txt"));
                 Assert.True(ClientFixture.WaitUntil(() => Has(mClient.CloudFile(name + "/new.txt"), "new") && Has(mClient.CloudFile(name + "/change.txt"), "changed")
                     && Has(mClient.CloudFile(name + "/renamed.txt"), "r") && !Has(mClient.CloudFile(name + "/rename.txt")) && !Has(mClient.CloudFile(name + "/delete.txt"))
-                    && Has(mClient.CloudFile(name + "/newdir")) && Has(mClient.CloudFile(name + "/dir2/in.txt")) && !Has(mClient.CloudFile(name + "/dir")), Wait));
+                    && Has(mClient.CloudFile(name + "/newdir")) && Has(mClient.CloudFile(name + "/dir2/in.txt")) && !Has(mClient.CloudFile(name + "/dir"))
+                    && Has(mClient.CloudFile(name + "/Projects")) && Has(mClient.CloudFile(name + "/made2.txt"), "m") && !Has(mClient.CloudFile(name + "/untitled")), Wait));
+                // the echo of the client's own MKDIR came before a colleague's new folder: it must not bring the old names back
+                Assert.Contains("true", mClient.CloudPost("api/CreateFolder", new JObject { ["Path"] = "/" + name + "/theirs" }.ToString(), ClientFixture.OtherToken));
+                Assert.True(ClientFixture.WaitUntil(() => Has(Local("c/theirs")), Wait));
+                Assert.False(Has(Local("c/untitled")));
             });
         }
 

@@ -8,7 +8,8 @@ namespace PelleNex
     /*
      * What a ScheduledTask does with each subtask name the client queues. To the cloud (from the drive, attached
      * folders and backup sets): PUT (Para1 cloud path, Para2 the local or cache file, Para3 its modify time),
-     * MKDIR, DELETEFILE, DELETEFOLDER (Para1 cloud path), MOVEFILE, MOVEFOLDER (Para1 new cloud path, Para2 old).
+     * MKDIR, DELETEFILE, DELETEFOLDER (Para1 cloud path), MOVEFILE, MOVEFOLDER (Para1 new cloud path, Para2 old;
+     * an attached folder's MOVEFILE, Para3 the local file).
      * From the cloud (attached folders, restore tasks): DOWNLOAD (Para1 cloud path, Para2 local file), LOCALDELETE,
      * LOCALDELETEFOLDER, LOCALCREATEFOLDER (Para1 local path), LOCALRENAMEFILE, LOCALRENAMEFOLDER, LOCALMOVEFOLDERFILES,
      * LOCALCOPYFOLDERFILES (Para1 new local path, Para2 old). A handler marks a failed subtask REJECTED with its reason
@@ -139,8 +140,8 @@ namespace PelleNex
             Result r = NamespaceAPI.MoveFile(from, to);
             if (IsNotFound(r))
             {
-                // the source never reached the cloud (its upload was skipped): send the drive's cached file under the new name
-                string cacheFile = string.Compare(st.TaskName, "MOVEFILE", true) == 0 ? LocalCachedFile.GetFileCacheForUpload(to) : null;
+                // the source never reached the cloud (its upload was skipped): send the attached folder's local file or the drive's cached file under the new name
+                string cacheFile = string.Compare(st.TaskName, "MOVEFILE", true) != 0 ? null : File.Exists(st.Para3) ? st.Para3 : LocalCachedFile.GetFileCacheForUpload(to);
                 if (string.IsNullOrEmpty(cacheFile))
                 {
                     FileSysDB.UpdateItemUploading(to, 0);

@@ -48,7 +48,8 @@ namespace PelleNex
                     Lockedfile.LockUserName = LockInfos[2];
 
                     DateTime LockTime = DateTime.Now;
-                    DateTime.TryParse(LockInfos[3], out LockTime);
+                    if (!DateTime.TryParse(LockInfos[3], out LockTime))
+                        LockTime = DateTime.Now;
 
                     DateTime ServerTime = DateTime.Now;
                     TimeSpan ts = ServerTime - LockTime;

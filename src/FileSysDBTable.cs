@@ -272,6 +272,9 @@ namespace PelleNex
             catch (Exception ex)
             {
                 GTrace.TraceE("[FileSysDB][exec]" + mTableName + "," + Sql + "," + (Args.Length > 0 ? Args[0] : "") + ", ex:" + ex.Message);
+                // inside ApplyDirChanges' transaction the failure rolls it back
+                if (mBatchConn != null)
+                    throw;
                 return 0;
             }
             finally

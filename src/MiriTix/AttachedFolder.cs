@@ -87,10 +87,10 @@ namespace PelleNex
                     mRootFilter = LocalFolder;
                 else
                     mRootFilter = LocalFolder + LocalOSFileSys.PathSeperator;
-                if (CloudFolder.EndsWith(LocalOSFileSys.PathSeperator))
+                if (CloudFolder.EndsWith("/"))
                     mCloudRootFilter = "/" + CloudFolder;
                 else
-                    mCloudRootFilter = "/" + CloudFolder + LocalOSFileSys.PathSeperator;
+                    mCloudRootFilter = "/" + CloudFolder + "/";
 
                 mTaskMgr = new DropSyncTaskMgr();
 
@@ -128,12 +128,13 @@ namespace PelleNex
             FileChangeManager.Unsubscribe(this);
             GTrace.TraceI("[AttachedFolder][" + CloudFolder + "][" + LocalFolder + "][" + Status + "]Stop");
 
-            if (mWorkerThread != null)
+            Thread worker = mWorkerThread;
+            if (worker != null)
             {
                 mNotifyEvent.Set();
 
                 // wait till its done with init sync  
-                mWorkerThread.Join();
+                worker.Join();
             }
 
             if (mTaskMgr != null)
@@ -805,7 +806,7 @@ namespace PelleNex
 
         private string GetCloudPath(string LocalPath)
         {
-            string cloudpath = LocalPath.Substring(LocalFolder.Length);
+            string cloudpath = LocalPath.Substring(LocalFolder.Length).Replace(LocalOSFileSys.PathSeperator, "/");
             if (cloudpath.StartsWith("/")) 
                 cloudpath = CloudFolder + cloudpath;
             else

@@ -33,6 +33,8 @@ namespace PelleNex
             if (ClientOSEnv.DotNetOnlyClient)
             {
                 AttachedFolderMgr.Stop();
+                // the drive's sync tasks still waiting for their interval go to the sync task before it stops
+                SyncTaskMgr.Stop();
                 TaskScheduler.StopTaskProcess();
             }
             CloudPorxy.Stop();

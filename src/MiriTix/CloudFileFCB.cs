@@ -308,10 +308,13 @@ namespace PelleNex
             sb.AppendLine(CloudFilePath + "\n State=" + State + ", SyncedOffset=" + SyncedOffset
                 + ", Uploading:" + Uploading + ", Dirty=" + Dirty + ", Size=" + Size
                 + ", CacheTime=" + CacheTime.ToLocalTime().ToString());
-            foreach (CloudFileHandle h in mOpeningHandles)
+            lock (mOpeningHandles)
             {
-                sb.AppendLine("[h]" + h.HandleId + ", Access:" + CloudFileHandleMgr.GetAccessMaskString(h.DesiredAccessMask)
-                    + ", share:" + h.FileShareAccess + ", pos:" + h.FileAccessPosition + "," + h.ProcInfo);
+                foreach (CloudFileHandle h in mOpeningHandles)
+                {
+                    sb.AppendLine("[h]" + h.HandleId + ", Access:" + CloudFileHandleMgr.GetAccessMaskString(h.DesiredAccessMask)
+                        + ", share:" + h.FileShareAccess + ", pos:" + h.FileAccessPosition + "," + h.ProcInfo);
+                }
             }
             sb.AppendLine("-------------------------------------------------------------------------------------------------------------------------------------------------------------------------------");
         }
@@ -507,6 +510,9 @@ namespace PelleNex
         {
             if (CTime.Year > 1990)
                 CreationTime = CTime;
+            // no attributes (0) leaves them as they are; a file stays a file and a folder a folder
+            if (attr != 0)
+                FileAttr = (attr & ~SMBLibrary.FileAttributes.Directory) | (FileAttr & SMBLibrary.FileAttributes.Directory);
             LastModifyTime = ModifyTime;
             ChangeTime = ChTime;
             AccessTime = ATime;

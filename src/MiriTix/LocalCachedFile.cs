@@ -62,7 +62,9 @@ namespace PelleNex
                     GTrace.TraceI("[cache][rename]" + OldPath + "===>" + NewPath + ", no cache");
                     return;
                 }
-                RemoveLocal(newLocal);
+                // a rename by letter case alone on a file system that ignores case: the target is the cache itself
+                if (string.Compare(oldLocal, newLocal, true) != 0)
+                    RemoveLocal(newLocal);
                 Directory.CreateDirectory(Path.GetDirectoryName(newLocal));
                 if (Directory.Exists(oldLocal))
                     Directory.Move(oldLocal, newLocal);

@@ -615,6 +615,7 @@ namespace PelleNex
             catch (Exception e)
             {
                 GTrace.TraceE("[websvr][HandleGetScheduledTasks][Full]" + e);
+                LocalWebServer.SendResponse(context, WebResultCode.Fail, new WebError { Message = e.Message }.ToString());
             }
         }
         private static void HandleResumeScheduledTask(HttpListenerContext context)

@@ -68,6 +68,13 @@ namespace PelleNex
                     if (mWaitEvent.WaitOne(mMonitorInterval))
                     {
                         GTrace.TraceW("[Task][Mgr]exit with notification");
+                        // what still waits for the interval goes to the sync task
+                        lock (mLock)
+                        {
+                            if (mPendingTasks.Count != 0)
+                                TaskScheduler.AddSyncTasks(mPendingTasks);
+                            mPendingTasks = new List<SubTask>();
+                        }
                         return;
                     }
 

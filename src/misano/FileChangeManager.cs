@@ -191,7 +191,8 @@ namespace PelleNex
 
             ResetParentFolderCacheTime(gfc.ResolvedFileName);
             changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_REMOVED, gfc.ResolvedFileName, ChangeEntryType.file, gfc.ChangeId));
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, dstPath, ChangeEntryType.file, gfc.ChangeId));
+            if (!String.IsNullOrEmpty(dstPath))
+                changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, dstPath, ChangeEntryType.file, gfc.ChangeId));
         }
         void HandleMoveFolderFiles(GladFileChangeEntry gfc, List<FileChangeEntry> changes)
         {
@@ -202,13 +203,16 @@ namespace PelleNex
             ResetItemCacheTime(gfc.ResolvedFileName);
             GTrace.TraceI("[ChangeMgr][change][movefolefiles]" + gfc.ResolvedFileName + "===>" + dstPath);
             changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_OLD_NAME, gfc.ResolvedFileName, ChangeEntryType.folder, gfc.ChangeId));
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME, dstPath, ChangeEntryType.folder, gfc.ResolvedFileName, CloudChangeAction.movefolderfiles, gfc.ChangeId));
+            if (!String.IsNullOrEmpty(dstPath))
+                changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME, dstPath, ChangeEntryType.folder, gfc.ResolvedFileName, CloudChangeAction.movefolderfiles, gfc.ChangeId));
         }
 
         void HandleCopyFolderFiles(GladFileChangeEntry gfc, List<FileChangeEntry> changes)
         {
             string dstPath = GetDestFilePath(gfc);
             GTrace.TraceI("[ChangeMgr][change][copyfolerfiles]" + gfc.ResolvedFileName + "===>" + dstPath);
+            if (String.IsNullOrEmpty(dstPath))
+                return;
             changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_OLD_NAME, gfc.ResolvedFileName, ChangeEntryType.folder, gfc.ChangeId));
             changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME, dstPath, ChangeEntryType.folder, gfc.ResolvedFileName, CloudChangeAction.copyfolderfiles, gfc.ChangeId));
         }

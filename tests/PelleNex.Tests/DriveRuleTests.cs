@@ -68,8 +68,12 @@ namespace PelleNex.Tests
                 object h;
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out h, name, false, CreateDisposition.FILE_OPEN));
                 Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, Create(smb, name, CreateDisposition.FILE_CREATE, out status));
+                // the same through the process-name overload (CreateNew): of a file open or closed
+                object mine;
+                Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, CloudFileHandleMgr.CreateNew(out mine, "/" + name, false, "test").StatusCode);
                 smb.Store.CloseFile(h);
                 Assert.True(ClientFixture.WaitUntil(() => !ClientFixture.Get("/clientfs/handles").Contains(name), 10));
+                Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, CloudFileHandleMgr.CreateNew(out mine, "/" + name, false, "test").StatusCode);
                 Assert.True(ClientFixture.WaitUntil(() => File.Exists(mClient.CloudFile("/" + name)) && File.ReadAllText(mClient.CloudFile("/" + name)) == "3rd", 60));
             }
         }
@@ -213,6 +217,10 @@ namespace PelleNex.Tests
                 smb.Store.CloseFile(h);
                 FileBasicInformation basic = (FileBasicInformation)info;
                 Assert.True(basic.CreationTime.Time.Value.Year > 1990);
+
+                // the attributes set are kept
+                Assert.Equal(NTStatus.STATUS_SUCCESS, smb.SetInfo(name, false, new FileBasicInformation { FileAttributes = FileAttributes.ReadOnly }));
+                Assert.Equal((uint)FileAttributes.ReadOnly, FileSysDB.GetCloudFileInfo("/" + name).dwFileAttributes);
             }
         }
     }

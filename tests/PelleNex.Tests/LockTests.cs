@@ -89,6 +89,7 @@ namespace PelleNex.Tests
                 object reader, writer;
                 Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Open(out reader, theirs.Substring(1), false, CreateDisposition.FILE_OPEN));
                 Assert.Equal(NTStatus.STATUS_ACCESS_DENIED, smb.Open(out writer, theirs.Substring(1), true, CreateDisposition.FILE_OPEN));
+                Assert.Equal(NTStatus.STATUS_ACCESS_DENIED, CloudFileHandleMgr.OpenExistingFile(out writer, theirs, false, "test").StatusCode);
                 smb.Store.CloseFile(reader);
                 Assert.Contains(ClientFixture.UiCommands(), c => c.Contains("Locked by:colleague"));
                 Assert.Equal("theirs", Encoding.UTF8.GetString(smb.Read(theirs.Substring(1))));

@@ -42,6 +42,12 @@ namespace PelleNex.Tests
                 Assert.Equal("", shortNames["a-name-longer-than-12.txt"]);
                 Assert.Equal("hello.txt", shortNames["hello.txt"]);
                 Assert.Equal("", idBoth.Cast<FileIdBothDirectoryInformation>().Single(e => e.FileName == "a-name-longer-than-12.txt").ShortName);
+
+                // a name with compatibility characters (a ligature, full-width letters) is listed and read as the cloud has it
+                string wide = "\uFB01le-\uFF57\uFF49\uFF44\uFF45.txt";
+                mClient.CloudPut("/docs/" + wide, "wide");
+                Assert.True(ClientFixture.WaitUntil(() => smb.List("docs").Contains(wide), 60));
+                Assert.Equal("wide", Encoding.UTF8.GetString(smb.Read("docs/" + wide)));
             }
         }
 

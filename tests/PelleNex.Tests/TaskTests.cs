@@ -77,6 +77,11 @@ namespace PelleNex.Tests
                 JToken status = Page("/mmc/sync_status.js");
                 Assert.Equal("Paused", (string)status["TaskStatusDesc"]);
                 Assert.True((long)status["TotalTaskCount"] >= 1);
+                // with no sync-down task the combined figures are the sync task's own
+                int state = 0, total = 0, progress = 0, errors = 0, failed = 0, combined = 0;
+                Assert.True(TaskScheduler.GetSingleTaskStateEx(id, ref state, ref total, ref progress, ref errors, ref failed));
+                Assert.True(TaskScheduler.GetCombinedTaskStateEx(ref state, ref combined, ref progress, ref errors, ref failed));
+                Assert.Equal(total, combined);
                 Assert.False(File.Exists(local));
             }
             finally
@@ -196,6 +201,15 @@ namespace PelleNex.Tests
                 Assert.Empty(Mine(local));
                 drop.Flush();
                 Assert.Equal(new[] { "LOCALCREATEFOLDER " + local + "/f", "LOCALDELETE " + local + "/g" }, Mine(local));
+
+                // a manager stopped within the interval hands on what it holds
+                drop.AddSyncTask(new SubTask { TaskName = "LOCALDELETE", Para1 = local + "/h", CreateTime = DateTime.Now });
+                drop.StopMonitor();
+                SyncTaskMgr mgr = new SyncTaskMgr();
+                mgr.AddSyncTask(new SubTask { TaskName = "PUT", Para1 = p + "/held", Para2 = local, CreateTime = DateTime.Now });
+                mgr.StopMonitor();
+                Assert.Contains("LOCALDELETE " + local + "/h", Mine(local));
+                Assert.Contains("PUT " + p + "/held", Mine(p));
             }
             finally
             {

@@ -19,6 +19,16 @@ namespace PelleNex.Tests
         }
 
         [Fact]
+        public void AServerListensOnItsOwnPort()
+        {
+            int port = ClientFixture.FreePort();
+            LocalWebServer server = new LocalWebServer { ListentPort = port };
+            server.StartListen();
+            Assert.True(ClientFixture.WaitUntil(() => ClientFixture.Http.GetStringAsync("http://localhost:" + port + "/status").Result.Contains("Status"), 10));
+            Assert.Equal(port, server.ListentPort);
+        }
+
+        [Fact]
         public void UiCommandsAreHandedOutOldestFirstThenNop()
         {
             ClientFixture.UiCommands();

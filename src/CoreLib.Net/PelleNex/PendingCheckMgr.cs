@@ -79,6 +79,7 @@ namespace PelleNex
                 return WOSRESULT.WR_SUCCESS;
             }
             Trace.WriteLine("[cshell][CheckoutFile][lock]failed: " + Uri);
+            NamespaceAPIBase.XMLDistributedUnLockFileEx(ClientOSEnv.AccessPoint, ClientOSEnv.SessionToken, Uri, ClientOSEnv.InstanceId);
             return new WOSRESULT(WR_E_UNEXPECTED, "failed to lock");
         }
 

@@ -32,6 +32,8 @@ namespace PelleNex
         private DateTime mNextRunTime = DateTime.MaxValue;
         private long mProcessedCount = 0;
         private long mSkipCount = 0;
+        // the duplicates refused since the last run began; the next run counts them among its skipped ones
+        private long mDupCount = 0;
 
         public ScheduledTask(WOSCheduledTask t)
         {
@@ -74,7 +76,7 @@ namespace PelleNex
         {
             get
             {
-                return mProcessedCount + mSkipCount + FailedCount
+                return mProcessedCount + SkipCount + FailedCount
                     + mSubTasks.GetTaskCountByState(SyncTaskStatus.SYNC_TASK_STATUS_ALLOW)
                     + mSubTasks.GetTaskCountByState(SyncTaskStatus.SYNC_TASK_STATUS_PROCESSING);
             }
@@ -93,7 +95,7 @@ namespace PelleNex
         }
 
         // the subtasks of the current (or last) run that needed nothing done, and the duplicates not queued
-        public long SkipCount { get { return mSkipCount; } }
+        public long SkipCount { get { return mSkipCount + Interlocked.Read(ref mDupCount); } }
 
         private bool IsSystemSync
         {
@@ -150,7 +152,7 @@ namespace PelleNex
                 if (CheckDup && mSubTasks.HasPendingTask(TaskName, Para1, Para2, Para3))
                 {
                     GTrace.TraceI("[ScheduledTask][add][dup]" + TaskName + "," + Para1);
-                    Interlocked.Increment(ref mSkipCount);
+                    Interlocked.Increment(ref mDupCount);
                     return true;
                 }
                 SubTask st = new SubTask();
@@ -229,7 +231,8 @@ namespace PelleNex
 
         private void Worker()
         {
-            while (!mEnd)
+            // a worker left busy by a stop that timed out ends when it finds another one started in its place
+            while (!mEnd && mThread == Thread.CurrentThread)
             {
                 int waitMs = Timeout.Infinite;
                 try
@@ -284,7 +287,8 @@ namespace PelleNex
             }
             lock (mRunningTasks)
             {
-                mRunningTasks.Remove(this);
+                if (mThread == Thread.CurrentThread)
+                    mRunningTasks.Remove(this);
             }
             GTrace.TraceI("[ScheduledTask][exit]" + TaskDesc + "," + TaskId);
         }
@@ -293,7 +297,7 @@ namespace PelleNex
         private bool CanRun()
         {
             WOSCheduledTask wt = ScheduledTasks.GetTaskByTaskId(TaskId);
-            return !mEnd && wt != null && wt.TaskState != (int)SyncTaskStatus.SYNC_TASK_STATUS_DISABLED;
+            return !mEnd && mThread == Thread.CurrentThread && wt != null && wt.TaskState != (int)SyncTaskStatus.SYNC_TASK_STATUS_DISABLED;
         }
 
         private void RunPendingTasks()
@@ -312,7 +316,7 @@ namespace PelleNex
                         mRunning = true;
                         ScheduledTasks.SetRunState(TaskId, SyncTaskStatus.SYNC_TASK_STATUS_PROCESSING);
                         mProcessedCount = 0;
-                        mSkipCount = 0;
+                        mSkipCount = Interlocked.Exchange(ref mDupCount, 0);
                         if (IsSystemSync)
                             mLastRunTime = DateTime.Now;
                         GTrace.TraceI("[ScheduledTask][run]" + TaskDesc + ", begin");

@@ -121,7 +121,10 @@ namespace PelleNex
                         mSyncTask = task;
                     try
                     {
-                        mScheduledTasks.Add(task.TaskId, task);
+                        lock (mScheduledTasks)
+                        {
+                            mScheduledTasks.Add(task.TaskId, task);
+                        }
                     }
                     catch (Exception)
                     {
@@ -158,7 +161,10 @@ namespace PelleNex
                 mSyncTask = task;
                 try
                 {
-                    mScheduledTasks.Add(task.TaskId, task);
+                    lock (mScheduledTasks)
+                    {
+                        mScheduledTasks.Add(task.TaskId, task);
+                    }
                 }
                 catch (Exception)
                 {
@@ -173,12 +179,17 @@ namespace PelleNex
         {
             try
             {
-                foreach(ScheduledTask task in mScheduledTasks.Values)
+                List<ScheduledTask> tasks;
+                lock (mScheduledTasks)
+                {
+                    tasks = new List<ScheduledTask>(mScheduledTasks.Values);
+                    mScheduledTasks.Clear();
+                }
+                foreach(ScheduledTask task in tasks)
                 {
                     task.StopProcess();
                 }
 
-                mScheduledTasks = new Dictionary<string,ScheduledTask>();
                 mSyncTask =  null;
             }
             catch(Exception)
@@ -431,7 +442,8 @@ namespace PelleNex
             Failed = 0;
 
             GetSingleTaskStateEx(SystemSyncTaskId, ref TaskState, ref Total, ref Progress, ref ECount, ref Failed);
-            GetSingleTaskStateEx(SystemSyncDownTaskId, ref TaskState, ref Total, ref Progress, ref ECount, ref Failed);
+            if (!String.IsNullOrEmpty(SystemSyncDownTaskId))
+                GetSingleTaskStateEx(SystemSyncDownTaskId, ref TaskState, ref Total, ref Progress, ref ECount, ref Failed);
 
 
 

@@ -639,7 +639,7 @@ namespace PelleNex
         private static string NormLocal(string LocalPath)
         {
             string p = Path.GetFullPath(LocalPath);
-            return p.Length > 1 ? p.TrimEnd(Path.DirectorySeparatorChar) : p;
+            return p == Path.GetPathRoot(p) ? p : p.TrimEnd(Path.DirectorySeparatorChar);
         }
 
         private static Result FromWos(WOSRESULT wr, string Context)

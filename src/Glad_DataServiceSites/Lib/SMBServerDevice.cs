@@ -49,6 +49,7 @@ namespace PelleNex
             catch (Exception err)
             {
                 GTrace.TraceE("[SMB]start excep:" + err.ToString());
+                throw;
             }
         }
 

@@ -40,10 +40,9 @@ namespace PelleNex
                 try
                 {
                     listener = new HttpListener();
-                    prefix = "http://localhost:7654/";
+                    prefix = "http://localhost:" + ListentPort + "/";
                     listener.Prefixes.Add(prefix);
                     listener.Start(); //start listening
-                    ListentPort = i;
                     ListentPrefix = prefix;
                     break;
                 }
@@ -120,10 +119,11 @@ namespace PelleNex
 
             // This writes the response information to the buffered stream, getting it ready to be sent.
             response.ContentLength64 = buffer.Length;
-            Stream output = response.OutputStream;
-            output.Write(buffer, 0, buffer.Length);
             // You must close the output stream.
-            output.Close();
+            using (Stream output = response.OutputStream)
+            {
+                output.Write(buffer, 0, buffer.Length);
+            }
 
         }
 
@@ -211,10 +211,11 @@ namespace PelleNex
             byte[] buffer = System.Text.Encoding.UTF8.GetBytes(str);
             response.ContentType = mimeType;
             response.ContentLength64 = buffer.Length;
-            Stream output = response.OutputStream;
-            output.Write(buffer, 0, buffer.Length);
             // You must close the output stream.
-            output.Close();
+            using (Stream output = response.OutputStream)
+            {
+                output.Write(buffer, 0, buffer.Length);
+            }
         }
     }
 }

@@ -395,6 +395,9 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[h][create][fcbexits]" + path + ",[" + desiredAccess + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "]");
                     fileStatus = FileStatus.FILE_EXISTS;
+                    lock (mFCBDict)
+                        if (fcb.Release() == 0)
+                            mFCBDict.Remove(path);
                     return new WOSRESULT(STATUS_NAME_COLLISION, "FCB already exists");
                 }
 
@@ -405,6 +408,9 @@ namespace PelleNex
                     if ((fcb.Uploading == 0) && (fcb.NewFile == 0) && (!fileAttributes.HasFlag(FileSystemEntryFlags.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
                     {
                         GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess + "],[" + permission + "],[],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "],[" + ProcName + "], lock failed");
+                        lock (mFCBDict)
+                            if (fcb.Release() == 0)
+                                mFCBDict.Remove(path);
                         return WOSRESULT.WR_ACCESS_DENINED;
                     }
                 }
@@ -445,6 +451,12 @@ namespace PelleNex
                         GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "],[" + ProcName + "], Disabled");
                         return new WOSRESULT(STATUS_FILE_DISABLED, "File disabled");
                     }
+                }
+
+                if (fi != null && createDisposition == CreateDisposition.FILE_CREATE)
+                {
+                    fileStatus = FileStatus.FILE_EXISTS;
+                    return new WOSRESULT(STATUS_NAME_COLLISION, "File already exists");
                 }
 
                 if (fi != null)

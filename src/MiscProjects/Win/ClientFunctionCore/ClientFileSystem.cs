@@ -108,16 +108,24 @@ namespace PelleNex
 
         public static void Stop()
         {
-            #region stop only winclient FS
+            #region stop what Start started for the .NET-only client
             mCacheMgr.Stop ();
             mDirTaskWorkers.Reset ();
-            if (ClientOSEnv.ClientEnvType == EnvOSType.Windows)
+            if (ClientOSEnv.DotNetOnlyClient)
             {
                 DriveUsed = 0L;
                 DriveQuota = 1024L * 1024L * 1024L;
                 #region SMB2 provider
                 LocalWebServer.RemoveRequestHandler("/clientfs/handles");
                 LocalWebServer.RemoveRequestHandler("/clientfs/status");
+                LocalWebServer.RemoveRequestHandler("/clientfs/fileattr");
+                LocalWebServer.RemoveRequestHandler("/clientfs/finderfileattr");
+                LocalWebServer.RemoveRequestHandler("/clientfs/fileaction");
+                LocalWebServer.RemoveRequestHandler("/clientfs/ensureitemexists");
+                #endregion
+
+                #region Offline Monitor
+                mOfflineMonitor.Stop ();
                 #endregion
 
                 #region LocalOpenFileMgr stop

@@ -112,10 +112,13 @@ namespace PelleNex
                     }
                 }
                 GTrace.TraceI("[CloudFile][WFunc][ReadFromCloud]" + mCloudPath + ", done");
+                SyncStatus = CloudFileSyncStatus.completed;
             }
             catch (Exception ex)
             {
                 GTrace.TraceE(string.Format("[CloudFile][WFunc][ReadFromCloud]{0}, {1}", mCloudPath, ex));
+                SyncResult = new WOSRESULT(ex);
+                SyncStatus = CloudFileSyncStatus.failed;
             }
             finally
             {

@@ -40,6 +40,21 @@ namespace PelleNex
             GTrace.TraceI("[Offline]started");
         }
 
+        public void Stop()
+        {
+            Thread t;
+            lock (mPending)
+            {
+                t = mWorkerThread;
+                mWorkerThread = null;
+            }
+            if (t == null)
+                return;
+            mNotifyEvent.Set();
+            t.Join();
+            GTrace.TraceI("[Offline]stopped");
+        }
+
         public void AddSyncItem(SyncItem Item)
         {
             GTrace.TraceI("[Offline][add]" + Item.ItemPath + ", folder:" + Item.IsFolder + ", subtree:" + Item.IncludeSubtree);
@@ -53,7 +68,8 @@ namespace PelleNex
         private void WorkerFunc()
         {
             bool fullPass = true;
-            while (true)
+            // until Stop, or a Start after it, puts another thread in its place
+            while (mWorkerThread == Thread.CurrentThread)
             {
                 try
                 {

@@ -63,7 +63,7 @@ namespace PelleNex
 			FCB = fcb;
 			FileAccessPosition = 0;
 			OwnerProcessId = 0;
-			OwnerProcessName = "xxxx";
+			OwnerProcessName = ProcessName;
 			DesiredAccessMask = desiredAccess;
 			FileShareAccess = shareAccess;
 			SecContext = sc;

@@ -46,7 +46,7 @@ namespace PelleNex
 		}
 		private static void HandleGetLocks(System.Net.HttpListenerContext context)
 		{
-			string lockstatus = mCFLockMgr.GetLockString();
+			string lockstatus = GetCurrentLockString();
 			LocalWebServer.OutputToResponse(context, "text/log", lockstatus);
 		}
 		public static string GetCurrentLockString()
@@ -183,6 +183,7 @@ namespace PelleNex
 				mNotifyEvent.Set();
 				mWorkerThread.Join();
 				mWorkerThread = null;
+				mNotifyEvent.Close();
 			}
 			GTrace.TraceI("[[CloudLock]]stopped");
 		
@@ -266,7 +267,7 @@ namespace PelleNex
 
 			foreach (CloudFileLock cl in AttemptToLock)
 			{
-				if (LockEnanbled)
+				if (mEnableDisLocking)
 				{
 					cl.Lock();
 					GTrace.TraceW("[CloudLock][Openfile][Lock][grab]" + cl.CloudFilePath + "," + cl.LockStatus);
@@ -289,7 +290,7 @@ namespace PelleNex
 
 					if (cl != null)
 					{
-						if (!LockEnanbled)
+						if (!mEnableDisLocking)
 						{
 							GTrace.TraceI("[CloudLock][grab]" + FilePath + ", existing lock grabbed, lock disabled");
 							return true;
@@ -310,7 +311,7 @@ namespace PelleNex
 					cl = new CloudFileLock(FilePath);
 					mLocks[FilePath] = cl;
 
-					if (!LockEnanbled)
+					if (!mEnableDisLocking)
 					{
 						GTrace.TraceI("[CloudLock][grab]" + FilePath + ", new lock grabbed, lock disabled");
 						return true;
@@ -338,7 +339,7 @@ namespace PelleNex
 	  public string GetLockString()
 		{
 			StringBuilder sb = new StringBuilder();
-			sb.AppendLine("Lock Enabled:" + LockEnanbled.ToString());
+			sb.AppendLine("Lock Enabled:" + mEnableDisLocking.ToString());
 			
 			lock (this.mLocks)
 			{

@@ -193,8 +193,12 @@ namespace PelleNex
             }
 
             af.Stop();
+            af.Delete();
 
-            mAttachedFolders.Remove(af);
+            lock (mLock)
+            {
+                mAttachedFolders.Remove(af);
+            }
 
             return WOSRESULT.WR_SUCCESS;
         }
@@ -260,9 +264,13 @@ namespace PelleNex
 
             //stop it
             af.Stop();
+            af.Delete();
 
             //remove it from the memory
-            mAttachedFolders.Remove(af);
+            lock (mLock)
+            {
+                mAttachedFolders.Remove(af);
+            }
 
             return WOSRESULT.WR_SUCCESS;
 

@@ -56,6 +56,7 @@ namespace PelleNex
 
                         GTrace.TraceW("[DropTask][Mgr]exit with notification");
 
+                        Flush(); //what still waits goes to the sync task
                         return; //exit
 
                     }

@@ -358,7 +358,7 @@ namespace PelleNex
                 dInfo = new CloudFileInfo();
                 dInfo.Size = 9900009;
                 dInfo.dwFileAttributes = (uint)System.IO.FileAttributes.Normal;
-                dInfo.CreationTime = (uint)DateTime.Now.ToFileTime();
+                dInfo.CreationTime = (ulong)DateTime.Now.ToFileTime();
                 dInfo.LastAccessTime = (long)dInfo.CreationTime;
                 dInfo.LastModifyTime = dInfo.CreationTime;
                 dInfo.RecordName = "gladrootver~~~";
@@ -908,7 +908,7 @@ namespace PelleNex
                     {
                         FileBothDirectoryInformation fdi = new FileBothDirectoryInformation();
                         fdi.CreationTime = DateTime.FromFileTime((long)dInfo.CreationTime);
-                        fdi.LastAccessTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
+                        fdi.LastAccessTime = DateTime.FromFileTime((long)dInfo.LastAccessTime);
                         fdi.LastWriteTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.ChangeTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.EndOfFile = (long)dInfo.Size;
@@ -975,7 +975,7 @@ namespace PelleNex
         
         private string ToMacString(string s)
         {
-            return s.Normalize(NormalizationForm.FormKC);
+            return s.Normalize(NormalizationForm.FormC);
         }
 
         private string FromMacString(string s)

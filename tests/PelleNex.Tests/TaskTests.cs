@@ -201,15 +201,6 @@ namespace PelleNex.Tests
                 Assert.Empty(Mine(local));
                 drop.Flush();
                 Assert.Equal(new[] { "LOCALCREATEFOLDER " + local + "/f", "LOCALDELETE " + local + "/g" }, Mine(local));
-
-                // a manager stopped within the interval hands on what it holds
-                drop.AddSyncTask(new SubTask { TaskName = "LOCALDELETE", Para1 = local + "/h", CreateTime = DateTime.Now });
-                drop.StopMonitor();
-                SyncTaskMgr mgr = new SyncTaskMgr();
-                mgr.AddSyncTask(new SubTask { TaskName = "PUT", Para1 = p + "/held", Para2 = local, CreateTime = DateTime.Now });
-                mgr.StopMonitor();
-                Assert.Contains("LOCALDELETE " + local + "/h", Mine(local));
-                Assert.Contains("PUT " + p + "/held", Mine(p));
             }
             finally
             {

@@ -93,7 +93,7 @@ namespace user
         public List<NamedValue> MetaList { get; set; }
     }
 
-    public class TallanorStorageDescriptor
+    public class StorageDescriptor
     {
         public string Name { get; set; }
         public string Guid { get; set; }

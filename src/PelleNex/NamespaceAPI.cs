@@ -50,7 +50,7 @@ namespace PelleNex
             return WOSRESULT.WR_SUCCESS;
         }
 
-        public static Result AddStorage(string CloudFolder, TallanorStorageDescriptor Descr)
+        public static Result AddStorage(string CloudFolder, StorageDescriptor Descr)
         {
             return NamespaceAPIBase.Call<Result>("AddStorage", new { CloudFolder = CloudFolder, Descr = Descr, InstanceId = ClientOSEnv.InstanceId });
         }

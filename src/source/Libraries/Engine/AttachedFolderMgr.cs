@@ -78,8 +78,8 @@ namespace PelleNex
         public static WOSRESULT AddNewAttachedFoler(
             string CloudFolder, string LocalFolder)
         {
-            TallanorStorageDescriptor descr =
-                new TallanorStorageDescriptor();
+            StorageDescriptor descr =
+                new StorageDescriptor();
 
             descr.Name = CloudFolder;
             descr.Guid = "{5F2D946D-EBE5-45ee-8F6E-EC37E9CDFEB5}";

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace PelleNex.Tests
 {
-    // issue 7: distributed file locks, open-file tracking, check-out and check-in, against the stand-in cloud
+    // distributed file locks, open-file tracking, check-out and check-in, against the stand-in cloud
     [Collection("client")]
     public class LockTests
     {

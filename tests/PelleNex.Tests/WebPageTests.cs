@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PelleNex.Tests
 {
-    // issue 9: the local web server's own pages
+    // the local web server's own pages
     [Collection("client")]
     public class WebPageTests
     {

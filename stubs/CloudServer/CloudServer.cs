@@ -1,5 +1,5 @@
 // The stand-in for the cloud server: it serves the calls that the client makes (src/PelleNex/NamespaceAPI.cs,
-// NamespaceAPIBase.cs, MiriTix/ClientCoreSDKBase.cs) on a folder on disk, keeping its other state in memory.
+// NamespaceAPIBase.cs, src/ClientCoreSDKBase.cs) on a folder on disk, keeping its other state in memory.
 //
 // Every call carries the token as "Authorization: Bearer TOKEN"; a token that is neither --token nor --other-token
 // gets {"Success":false,"Reason":"Authentication_Token_Expired"}. Calls made with --other-token act as that other

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PelleNex.Tests
 {
-    // issue 6: attached folders, a local folder kept in two-way sync with a cloud folder
+    // attached folders, a local folder kept in two-way sync with a cloud folder
     [Collection("client")]
     public class AttachedFolderTests
     {
@@ -149,7 +149,7 @@ namespace PelleNex.Tests
                 File.Delete(Local("c/delete.txt"));
                 Directory.CreateDirectory(Local("c/newdir"));
                 Directory.Move(Local("c/dir"), Local("c/dir2"));
-                // a folder and a file renamed before the sync ran (issue 20)
+                // a folder and a file renamed before the sync ran
                 Directory.CreateDirectory(Local("c/untitled"));
                 Write(Local("c/made.txt"), "m");
                 Thread.Sleep(1000);

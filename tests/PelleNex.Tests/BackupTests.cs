@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PelleNex.Tests
 {
-    // issue 10: backup sets and restore tasks, run by the cloud's commands
+    // backup sets and restore tasks, run by the cloud's commands
     [Collection("client")]
     public class BackupTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace PelleNex.Tests
 {
-    // issue 5: the cloud change feed and the cloud's commands to this device
+    // the cloud change feed and the cloud's commands to this device
     [Collection("client")]
     public class FeedAndCommandTests
     {

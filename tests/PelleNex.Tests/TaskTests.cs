@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PelleNex.Tests
 {
-    // issue 4: sync tasks and the task scheduler, through the MMC pages
+    // sync tasks and the task scheduler, through the MMC pages
     [Collection("client")]
     public class TaskTests
     {

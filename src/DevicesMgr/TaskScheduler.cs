@@ -480,7 +480,7 @@ namespace PelleNex
             {
                 ScheduledTasks.SetTaskState(TaskId, SyncTaskStatus.SYNC_TASK_STATUS_DISABLED);
                 ClientOSEnv.OnScheduleTaskChanged();
-                return new WOSRESULT(0u);
+                return new WOSRESULT(WOSRESULT.WR_CODE_SUCCESS);
             }
             catch (Exception ex)
             {
@@ -496,7 +496,7 @@ namespace PelleNex
                 ScheduledTasks.SetTaskState(TaskId, SyncTaskStatus.SYNC_TASK_STATUS_ALLOW);
                 SubTaskMgr.SetTaskState(TaskId, SyncTaskStatus.SYNC_TASK_STATUS_ALLOW);
                 ClientOSEnv.OnScheduleTaskChanged();
-                return new WOSRESULT(0u);
+                return new WOSRESULT(WOSRESULT.WR_CODE_SUCCESS);
             }
             catch (Exception ex)
             {
@@ -512,7 +512,7 @@ namespace PelleNex
                 SubTaskMgr.SetTaskStateEx(TaskId, SyncTaskStatus.SYNC_TASK_STATUS_ALLOW);
                 ScheduledTasks.StartTaskNow(TaskId);
 
-                return new WOSRESULT(0u);
+                return new WOSRESULT(WOSRESULT.WR_CODE_SUCCESS);
             }
             catch (Exception ex)
             {
@@ -530,7 +530,7 @@ namespace PelleNex
                 {
                     SubTaskMgr.Close(TaskId);
                 }
-                return new WOSRESULT(0u);
+                return new WOSRESULT(WOSRESULT.WR_CODE_SUCCESS);
             }
             catch (Exception ex)
             {

@@ -97,7 +97,7 @@ namespace PelleNex
                 GTrace.TraceE("[AttchedFolder][mgr][add]" + CloudFolder + "," + LocalFolder
                     + ", failed");
 
-                return new WOSRESULT(0xDEAD0001, "failed to commit");
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to commit");
 
             }
 
@@ -108,7 +108,7 @@ namespace PelleNex
                     + ", failed:" + ret.Reason);
 
 
-                return new WOSRESULT(0xDEAD0001, "failed to commit:" + ret.Reason);
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to commit:" + ret.Reason);
 
             }
 
@@ -157,7 +157,7 @@ namespace PelleNex
                     GTrace.TraceE("[AttchedFolder][mgr][stop]" + CloudFolder
                     + ", not found");
 
-                    return new WOSRESULT(0xDEAD0048,
+                    return new WOSRESULT(WOSRESULT.WR_CODE_NOT_FOUND,
                             FAILED_REASON.DROP_FOLDER_NOT_FOUND.ToString());
 
                 }
@@ -177,7 +177,7 @@ namespace PelleNex
                     + ", failed");
 
 
-                return new WOSRESULT(0xDEAD0001, "failed to commit");
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to commit");
 
             }
 
@@ -187,7 +187,7 @@ namespace PelleNex
                 GTrace.TraceE("[AttchedFolder][mgr][stop]" + CloudFolder + "" 
                     + ", failed:" + ret.Reason);
 
-                return new WOSRESULT(0xDEAD0001, 
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, 
                     "failed to commit:" + ret.Reason);
 
             }
@@ -228,7 +228,7 @@ namespace PelleNex
                     GTrace.TraceE("[AttchedFolder][mgr][delete]" + CloudFolder
                     + ", not found");
 
-                    return new WOSRESULT(0xDEAD0048,
+                    return new WOSRESULT(WOSRESULT.WR_CODE_NOT_FOUND,
                             FAILED_REASON.DROP_FOLDER_NOT_FOUND.ToString());
 
                 }
@@ -247,7 +247,7 @@ namespace PelleNex
                 GTrace.TraceE("[AttchedFolder][mgr][delete]" + CloudFolder + ""
                     + ", failed");
 
-                return new WOSRESULT(0xDEAD0001, "failed to commit");
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to commit");
 
             }
 
@@ -257,7 +257,7 @@ namespace PelleNex
                 GTrace.TraceE("[AttchedFolder][mgr][delete]" + CloudFolder + ""
                     + ", failed:" + ret.Reason);
 
-                return new WOSRESULT(0xDEAD0001,
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED,
                     "failed to commit:" + ret.Reason);
 
             }

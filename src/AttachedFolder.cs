@@ -189,7 +189,7 @@ namespace PelleNex
             t.Para3 = Para3;           
             t.TotalSize = Size;
             t.CreateTime = DateTime.Now;
-            t.TaskState = 0;
+            t.TaskState = TaskState.Pending;
             t.Reason = "";
 
             return mTaskMgr.AddSyncTask(t);

@@ -323,13 +323,13 @@ namespace PelleNex
                 string TaskInProgessAccts = ""; //to reduce volume load to server
                 try
                 {
-                    int BlobNum = 0;
-                    int TableNum = 0;
-                    int MessageNum = 0;
                     int TotalNum = 0;
-                    int FANum = 0;
-                    if (TaskScheduler.GetCombinedTaskStateEx(ref FANum, ref BlobNum, ref TableNum, ref MessageNum, ref TotalNum))
-                         TaskInProgessAccts = FANum + "";
+                    int ProgressNum = 0;
+                    int ECountNum = 0;
+                    int FailedNum = 0;
+                    int TaskStateNum = 0;
+                    if (TaskScheduler.GetCombinedTaskStateEx(ref TaskStateNum, ref TotalNum, ref ProgressNum, ref ECountNum, ref FailedNum))
+                         TaskInProgessAccts = TaskStateNum + "";
                 }
                 catch (Exception )
                 {

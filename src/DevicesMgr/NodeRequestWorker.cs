@@ -92,10 +92,10 @@ namespace PelleNex {
             } else {
                 swVer.AppendLine("Mac Client\n3");
             }
-            int syncConfig = 0, activeprox = 0, extrastate = 0, diskusage = 0, lastsyncstate = 0, lasttime = 0, summaryexitstatus = 0;
+            int total = 0, failed = 0, waitVerify = 0, running = 0, taskState = 0, subTaskState = 0, pending = 0;
 
-            if(TaskScheduler.GetTaskStateEx(TaskScheduler.SystemSyncTaskId, ref lastsyncstate, ref lasttime, ref syncConfig, ref summaryexitstatus, ref diskusage, ref activeprox, ref extrastate)) {
-                  swVer.Append(TaskScheduler.SystemSyncTaskId + ";" + syncConfig + ";" + diskusage + ";" + activeprox + ";" + summaryexitstatus + ";0");
+            if(TaskScheduler.GetTaskStateEx(TaskScheduler.SystemSyncTaskId, ref taskState, ref subTaskState, ref total, ref pending, ref running, ref failed, ref waitVerify)) {
+                  swVer.Append(TaskScheduler.SystemSyncTaskId + ";" + total + ";" + running + ";" + failed + ";" + pending + ";0");
 
             }
             GTrace.TraceI("[NodeRequestWorker][GetVersion]:"+ CmdId + "," + swVer);

@@ -11,7 +11,7 @@ namespace PelleNex
         /// 暂停任务
         /// </summary>
         /// <param name="TaskId">任务ID</param>
-        /// <returns>成功返回WOSRESULT.WARE_SUCCESS</returns>
+        /// <returns>成功返回WOSRESULT.WR_SUCCESS</returns>
         public WOSRESULT PauseScheduledTask(string TaskId)
         {
             //暂停任务
@@ -22,7 +22,7 @@ namespace PelleNex
         /// 恢复任务
         /// </summary>
         /// <param name="TaskId">恢复任务ID</param>
-        /// <returns>成功返回WOSRESULT.WARE_SUCCESS</returns>
+        /// <returns>成功返回WOSRESULT.WR_SUCCESS</returns>
         public WOSRESULT ResumeScheduledTask(string TaskId)
         {
             return TaskScheduler.ResumeScheduledTask(TaskId);
@@ -32,7 +32,7 @@ namespace PelleNex
         /// 立刻启动任务
         /// </summary>
         /// <param name="TaskId">任务ID</param>
-        /// <returns>成功返回WOSRESULT.WARE_SUCCESS</returns>
+        /// <returns>成功返回WOSRESULT.WR_SUCCESS</returns>
         public WOSRESULT StartNowScheduledTask(string TaskId)
         {
             return TaskScheduler.StartNowScheduledTask(TaskId);
@@ -42,7 +42,7 @@ namespace PelleNex
         /// 删除调度器上的任务
         /// </summary>
         /// <param name="TaskId">任务ID</param>
-        /// <returns>成功返回WOSRESULT.WARE_SUCCESS</returns>
+        /// <returns>成功返回WOSRESULT.WR_SUCCESS</returns>
         public WOSRESULT DeleteScheduledTask(string TaskId)
         {
             return TaskScheduler.DeleteScheduledTask(TaskId);

@@ -7,7 +7,7 @@ using FileAttributes = SMBLibrary.FileAttributes;
 
 namespace PelleNex.Tests
 {
-    // issue 3: the rules the drive rests on (CloudFileHandleMgr's dispositions and permissions, CloudFileFCB's
+    // the rules the drive rests on (CloudFileHandleMgr's dispositions and permissions, CloudFileFCB's
     // cache states and its deletion and rename paths on close), through the share against the stand-in cloud
     [Collection("client")]
     public class DriveRuleTests

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PelleNex.Tests
 {
-    // issue 8: the Finder/Explorer extension's questions and commands, offline folders and the file cache
+    // the Finder/Explorer extension's questions and commands, offline folders and the file cache
     [Collection("client")]
     public class FinderTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PelleNex.Tests
 {
-    // issue 3: the cloud drive over SMB, against the stand-in cloud
+    // the cloud drive over SMB, against the stand-in cloud
     [Collection("client")]
     public class SmbDriveTests
     {

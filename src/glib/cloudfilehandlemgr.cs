@@ -5,8 +5,6 @@ using System.Security.AccessControl;
 using System.Text;
 using SMBLibrary;
 using SMBLibrary.Server;
-using FileSystemEntryFlags = SMBLibrary.FileAttributes;
-using NativeFileHandle = System.IntPtr;
 
 
 namespace PelleNex
@@ -95,7 +93,7 @@ namespace PelleNex
 
         static CloudFileHandleMgr()
         {
-            CloudFileFCB rootfcb = new CloudFileFCB("/", FileSystemEntryFlags.Directory, null);
+            CloudFileFCB rootfcb = new CloudFileFCB("/", SMBLibrary.FileAttributes.Directory, null);
             mFCBDict.Add("/", rootfcb);
         }
 
@@ -104,7 +102,7 @@ namespace PelleNex
             lock (mFCBDict)
             {
                 mFCBDict.Clear();
-                CloudFileFCB rootfcb = new CloudFileFCB("/", FileSystemEntryFlags.Directory, null);
+                CloudFileFCB rootfcb = new CloudFileFCB("/", SMBLibrary.FileAttributes.Directory, null);
                 mFCBDict.Add("/", rootfcb);
             }
 
@@ -113,7 +111,7 @@ namespace PelleNex
             CloudFileSystem.SyncFolderList(out Contents,"/",false);
         }
 
-        public static WOSRESULT CreateFile(out object handle, out SMBLibrary.FileStatus fileStatus, string path, AccessMask desiredAccess, FileSystemEntryFlags fileAttributes, ShareAccess shareAccess, CreateDisposition createDisposition, CreateOptions createOptions, SecurityContext securityContext)
+        public static WOSRESULT CreateFile(out object handle, out SMBLibrary.FileStatus fileStatus, string path, AccessMask desiredAccess, SMBLibrary.FileAttributes fileAttributes, ShareAccess shareAccess, CreateDisposition createDisposition, CreateOptions createOptions, SecurityContext securityContext)
         {
             path = NormalizePath(path);
             handle = null;
@@ -135,7 +133,7 @@ namespace PelleNex
             {
                 requesiteaccess |= AccessRight.GLAD_PERM_READ;
             }
-            permission = GetGrantedAccessRight(path, fileAttributes.HasFlag(FileSystemEntryFlags.Directory));
+            permission = GetGrantedAccessRight(path, fileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory));
             if (!(permission.HasFlag(requesiteaccess)))
             {
                 GTrace.TraceW("[h][create]" + path + "[denied]" + "[" + desiredAccess + "],[" + permission + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + securityContext.ProcessId + "],[" + ProcName + createOptions + "]");
@@ -178,7 +176,7 @@ namespace PelleNex
                 {
                     // find reg to see if lock is required for write
                     GTrace.TraceI("[h][create]" + path + "[requestwrite][" + desiredAccess + "],[" + permission + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + securityContext.ProcessId + "],[" + ProcName + createOptions + "]");
-                    if ((fcb.Uploading == 0) && (fcb.NewFile == 0) && (!fileAttributes.HasFlag(FileSystemEntryFlags.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
+                    if ((fcb.Uploading == 0) && (fcb.NewFile == 0) && (!fileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
                     {
                         GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess + "],[" + permission + "],[],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "],[" + securityContext.ProcessId + "],[" + ProcName + "], lock failed");
                         lock (mFCBDict)
@@ -237,7 +235,7 @@ namespace PelleNex
                     if (requesiteaccess.HasFlag(AccessRight.GLAD_PERM_WRITE))
                     {
                         GTrace.TraceI("[h][create]" + path + "[requestwrite][" + desiredAccess + "],[" + permission + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + securityContext.ProcessId + "],[" + ProcName + createOptions + "][" + fi.Size + "," + fi.NewFile + "," + fi.Uploading + "]");
-                        if ((fi.Uploading != 1) && (!fileAttributes.HasFlag(FileSystemEntryFlags.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
+                        if ((fi.Uploading != 1) && (!fileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
                         {
                             GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess + "],[" + permission + "],[],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "],[" + securityContext.ProcessId + "],[" + ProcName + "], lock failed");
                             return WOSRESULT.WR_ACCESS_DENINED;
@@ -288,7 +286,7 @@ namespace PelleNex
                 {
                     fileStatus = FileStatus.FILE_CREATED;
                     if (createOptions.HasFlag(CreateOptions.FILE_DIRECTORY_FILE))
-                        fileAttributes |= FileSystemEntryFlags.Directory;
+                        fileAttributes |= SMBLibrary.FileAttributes.Directory;
                     GTrace.TraceI("[h][create][new]" + path + ",[" + desiredAccess + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "]");
                     FileSysDB.AddOrUpdateFileItem(path, "", (UInt64)DateTime.Now.ToFileTime(), (UInt64)DateTime.Now.ToFileTime(), (uint)fileAttributes, 0, 0, "", FILE_INFO_CACHE_MINUTES, null,false,false,1);
                     NewFile = true;
@@ -341,7 +339,7 @@ namespace PelleNex
             return r;
         }
 
-        public static WOSRESULT CreateFile(out object handle, out SMBLibrary.FileStatus fileStatus, string path, AccessMask desiredAccess, FileSystemEntryFlags fileAttributes, ShareAccess shareAccess, CreateDisposition createDisposition, CreateOptions createOptions, string ProcName)
+        public static WOSRESULT CreateFile(out object handle, out SMBLibrary.FileStatus fileStatus, string path, AccessMask desiredAccess, SMBLibrary.FileAttributes fileAttributes, ShareAccess shareAccess, CreateDisposition createDisposition, CreateOptions createOptions, string ProcName)
         {
             path = NormalizePath(path);
             handle = null;
@@ -362,7 +360,7 @@ namespace PelleNex
             {
                 requesiteaccess |= AccessRight.GLAD_PERM_READ;
             }
-            permission = GetGrantedAccessRight(path, fileAttributes.HasFlag(FileSystemEntryFlags.Directory));
+            permission = GetGrantedAccessRight(path, fileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory));
             if (!(permission.HasFlag(requesiteaccess)))
             {
                 GTrace.TraceW("[h][create]" + path + "[denied]" + "[" + desiredAccess + "],[" + permission + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + ProcName + createOptions + "]");
@@ -405,7 +403,7 @@ namespace PelleNex
                 {
                     // find reg to see if lock is required for write
                     GTrace.TraceI("[h][create]" + path + "[requestwrite][" + desiredAccess + "],[" + permission + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + ProcName + createOptions + "]");
-                    if ((fcb.Uploading == 0) && (fcb.NewFile == 0) && (!fileAttributes.HasFlag(FileSystemEntryFlags.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
+                    if ((fcb.Uploading == 0) && (fcb.NewFile == 0) && (!fileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
                     {
                         GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess + "],[" + permission + "],[],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "],[" + ProcName + "], lock failed");
                         lock (mFCBDict)
@@ -464,7 +462,7 @@ namespace PelleNex
                     if (requesiteaccess.HasFlag(AccessRight.GLAD_PERM_WRITE))
                     {
                         GTrace.TraceI("[h][create]" + path + "[requestwrite][" + desiredAccess + "],[" + permission + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + ProcName + createOptions + "][" + fi.Size + "," + fi.NewFile + "," + fi.Uploading + "]");
-                        if ((fi.Uploading != 1) && (!fileAttributes.HasFlag(FileSystemEntryFlags.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
+                        if ((fi.Uploading != 1) && (!fileAttributes.HasFlag(SMBLibrary.FileAttributes.Directory)) && (!CloudFileLockMgr.GrabFileLock(path)))
                         {
                             GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess + "],[" + permission + "],[],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "],[" + ProcName + "], lock failed");
                             return WOSRESULT.WR_ACCESS_DENINED;
@@ -515,7 +513,7 @@ namespace PelleNex
                 {
                     fileStatus = FileStatus.FILE_CREATED;
                     if (createOptions.HasFlag(CreateOptions.FILE_DIRECTORY_FILE))
-                        fileAttributes |= FileSystemEntryFlags.Directory;
+                        fileAttributes |= SMBLibrary.FileAttributes.Directory;
                     GTrace.TraceI("[h][create][new]" + path + ",[" + desiredAccess + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "]");
                     FileSysDB.AddOrUpdateFileItem(path, "", (UInt64)DateTime.Now.ToFileTime(), (UInt64)DateTime.Now.ToFileTime(), (uint)fileAttributes, 0, 0, "", FILE_INFO_CACHE_MINUTES, null, false, false, 1);
                     NewFile = true;
@@ -572,9 +570,9 @@ namespace PelleNex
             handle = null;
             SMBLibrary.FileStatus fstat;
             if (ReadOnly)
-                return CreateFile(out handle, out fstat, path, AccessMask.GENERIC_READ, FileSystemEntryFlags.Normal, ShareAccess.Read|ShareAccess.Delete|ShareAccess.Write,
+                return CreateFile(out handle, out fstat, path, AccessMask.GENERIC_READ, SMBLibrary.FileAttributes.Normal, ShareAccess.Read|ShareAccess.Delete|ShareAccess.Write,
                     CreateDisposition.FILE_OPEN, CreateOptions.FILE_RANDOM_ACCESS, ProcName);
-            return CreateFile(out handle, out fstat, path, AccessMask.GENERIC_READ|AccessMask.GENERIC_WRITE, FileSystemEntryFlags.Normal, ShareAccess.Read | ShareAccess.Delete | ShareAccess.Write,
+            return CreateFile(out handle, out fstat, path, AccessMask.GENERIC_READ|AccessMask.GENERIC_WRITE, SMBLibrary.FileAttributes.Normal, ShareAccess.Read | ShareAccess.Delete | ShareAccess.Write,
                 CreateDisposition.FILE_OPEN, CreateOptions.FILE_RANDOM_ACCESS, ProcName);
         }
 
@@ -583,9 +581,9 @@ namespace PelleNex
             handle = null;
             SMBLibrary.FileStatus fstat;
             if (IsDir)
-                return CreateFile(out handle, out fstat, path, AccessMask.GENERIC_READ | AccessMask.GENERIC_WRITE, FileSystemEntryFlags.Directory, ShareAccess.Read | ShareAccess.Delete | ShareAccess.Write,
+                return CreateFile(out handle, out fstat, path, AccessMask.GENERIC_READ | AccessMask.GENERIC_WRITE, SMBLibrary.FileAttributes.Directory, ShareAccess.Read | ShareAccess.Delete | ShareAccess.Write,
                     CreateDisposition.FILE_CREATE, CreateOptions.FILE_RANDOM_ACCESS, ProcName);
-            return CreateFile(out handle, out fstat, path, AccessMask.GENERIC_READ | AccessMask.GENERIC_WRITE, FileSystemEntryFlags.Normal, ShareAccess.Read | ShareAccess.Delete | ShareAccess.Write,
+            return CreateFile(out handle, out fstat, path, AccessMask.GENERIC_READ | AccessMask.GENERIC_WRITE, SMBLibrary.FileAttributes.Normal, ShareAccess.Read | ShareAccess.Delete | ShareAccess.Write,
                 CreateDisposition.FILE_CREATE, CreateOptions.FILE_RANDOM_ACCESS, ProcName);
         }
 

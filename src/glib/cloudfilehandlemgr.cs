@@ -16,7 +16,7 @@ namespace PelleNex
         private const uint STATUS_NOT_FOUND = 0xDEAD0048;
         private const uint STATUS_FILE_DISABLED = 0xDEAD0044;
         private const uint STATUS_INVALID_HANDLE = 0xDEAD0081;
-        private const uint FILE_INFO_CACHE_MINUTES = 120;
+        private const uint FULL_PERMS = 120;
 
         public static AccessRight GetGrantedAccessRight(string FilePath, bool IsFolder)
         {
@@ -288,7 +288,7 @@ namespace PelleNex
                     if (createOptions.HasFlag(CreateOptions.FILE_DIRECTORY_FILE))
                         fileAttributes |= SMBLibrary.FileAttributes.Directory;
                     GTrace.TraceI("[h][create][new]" + path + ",[" + desiredAccess + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "]");
-                    FileSysDB.AddOrUpdateFileItem(path, "", (UInt64)DateTime.Now.ToFileTime(), (UInt64)DateTime.Now.ToFileTime(), (uint)fileAttributes, 0, 0, "", FILE_INFO_CACHE_MINUTES, null,false,false,1);
+                    FileSysDB.AddOrUpdateFileItem(path, "", (UInt64)DateTime.Now.ToFileTime(), (UInt64)DateTime.Now.ToFileTime(), (uint)fileAttributes, 0, 0, "", FULL_PERMS, null,false,false,1);
                     NewFile = true;
                 }
                 else
@@ -515,7 +515,7 @@ namespace PelleNex
                     if (createOptions.HasFlag(CreateOptions.FILE_DIRECTORY_FILE))
                         fileAttributes |= SMBLibrary.FileAttributes.Directory;
                     GTrace.TraceI("[h][create][new]" + path + ",[" + desiredAccess + "],[" + fileAttributes + "],[" + shareAccess + "],[" + createDisposition + "],[" + createOptions + "]");
-                    FileSysDB.AddOrUpdateFileItem(path, "", (UInt64)DateTime.Now.ToFileTime(), (UInt64)DateTime.Now.ToFileTime(), (uint)fileAttributes, 0, 0, "", FILE_INFO_CACHE_MINUTES, null, false, false, 1);
+                    FileSysDB.AddOrUpdateFileItem(path, "", (UInt64)DateTime.Now.ToFileTime(), (UInt64)DateTime.Now.ToFileTime(), (uint)fileAttributes, 0, 0, "", FULL_PERMS, null, false, false, 1);
                     NewFile = true;
                 }
                 else

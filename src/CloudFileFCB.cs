@@ -51,7 +51,7 @@ namespace PelleNex
         {
             get
             {
-                if (State == 3 || State == 1)
+                if (State == FCBState.FCB_STATE_CACHED || State == FCBState.FCB_STATE_NEW)
                     return true;
                 return Dirty == 1;
             }
@@ -83,7 +83,7 @@ namespace PelleNex
             CloudSize = 0;
             Perms = 120;
             Size = 0;
-            State = 1;
+            State = FCBState.FCB_STATE_NEW;
             PendingDelete = false;
             TempFile = true;
             OldCloudFilePath = null;
@@ -95,7 +95,7 @@ namespace PelleNex
             CloudFilePath = CloudPath;
             CreationTime = DateTime.Now;
             LastModifyTime = CreationTime;
-            State = 0;
+            State = FCBState.FCB_STATE_NONE;
             CacheTime = DateTime.Now.AddYears(-1);
             Permission = AccessRight.GLAD_PERM_READ | AccessRight.GLAD_PERM_WRITE | AccessRight.GLAD_PERM_DELETE | AccessRight.GLAD_PERM_LIST;
             SyncedOffset = 0;
@@ -174,14 +174,14 @@ namespace PelleNex
                 GTrace.TraceW("[FCB][cache]" + CloudFilePath + ",[check]local only");
                 return;
             }
-            if (State == 2)
+            if (State == FCBState.FCB_STATE_SYNCING)
             {
                 GTrace.TraceE("[FCB][cache]" + CloudFilePath + ",[check]expired, reset sycing");
-                State = 0;
+                State = FCBState.FCB_STATE_NONE;
                 SyncedOffset = 0;
                 return;
             }
-            if (State != 3)
+            if (State != FCBState.FCB_STATE_CACHED)
             {
                 GTrace.TraceI("[FCB][cache]" + CloudFilePath + ",[check]no cache");
                 return;
@@ -192,7 +192,7 @@ namespace PelleNex
                 GTrace.TraceE("[FCB][cache]" + CloudFilePath + ",[check]expired, size mismatch:"
                     + DateTime.Now.ToLocalTime().ToString() + "," + CacheTime.ToLocalTime().ToString()
                     + ", " + Size + ", " + SyncedOffset);
-                State = 0;
+                State = FCBState.FCB_STATE_NONE;
                 SyncedOffset = 0;
                 return;
             }
@@ -211,7 +211,7 @@ namespace PelleNex
             {
                 GTrace.TraceE("[FCB][cache]" + CloudFilePath + ",[check]expired:"
                     + DateTime.Now.ToLocalTime().ToString() + "," + CacheTime.ToLocalTime().ToString());
-                State = 0;
+                State = FCBState.FCB_STATE_NONE;
                 SyncedOffset = 0;
             }
         }
@@ -343,14 +343,14 @@ namespace PelleNex
                 return WOSRESULT.WR_END_OF_FILE;
             }
 
-            if (State == 2 && !TempFile)
+            if (State == FCBState.FCB_STATE_SYNCING && !TempFile)
             {
                 ulong end = (ulong)offset + (ulong)maxCount;
                 if (end > Size)
                     end = Size;
                 for (int i = 0; i < 60; i++)
                 {
-                    if (State != 2 || end <= (ulong)SyncedOffset)
+                    if (State != FCBState.FCB_STATE_SYNCING || end <= (ulong)SyncedOffset)
                     {
                         GTrace.TraceI("[FCB][ReadFile][wait]" + CloudFilePath + "," + end + "," + SyncedOffset + "," + Size + ", done");
                         break;
@@ -662,7 +662,7 @@ namespace PelleNex
                     Size = (ulong)mCloudFile.TotalSize;
                     CloudSize = Size;
                     SyncedOffset = 0;
-                    State = 2;
+                    State = FCBState.FCB_STATE_SYNCING;
                 }
             }
 
@@ -735,7 +735,7 @@ namespace PelleNex
                     if (SyncedOffset == (long)CloudSize)
                     {
                         CacheTime = DateTime.Now;
-                        State = 3;
+                        State = FCBState.FCB_STATE_CACHED;
                         mCacheTimeUpdated = true;
                         GTrace.TraceI("[FCB][cache]" + CloudFilePath + "[readfull]synced:" + SyncedOffset + ", Size:" + Size
                             + ",cachetime:" + CacheTime.ToLocalTime().ToString());
@@ -767,7 +767,7 @@ namespace PelleNex
                 {
                     GTrace.TraceI("[FCB][Close]" + CloudFilePath + ", create cloud folder");
                     SyncTaskMgr.AddSyncTask("MKDIR", CloudFilePath, "", "", 0);
-                    State = 3;
+                    State = FCBState.FCB_STATE_CACHED;
                     CacheTime = DateTime.Now;
                     long folderCacheTicks = CacheTime.ToUniversalTime().Ticks;
                     GTrace.TraceI("[FCB][foldercache]" + CloudFilePath + ",created:" + SyncedOffset + ", Size:" + Size
@@ -791,7 +791,7 @@ namespace PelleNex
                 UpdateUploadingFlag(1);
                 if (SyncedOffset == (long)Size)
                 {
-                    State = 3;
+                    State = FCBState.FCB_STATE_CACHED;
                     CacheTime = DateTime.Now;
                     mCacheTimeUpdated = true;
                     GTrace.TraceI("[FCB][cache]" + CloudFilePath + "[dirty]synced:" + SyncedOffset + ", Size:" + Size
@@ -963,13 +963,13 @@ namespace PelleNex
                 return ClientFileSystem.ListDir(out contents, CloudFilePath, false, ListDirOptions.local_only);
             }
 
-            if (State != 3)
+            if (State != FCBState.FCB_STATE_CACHED)
             {
                 WOSRESULT result = ClientFileSystem.ListDir(out contents, CloudFilePath, false, ListDirOptions.always_sync_from_cloud);
                 if (result.Success)
                 {
                     GTrace.TraceI("[FCB][foldercache[List][notcached]" + CloudFilePath + ", Success");
-                    State = 3;
+                    State = FCBState.FCB_STATE_CACHED;
                     CacheTime = DateTime.Now;
                     mCacheTimeUpdated = true;
                     GTrace.TraceI("[FCB][foldercache]" + CloudFilePath + "[dir]synced:" + SyncedOffset + ", Size:" + Size
@@ -990,7 +990,7 @@ namespace PelleNex
                 if (result.Success)
                 {
                     GTrace.TraceI("[FCB][List][cacheexpired]" + CloudFilePath + ", success");
-                    State = 3;
+                    State = FCBState.FCB_STATE_CACHED;
                     CacheTime = DateTime.Now;
                     mCacheTimeUpdated = true;
                     GTrace.TraceI("[FCB][foldercache]" + CloudFilePath + "[dirlisted]synced:" + SyncedOffset + ", Size:" + Size

@@ -373,14 +373,14 @@ namespace PelleNex
                 }
                 dInfo.Size = 9900000;
                 if (dInfo.Uploading != 0) dInfo.Size += 1;// set local fexa
-                else if (dInfo.State == 3)
+                else if (dInfo.State == FCBState.FCB_STATE_CACHED)
                     dInfo.Size += 2;
 
                 if (dInfo.IsFolder)
                 {
                     DateTime dt = new DateTime(1970, 6, 1);
                     if (dInfo.Uploading != 0) dt = new DateTime(1970, 6, 2);
-                    else if (dInfo.State == 3)
+                    else if (dInfo.State == FCBState.FCB_STATE_CACHED)
                         dt = new DateTime(1970, 6, 3);
                     dInfo.CreationTime = (ulong)dt.ToFileTime();
                     dInfo.RecordName += ".fexa";

@@ -218,7 +218,7 @@ namespace PelleNex
 
                 finderAttrFlag = 9900000L;
                 if (cinfo.Uploading != 0) finderAttrFlag++;
-                else if (cinfo.State == 3u) finderAttrFlag += 2L;
+                else if (cinfo.State == FCBState.FCB_STATE_CACHED) finderAttrFlag += 2L;
 
                 if (!cinfo.IsFolder) {
                     if (PendingCheckInMgr.isCheckedOut (Container)) {

@@ -104,7 +104,7 @@ namespace PelleNex
                     break;
                 string cloudPath = "/" + Path.GetRelativePath(root, fi.FullName).Replace(Path.DirectorySeparatorChar, '/');
                 CloudFileInfo info = FileSysDB.GetCloudFileInfo(cloudPath, true);
-                if (info == null || info.State != 3 || info.IsDirty || info.IsUploading || info.IsNew
+                if (info == null || info.State != FCBState.FCB_STATE_CACHED || info.IsDirty || info.IsUploading || info.IsNew
                     || FileFilters.IsTempFile(cloudPath, false)
                     || CloudFileHandleMgr.IsFileOpened(cloudPath) || FileSysDB.IsOffline(cloudPath))
                     continue;

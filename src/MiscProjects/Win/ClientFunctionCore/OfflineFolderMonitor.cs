@@ -137,7 +137,7 @@ namespace PelleNex
             CloudFileInfo info = FileSysDB.GetCloudFileInfo(FilePath, false);
             if (info == null || info.IsFolder || info.Size == 0 || info.IsDirty || info.IsUploading || info.IsNew)
                 return;
-            if (info.State == 3 && info.SyncedOffset == info.Size)
+            if (info.State == FCBState.FCB_STATE_CACHED && info.SyncedOffset == info.Size)
                 return;
 
             object h;

@@ -285,7 +285,7 @@ namespace PelleNex
             }
             catch (Exception ex)
             {
-                return new WOSRESULT(0xDEAD0001u, ex.ToString());
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, ex.ToString());
             }
         }
 
@@ -458,7 +458,7 @@ namespace PelleNex
                             CloudFilePath = OldCloudFilePath;
                             OldCloudFilePath = null;
                             TempFile = FileFilters.IsTempFile(CloudFilePath, IsFolder);
-                            return new WOSRESULT(0xDEAD0001u, "failed to commit");
+                            return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to commit");
                         }
                         CacheTime = DateTime.Now.AddDays(-1);
                         mCacheTimeUpdated = true;
@@ -502,7 +502,7 @@ namespace PelleNex
                     FileSysDB.UpdateItemUploading(CloudFilePath, Uploading);
                     return WOSRESULT.WR_SUCCESS;
                 }
-                return new WOSRESULT(0xDEAD0001u, "failed to update file system db" + CloudFilePath);
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to update file system db" + CloudFilePath);
             }
         }
 
@@ -518,7 +518,7 @@ namespace PelleNex
             AccessTime = ATime;
             if (FileSysDB.SetFileBasicInfo(CloudFilePath, (ulong)CreationTime.ToFileTime(), (ulong)ModifyTime.ToFileTime(), (uint)FileAttr))
                 return WOSRESULT.WR_SUCCESS;
-            return new WOSRESULT(0xDEAD0001u, "failed to commit");
+            return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to commit");
         }
 
         public WOSRESULT SetEndOfFile(long offset)
@@ -538,7 +538,7 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[FCB][setend][failed]" + CloudFilePath + "," + offset + "," + SyncedOffset
                         + "," + Size + "," + CloudSize + "," + result.StatusCode + "," + result.Reason);
-                    return new WOSRESULT(0xDEAD0001u, "failed to set end of file for cache file");
+                    return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to set end of file for cache file");
                 }
                 Size = (ulong)newSize;
                 Dirty = 1;
@@ -584,7 +584,7 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[FCB][setalloc][failed]" + CloudFilePath + "," + offset + "," + SyncedOffset
                         + "," + Size + "," + CloudSize + "," + result.StatusCode + "," + result.Reason);
-                    return new WOSRESULT(0xDEAD0001u, "failed to set allocation size for cache file");
+                    return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to set allocation size for cache file");
                 }
                 if (newSize < (long)Size)
                 {
@@ -702,7 +702,7 @@ namespace PelleNex
                 }
             }
 
-            result = new WOSRESULT(0xDEAD0069u, "Timed out");
+            result = new WOSRESULT(WOSRESULT.WR_CODE_TIMED_OUT, "Timed out");
             GTrace.TraceE("[FCB][r][cloud]" + CloudFilePath + "[failed][timeout]," + offset + "," + maxCount + "," + SyncedOffset
                 + "," + Size + "," + result.mErrorCode + "," + result.Reason);
             return result;

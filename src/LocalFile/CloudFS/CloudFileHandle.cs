@@ -116,7 +116,7 @@ namespace PelleNex
 			if (FCB == null)
 			{
 				GTrace.TraceI("[h][readfile]null fcb" + this.ProcInfo);
-				return new WOSRESULT(0xDEAD0081u, "null fcb");
+				return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null fcb");
 			}
 
 			WOSRESULT wr = FCB.ReadFile(out data, offset, maxCount);
@@ -133,7 +133,7 @@ namespace PelleNex
 			if (FCB == null)
 			{
 				GTrace.TraceI("[h][writefile]null fcb" + this.ProcInfo);
-				return new WOSRESULT(0xDEAD0081u, "null fcb");
+				return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null fcb");
 			}
 
 			WOSRESULT wr = FCB.WriteFile(out numberOfBytesWritten, offset, data);
@@ -148,7 +148,7 @@ namespace PelleNex
 			if (FCB == null)
 			{
 				GTrace.TraceI("[h][Rename]null fcb" + this.ProcInfo);
-				return new WOSRESULT(0xDEAD0081u, "null fcb");
+				return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null fcb");
 			}
 
 			string newpath = newname;
@@ -157,7 +157,7 @@ namespace PelleNex
 
 			CloudFileInfo ef =FileSysDB.GetCloudFileInfo(newpath, false);
 			if (ef != null && !ReplaceIfExists)
-				return new WOSRESULT(142u, "file already exists:" + newpath);
+				return new WOSRESULT(WOSRESULT.WR_CODE_NAME_COLLISION, "file already exists:" + newpath);
 
 			WOSRESULT wr = FCB.Rename(newpath);
 
@@ -174,7 +174,7 @@ namespace PelleNex
 			if (FCB == null)
 			{
 				GTrace.TraceI("[h][SetFileBasicInfo]null fcb" + this.ProcInfo);
-				return new WOSRESULT(0xDEAD0081u, "null fcb");
+				return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null fcb");
 			}
 
 			return FCB.SetFileBasicInfo(attr, CreateTime, ModifyTime, ChangeTime, AccessTime);
@@ -184,7 +184,7 @@ namespace PelleNex
 			if (FCB == null)
 			{
 				GTrace.TraceI("[h][SetEndOfFile]null fcb" + this.ProcInfo);
-				return new WOSRESULT(0xDEAD0081u, "null fcb");
+				return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null fcb");
 			}
 
 			return FCB.SetEndOfFile(offset);
@@ -194,7 +194,7 @@ namespace PelleNex
 			if (FCB == null)
 			{
 				GTrace.TraceI("[h][setalloc]null fcb" + this.ProcInfo);
-				return new WOSRESULT(0xDEAD0081u, "null fcb");
+				return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null fcb");
 			}
 			return FCB.SetAllocationOfFile(offset);
 		}
@@ -203,7 +203,7 @@ namespace PelleNex
 			if (FCB == null)
 			{
 				GTrace.TraceI("[h][setalloc]null fcb" + this.ProcInfo);
-				return new WOSRESULT(0xDEAD0081u, "null fcb");
+				return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null fcb");
 			}
 			return FCB.SetPendingDelete(PendingDelete);
 		}
@@ -215,7 +215,7 @@ namespace PelleNex
 			if (FCB == null)
 			{
 				GTrace.TraceI("[h][NotifyChange]null fcb" + this.ProcInfo);
-				return new WOSRESULT(0xDEAD0081u, "null fcb");
+				return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null fcb");
 			}
 
 			lock (this)

@@ -480,12 +480,12 @@ namespace PelleNex
 
         public static WOSRESULT CancelRequest(object handle)
         {
-            if (handle == null) return new WOSRESULT(3735879809u, "null handle");
+            if (handle == null) return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null handle");
             else if (handle is NotifyChangeHandle) {
                 ((NotifyChangeHandle)handle).CancelRequest ();
                 return WOSRESULT.WR_SUCCESS;
             } else
-                return new WOSRESULT(3735879809u, "unknown handle type:" + handle.ToString());
+                return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "unknown handle type:" + handle.ToString());
         }
 
         public static string GetRequestDisplayString(object handle)

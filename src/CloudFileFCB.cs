@@ -125,7 +125,7 @@ namespace PelleNex
                 CloudSize = fileInfo.CloudSize;
                 Perms = fileInfo.Perms;
                 if (fileInfo.CacheTime != 0)
-                    CacheTime = new DateTime((long)fileInfo.CacheTime).ToLocalTime();
+                    CacheTime = new DateTime(fileInfo.CacheTime).ToLocalTime();
 
                 TempFile = FileFilters.IsTempFile(CloudFilePath, IsFolder);
                 VerifyLocalCache();

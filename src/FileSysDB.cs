@@ -321,7 +321,7 @@ namespace PelleNex
 
         private static FileSysDBTable GetFileSysDBTableByContainer(String Container)
         {
-            UInt32 HashVal = (UInt32)0;
+            UInt32 HashVal = 0;
             if (!Container.EndsWith("/") && Container != "/")
                 Container += "/";
 

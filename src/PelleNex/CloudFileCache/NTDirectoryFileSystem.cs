@@ -88,9 +88,9 @@ namespace PelleNex
                     {
                         FileBasicInformation fi = new FileBasicInformation();
                         fi.CreationTime = new SetFileTime(DateTime.FromFileTime((long)dInfo.CreationTime));
-                        fi.LastAccessTime = new SetFileTime(DateTime.FromFileTime((long)dInfo.LastAccessTime));
+                        fi.LastAccessTime = new SetFileTime(DateTime.FromFileTime(dInfo.LastAccessTime));
                         fi.LastWriteTime = new SetFileTime(DateTime.FromFileTime((long)dInfo.LastModifyTime));
-                        fi.ChangeTime = new SetFileTime(DateTime.FromFileTime((long)dInfo.ChangeTime));
+                        fi.ChangeTime = new SetFileTime(DateTime.FromFileTime(dInfo.ChangeTime));
 
                         fi.FileAttributes = nAttr;
                         fi.Reserved = 0;
@@ -140,9 +140,9 @@ namespace PelleNex
                         fai.BasicInformation = new FileBasicInformation();
                         FileBasicInformation FBI = fai.BasicInformation;
                         FBI.CreationTime = new SetFileTime( DateTime.FromFileTime( (long)dInfo.CreationTime ));
-                        FBI.LastAccessTime = new SetFileTime( DateTime.FromFileTime( (long)dInfo.LastAccessTime ));
+                        FBI.LastAccessTime = new SetFileTime( DateTime.FromFileTime( dInfo.LastAccessTime ));
                         FBI.LastWriteTime = new SetFileTime( DateTime.FromFileTime( (long)dInfo.LastModifyTime ));
-                        FBI.ChangeTime = new SetFileTime( DateTime.FromFileTime( (long)dInfo.ChangeTime ));
+                        FBI.ChangeTime = new SetFileTime( DateTime.FromFileTime( dInfo.ChangeTime ));
 
                         FBI.FileAttributes = nAttr;
                         FBI.Reserved = 0;
@@ -209,7 +209,7 @@ namespace PelleNex
                 case FileInformationClass.FileAlternateNameInformation:
                     {
                         FileAlternateNameInformation fai = new FileAlternateNameInformation();
-                        ((FileNameInformation)fai).FileName = dInfo.RecordName;
+                        fai.FileName = dInfo.RecordName;
                         result = fai;
                         return NTStatus.STATUS_SUCCESS;
                     }
@@ -218,9 +218,9 @@ namespace PelleNex
                     {
                         FileNetworkOpenInformation foi = new FileNetworkOpenInformation();
                         foi.CreationTime = new SetFileTime(DateTime.FromFileTime((long)dInfo.CreationTime));
-                        foi.LastAccessTime = new SetFileTime(DateTime.FromFileTime((long)dInfo.LastAccessTime));
+                        foi.LastAccessTime = new SetFileTime(DateTime.FromFileTime(dInfo.LastAccessTime));
                         foi.LastWriteTime = new SetFileTime(DateTime.FromFileTime((long)dInfo.LastModifyTime));
-                        foi.ChangeTime = new SetFileTime(DateTime.FromFileTime((long)dInfo.ChangeTime));
+                        foi.ChangeTime = new SetFileTime(DateTime.FromFileTime(dInfo.ChangeTime));
                         foi.AllocationSize = (long)dInfo.Size;
                         foi.EndOfFile = (long)dInfo.Size;
                         foi.FileAttributes = nAttr;
@@ -876,12 +876,12 @@ namespace PelleNex
                     {
                         FileDirectoryInformation di = new FileDirectoryInformation();
                         di.CreationTime = DateTime.FromFileTime((long)dInfo.CreationTime);
-                        di.LastAccessTime = DateTime.FromFileTime((long)dInfo.LastAccessTime);
+                        di.LastAccessTime = DateTime.FromFileTime(dInfo.LastAccessTime);
                         di.LastWriteTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         di.ChangeTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         di.EndOfFile = (long)dInfo.Size;
                         di.AllocationSize = (long)dInfo.Size;
-                        di.FileAttributes = (SMBLibrary.FileAttributes)(int)dInfo.dwFileAttributes;
+                        di.FileAttributes = (SMBLibrary.FileAttributes)dInfo.dwFileAttributes;
                         di.FileName = dInfo.RecordName;
 
                         return di;
@@ -892,12 +892,12 @@ namespace PelleNex
                         FileFullDirectoryInformation fdi = new FileFullDirectoryInformation();
 
                         fdi.CreationTime = DateTime.FromFileTime((long)dInfo.CreationTime);
-                        fdi.LastAccessTime = DateTime.FromFileTime((long)dInfo.LastAccessTime);
+                        fdi.LastAccessTime = DateTime.FromFileTime(dInfo.LastAccessTime);
                         fdi.LastWriteTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.ChangeTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.EndOfFile = (long)dInfo.Size;
                         fdi.AllocationSize = (long)dInfo.Size;
-                        fdi.FileAttributes = (SMBLibrary.FileAttributes)(int)dInfo.dwFileAttributes;
+                        fdi.FileAttributes = (SMBLibrary.FileAttributes)dInfo.dwFileAttributes;
                         fdi.EaSize = 0;
                         fdi.FileName = dInfo.RecordName;
 
@@ -908,12 +908,12 @@ namespace PelleNex
                     {
                         FileBothDirectoryInformation fdi = new FileBothDirectoryInformation();
                         fdi.CreationTime = DateTime.FromFileTime((long)dInfo.CreationTime);
-                        fdi.LastAccessTime = DateTime.FromFileTime((long)dInfo.LastAccessTime);
+                        fdi.LastAccessTime = DateTime.FromFileTime(dInfo.LastAccessTime);
                         fdi.LastWriteTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.ChangeTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.EndOfFile = (long)dInfo.Size;
                         fdi.AllocationSize = (long)dInfo.Size;
-                        fdi.FileAttributes = (SMBLibrary.FileAttributes)(int)dInfo.dwFileAttributes;
+                        fdi.FileAttributes = (SMBLibrary.FileAttributes)dInfo.dwFileAttributes;
                         fdi.EaSize = 0;
                         fdi.ShortName = dInfo.RecordName.Length <= 12 ? dInfo.RecordName : String.Empty;
                         fdi.FileName = dInfo.RecordName;
@@ -931,12 +931,12 @@ namespace PelleNex
                     {
                         FileIdBothDirectoryInformation fdi = new FileIdBothDirectoryInformation();
                         fdi.CreationTime = DateTime.FromFileTime((long)dInfo.CreationTime);
-                        fdi.LastAccessTime = DateTime.FromFileTime((long)dInfo.LastAccessTime);
+                        fdi.LastAccessTime = DateTime.FromFileTime(dInfo.LastAccessTime);
                         fdi.LastWriteTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.ChangeTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.EndOfFile = (long)dInfo.Size;
                         fdi.AllocationSize = (long)dInfo.Size;
-                        fdi.FileAttributes = (SMBLibrary.FileAttributes)(int)dInfo.dwFileAttributes;
+                        fdi.FileAttributes = (SMBLibrary.FileAttributes)dInfo.dwFileAttributes;
                         fdi.EaSize = 0;
                         fdi.Reserved1 = 0;
                         fdi.Reserved2 = 0;
@@ -951,12 +951,12 @@ namespace PelleNex
                         FileIdFullDirectoryInformation fdi = new FileIdFullDirectoryInformation();
 
                         fdi.CreationTime = DateTime.FromFileTime((long)dInfo.CreationTime);
-                        fdi.LastAccessTime = DateTime.FromFileTime((long)dInfo.LastAccessTime);
+                        fdi.LastAccessTime = DateTime.FromFileTime(dInfo.LastAccessTime);
                         fdi.LastWriteTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.ChangeTime = DateTime.FromFileTime((long)dInfo.LastModifyTime);
                         fdi.EndOfFile = (long)dInfo.Size;
                         fdi.AllocationSize = (long)dInfo.Size;
-                        fdi.FileAttributes = (SMBLibrary.FileAttributes)(int)dInfo.dwFileAttributes;
+                        fdi.FileAttributes = (SMBLibrary.FileAttributes)dInfo.dwFileAttributes;
                         fdi.EaSize = 0;
                         fdi.FileName = dInfo.RecordName;
                         fdi.FileId = 0;

@@ -4,7 +4,6 @@ using System.Security.Principal;
 using SMBLibrary;
 using SMBLibrary.Server;
 using SMBLibrary.Client;
-using FileSystemAccessRights = System.Security.AccessControl.FileSystemRights;
 using NTStatus = SMBLibrary.NTStatus;
 using PelleNex;
 using Newtonsoft.Json;

@@ -51,7 +51,7 @@ namespace PelleNex
         {
             get
             {
-                if (State == 3 || State == 1)
+                if (State == FCBState.FCB_STATE_CACHED || State == FCBState.FCB_STATE_NEW)
                     return true;
                 return Dirty == 1;
             }
@@ -83,7 +83,7 @@ namespace PelleNex
             CloudSize = 0;
             Perms = 120;
             Size = 0;
-            State = 1;
+            State = FCBState.FCB_STATE_NEW;
             PendingDelete = false;
             TempFile = true;
             OldCloudFilePath = null;
@@ -95,7 +95,7 @@ namespace PelleNex
             CloudFilePath = CloudPath;
             CreationTime = DateTime.Now;
             LastModifyTime = CreationTime;
-            State = 0;
+            State = FCBState.FCB_STATE_NONE;
             CacheTime = DateTime.Now.AddYears(-1);
             Permission = AccessRight.GLAD_PERM_READ | AccessRight.GLAD_PERM_WRITE | AccessRight.GLAD_PERM_DELETE | AccessRight.GLAD_PERM_LIST;
             SyncedOffset = 0;
@@ -125,7 +125,7 @@ namespace PelleNex
                 CloudSize = fileInfo.CloudSize;
                 Perms = fileInfo.Perms;
                 if (fileInfo.CacheTime != 0)
-                    CacheTime = new DateTime((long)fileInfo.CacheTime).ToLocalTime();
+                    CacheTime = new DateTime(fileInfo.CacheTime).ToLocalTime();
 
                 TempFile = FileFilters.IsTempFile(CloudFilePath, IsFolder);
                 VerifyLocalCache();
@@ -174,14 +174,14 @@ namespace PelleNex
                 GTrace.TraceW("[FCB][cache]" + CloudFilePath + ",[check]local only");
                 return;
             }
-            if (State == 2)
+            if (State == FCBState.FCB_STATE_SYNCING)
             {
                 GTrace.TraceE("[FCB][cache]" + CloudFilePath + ",[check]expired, reset sycing");
-                State = 0;
+                State = FCBState.FCB_STATE_NONE;
                 SyncedOffset = 0;
                 return;
             }
-            if (State != 3)
+            if (State != FCBState.FCB_STATE_CACHED)
             {
                 GTrace.TraceI("[FCB][cache]" + CloudFilePath + ",[check]no cache");
                 return;
@@ -192,7 +192,7 @@ namespace PelleNex
                 GTrace.TraceE("[FCB][cache]" + CloudFilePath + ",[check]expired, size mismatch:"
                     + DateTime.Now.ToLocalTime().ToString() + "," + CacheTime.ToLocalTime().ToString()
                     + ", " + Size + ", " + SyncedOffset);
-                State = 0;
+                State = FCBState.FCB_STATE_NONE;
                 SyncedOffset = 0;
                 return;
             }
@@ -211,7 +211,7 @@ namespace PelleNex
             {
                 GTrace.TraceE("[FCB][cache]" + CloudFilePath + ",[check]expired:"
                     + DateTime.Now.ToLocalTime().ToString() + "," + CacheTime.ToLocalTime().ToString());
-                State = 0;
+                State = FCBState.FCB_STATE_NONE;
                 SyncedOffset = 0;
             }
         }
@@ -285,7 +285,7 @@ namespace PelleNex
             }
             catch (Exception ex)
             {
-                return new WOSRESULT(0xDEAD0001u, ex.ToString());
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, ex.ToString());
             }
         }
 
@@ -343,14 +343,14 @@ namespace PelleNex
                 return WOSRESULT.WR_END_OF_FILE;
             }
 
-            if (State == 2 && !TempFile)
+            if (State == FCBState.FCB_STATE_SYNCING && !TempFile)
             {
                 ulong end = (ulong)offset + (ulong)maxCount;
                 if (end > Size)
                     end = Size;
                 for (int i = 0; i < 60; i++)
                 {
-                    if (State != 2 || end <= (ulong)SyncedOffset)
+                    if (State != FCBState.FCB_STATE_SYNCING || end <= (ulong)SyncedOffset)
                     {
                         GTrace.TraceI("[FCB][ReadFile][wait]" + CloudFilePath + "," + end + "," + SyncedOffset + "," + Size + ", done");
                         break;
@@ -458,7 +458,7 @@ namespace PelleNex
                             CloudFilePath = OldCloudFilePath;
                             OldCloudFilePath = null;
                             TempFile = FileFilters.IsTempFile(CloudFilePath, IsFolder);
-                            return new WOSRESULT(0xDEAD0001u, "failed to commit");
+                            return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to commit");
                         }
                         CacheTime = DateTime.Now.AddDays(-1);
                         mCacheTimeUpdated = true;
@@ -502,7 +502,7 @@ namespace PelleNex
                     FileSysDB.UpdateItemUploading(CloudFilePath, Uploading);
                     return WOSRESULT.WR_SUCCESS;
                 }
-                return new WOSRESULT(0xDEAD0001u, "failed to update file system db" + CloudFilePath);
+                return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to update file system db" + CloudFilePath);
             }
         }
 
@@ -518,7 +518,7 @@ namespace PelleNex
             AccessTime = ATime;
             if (FileSysDB.SetFileBasicInfo(CloudFilePath, (ulong)CreationTime.ToFileTime(), (ulong)ModifyTime.ToFileTime(), (uint)FileAttr))
                 return WOSRESULT.WR_SUCCESS;
-            return new WOSRESULT(0xDEAD0001u, "failed to commit");
+            return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to commit");
         }
 
         public WOSRESULT SetEndOfFile(long offset)
@@ -538,7 +538,7 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[FCB][setend][failed]" + CloudFilePath + "," + offset + "," + SyncedOffset
                         + "," + Size + "," + CloudSize + "," + result.StatusCode + "," + result.Reason);
-                    return new WOSRESULT(0xDEAD0001u, "failed to set end of file for cache file");
+                    return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to set end of file for cache file");
                 }
                 Size = (ulong)newSize;
                 Dirty = 1;
@@ -584,7 +584,7 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[FCB][setalloc][failed]" + CloudFilePath + "," + offset + "," + SyncedOffset
                         + "," + Size + "," + CloudSize + "," + result.StatusCode + "," + result.Reason);
-                    return new WOSRESULT(0xDEAD0001u, "failed to set allocation size for cache file");
+                    return new WOSRESULT(WOSRESULT.WR_CODE_UNEXPECTED, "failed to set allocation size for cache file");
                 }
                 if (newSize < (long)Size)
                 {
@@ -662,7 +662,7 @@ namespace PelleNex
                     Size = (ulong)mCloudFile.TotalSize;
                     CloudSize = Size;
                     SyncedOffset = 0;
-                    State = 2;
+                    State = FCBState.FCB_STATE_SYNCING;
                 }
             }
 
@@ -702,7 +702,7 @@ namespace PelleNex
                 }
             }
 
-            result = new WOSRESULT(0xDEAD0069u, "Timed out");
+            result = new WOSRESULT(WOSRESULT.WR_CODE_TIMED_OUT, "Timed out");
             GTrace.TraceE("[FCB][r][cloud]" + CloudFilePath + "[failed][timeout]," + offset + "," + maxCount + "," + SyncedOffset
                 + "," + Size + "," + result.mErrorCode + "," + result.Reason);
             return result;
@@ -735,7 +735,7 @@ namespace PelleNex
                     if (SyncedOffset == (long)CloudSize)
                     {
                         CacheTime = DateTime.Now;
-                        State = 3;
+                        State = FCBState.FCB_STATE_CACHED;
                         mCacheTimeUpdated = true;
                         GTrace.TraceI("[FCB][cache]" + CloudFilePath + "[readfull]synced:" + SyncedOffset + ", Size:" + Size
                             + ",cachetime:" + CacheTime.ToLocalTime().ToString());
@@ -767,7 +767,7 @@ namespace PelleNex
                 {
                     GTrace.TraceI("[FCB][Close]" + CloudFilePath + ", create cloud folder");
                     SyncTaskMgr.AddSyncTask("MKDIR", CloudFilePath, "", "", 0);
-                    State = 3;
+                    State = FCBState.FCB_STATE_CACHED;
                     CacheTime = DateTime.Now;
                     long folderCacheTicks = CacheTime.ToUniversalTime().Ticks;
                     GTrace.TraceI("[FCB][foldercache]" + CloudFilePath + ",created:" + SyncedOffset + ", Size:" + Size
@@ -791,7 +791,7 @@ namespace PelleNex
                 UpdateUploadingFlag(1);
                 if (SyncedOffset == (long)Size)
                 {
-                    State = 3;
+                    State = FCBState.FCB_STATE_CACHED;
                     CacheTime = DateTime.Now;
                     mCacheTimeUpdated = true;
                     GTrace.TraceI("[FCB][cache]" + CloudFilePath + "[dirty]synced:" + SyncedOffset + ", Size:" + Size
@@ -963,13 +963,13 @@ namespace PelleNex
                 return ClientFileSystem.ListDir(out contents, CloudFilePath, false, ListDirOptions.local_only);
             }
 
-            if (State != 3)
+            if (State != FCBState.FCB_STATE_CACHED)
             {
                 WOSRESULT result = ClientFileSystem.ListDir(out contents, CloudFilePath, false, ListDirOptions.always_sync_from_cloud);
                 if (result.Success)
                 {
                     GTrace.TraceI("[FCB][foldercache[List][notcached]" + CloudFilePath + ", Success");
-                    State = 3;
+                    State = FCBState.FCB_STATE_CACHED;
                     CacheTime = DateTime.Now;
                     mCacheTimeUpdated = true;
                     GTrace.TraceI("[FCB][foldercache]" + CloudFilePath + "[dir]synced:" + SyncedOffset + ", Size:" + Size
@@ -990,7 +990,7 @@ namespace PelleNex
                 if (result.Success)
                 {
                     GTrace.TraceI("[FCB][List][cacheexpired]" + CloudFilePath + ", success");
-                    State = 3;
+                    State = FCBState.FCB_STATE_CACHED;
                     CacheTime = DateTime.Now;
                     mCacheTimeUpdated = true;
                     GTrace.TraceI("[FCB][foldercache]" + CloudFilePath + "[dirlisted]synced:" + SyncedOffset + ", Size:" + Size

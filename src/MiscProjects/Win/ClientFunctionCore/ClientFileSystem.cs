@@ -218,7 +218,7 @@ namespace PelleNex
 
                 finderAttrFlag = 9900000L;
                 if (cinfo.Uploading != 0) finderAttrFlag++;
-                else if (cinfo.State == 3u) finderAttrFlag += 2L;
+                else if (cinfo.State == FCBState.FCB_STATE_CACHED) finderAttrFlag += 2L;
 
                 if (!cinfo.IsFolder) {
                     if (PendingCheckInMgr.isCheckedOut (Container)) {
@@ -480,12 +480,12 @@ namespace PelleNex
 
         public static WOSRESULT CancelRequest(object handle)
         {
-            if (handle == null) return new WOSRESULT(3735879809u, "null handle");
+            if (handle == null) return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "null handle");
             else if (handle is NotifyChangeHandle) {
                 ((NotifyChangeHandle)handle).CancelRequest ();
                 return WOSRESULT.WR_SUCCESS;
             } else
-                return new WOSRESULT(3735879809u, "unknown handle type:" + handle.ToString());
+                return new WOSRESULT(WOSRESULT.WR_CODE_INVALID_HANDLE, "unknown handle type:" + handle.ToString());
         }
 
         public static string GetRequestDisplayString(object handle)
